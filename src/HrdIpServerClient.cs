@@ -497,7 +497,7 @@ namespace IXVALIN
         {
             int pttState = 0;
             string[] parts = data.Split('}');
-            if (parts.Length > 0)
+            if (parts.Length > 1)
             {
                 pttState = Numeric.ToInt(parts[1].Trim());
 

@@ -1,4 +1,3 @@
-using IXVALIN.Radios;
 using System;
 using System.Collections.Concurrent;
 using System.IO.Ports;

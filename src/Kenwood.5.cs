@@ -4,7 +4,6 @@ using System.Linq;
 using static IXVALIN.CommaSeparatedValues;
 using static IXVALIN.Database;
 using static IXVALIN.Library;
-using static IXVALIN.MessageDialog;
 using static IXVALIN.Numeric;
 namespace IXVALIN
 {

@@ -9,7 +9,6 @@ using NAudio.Wave;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Linq;
-using Flex.Smoothlake.FlexLib;
 
 namespace IXVALIN
 {

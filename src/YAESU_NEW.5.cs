@@ -7,9 +7,7 @@ namespace IXVALIN
 {
     public partial class YAESU_NEW : IDisposable
     {
-        private RadioData RadioState { get; set; }
 
-        private RadioData RadioSetState { get; set; }
 
         /// <summary>
         /// During transmit, queries the TX meters. Otherwise it queries the S-meter of the receiver

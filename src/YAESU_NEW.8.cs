@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Flex.Smoothlake.FlexLib;
 
 namespace IXVALIN
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using NAudio.Wave;
 using NAudio.CoreAudioApi;
-using FlexLib;
 using HidSharp;
 
 namespace IXVALIN

@@ -1,12 +1,7 @@
-using Flex.Smoothlake.FlexLib;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using IXVALIN;
-using IXVALIN.Windows;
-using IXVALIN.Windows.Controls;
-using IXVALIN.Database;
-using Stream = Flex.Smoothlake.FlexLib.Stream;
-using IXVALIN.Menus;
+using static IXVALIN.Database;
 using System;
 using System.Collections;
 using System.Windows.Forms;
