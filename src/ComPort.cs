@@ -42,6 +42,69 @@ namespace IXVALIN {
             }
         }
 
+        #region ".NET behaviour under mono"
+
+        /// <summary>
+        /// Raised from a monitor thread while the port is open, when bytes arrive (at least
+        /// ReceivedBytesThreshold of them) or CTS/DSR/CD change, as .NET's SerialPort does; mono's
+        /// SerialPort never raises its own.
+        /// </summary>
+        public new event SerialDataReceivedEventHandler DataReceived;
+        public new event SerialPinChangedEventHandler PinChanged;
+
+        /// <summary>
+        /// Kept here because setting them on mono's SerialPort throws NotImplementedException.
+        /// </summary>
+        public new bool DiscardNull { get; set; }
+        public new int ReceivedBytesThreshold { get; set; } = 1;
+
+        private Thread _monitor;
+
+        public new void Open() {
+            base.Open();
+            _monitor = new Thread(MonitorPort) { IsBackground = true, Name = "ComPort " + PortName };
+            _monitor.Start();
+        }
+
+        private void MonitorPort() {
+            int seen = 0;
+            bool cts = false, dsr = false, cd = false;
+            try { cts = CtsHolding; dsr = DsrHolding; cd = CDHolding; } catch (Exception) { }
+            while (IsOpen) {
+                try {
+                    int count = base.BytesToRead;
+                    if (count >= Math.Max(1, ReceivedBytesThreshold) && count != seen) {
+                        DataReceived?.Invoke(this, (SerialDataReceivedEventArgs)NewEventArgs(typeof(SerialDataReceivedEventArgs), SerialData.Chars));
+                        count = base.BytesToRead;
+                    }
+                    seen = count;
+                    if (cts != CtsHolding) { cts = !cts; RaisePinChanged(SerialPinChange.CtsChanged); }
+                    if (dsr != DsrHolding) { dsr = !dsr; RaisePinChanged(SerialPinChange.DsrChanged); }
+                    if (cd != CDHolding) { cd = !cd; RaisePinChanged(SerialPinChange.CDChanged); }
+                } catch (Exception) {
+                    // a handler's fault or a port closing under us: .NET's event thread goes on too
+                }
+                Thread.Sleep(5);
+            }
+        }
+
+        private void RaisePinChanged(SerialPinChange change) {
+            PinChanged?.Invoke(this, (SerialPinChangedEventArgs)NewEventArgs(typeof(SerialPinChangedEventArgs), change));
+        }
+
+        private static object NewEventArgs(Type type, object value) {
+            return type.GetConstructor(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance, null, new[] { value.GetType() }, null).Invoke(new[] { value });
+        }
+
+        /// <summary>
+        /// Returns "" when nothing is buffered, as .NET does, where mono waits ReadTimeout and throws.
+        /// </summary>
+        public new string ReadExisting() {
+            return base.BytesToRead > 0 ? base.ReadExisting() : "";
+        }
+
+        #endregion
+
         /// <summary>
         /// Default constructor.
         /// </summary>
@@ -120,7 +183,7 @@ namespace IXVALIN {
         /// <param name="b">incoming byte</param>
         /// <param name="bitNumber">int 0-7</param>
         /// <returns>true or false</returns>
-        public static Boolean GetBit(byte b, int bitNumber) {
+        public Boolean GetBit(byte b, int bitNumber) {
             // Bit 0 is the least significant, so for 0x05 bits 0 and 2 are on. Bit numbers 8 to 31
             // always read as off for a byte.
             return (b & (1 << bitNumber)) != 0;
@@ -346,6 +409,57 @@ namespace IXVALIN {
 
 
 
+        /// <summary>
+        /// Sends data, then reads recvLength bytes, waiting up to maxWaitMillisecs for all of
+        /// them. The result always has recvLength bytes, zero filled where nothing came.
+        /// </summary>
+        public byte[] SendAndRead(byte[] buffer, int recvLength, int maxWaitMillisecs) {
+            byte[] result = new byte[recvLength];
+            if (Send(buffer)) {
+                DateTime end = DateTime.Now.AddMilliseconds(maxWaitMillisecs);
+                int got = 0;
+                try {
+                    while (got < recvLength && IsOpen) {
+                        if (base.BytesToRead > 0)
+                            got += base.Read(result, got, Math.Min(base.BytesToRead, recvLength - got));
+                        else if (DateTime.Now < end)
+                            Thread.Sleep(5);
+                        else
+                            break;
+                    }
+                } catch (Exception) { }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Reads up to and including a terminator, waiting up to timeoutMillisecs in all.
+        /// Returns the count read, the terminator counted; at most maxBytesToRead bytes are stored.
+        /// </summary>
+        public int ReadTo(byte[] buffer, byte readToByte, int maxBytesToRead, int timeoutMillisecs) {
+            DateTime end = DateTime.Now.AddMilliseconds(timeoutMillisecs);
+            int count = 0;
+            try {
+                while (count < maxBytesToRead && count < buffer.Length && IsOpen) {
+                    if (base.BytesToRead > 0) {
+                        int b = base.ReadByte();
+                        if (b < 0) break;
+                        buffer[count++] = (byte)b;
+                        if (b == readToByte) break;
+                    } else if (DateTime.Now < end) {
+                        Thread.Sleep(2);
+                    } else {
+                        break;
+                    }
+                }
+            } catch (Exception) { }
+            return count;
+        }
+
+        public int ReadTo(byte[] buffer, char readToChar, int maxBytesToRead, int timeoutMillisecs) {
+            return ReadTo(buffer, (byte)readToChar, maxBytesToRead, timeoutMillisecs);
+        }
+
         internal void WaitForDataToBecomeAvailable(int length, int maxWaitMillisecs) {
             if (maxWaitMillisecs > 0) {
                 // The counter is a field, so two threads waiting on the same port share it and
@@ -414,6 +528,40 @@ namespace IXVALIN {
         }
 
 
+
+        /// <summary>
+        /// Sends data, then reads up to the terminator, waiting up to timeoutMillisecs; the reply
+        /// comes back without the terminator, "" on a timeout. Unless append is set, input that
+        /// came before the send is dropped first.
+        /// </summary>
+        public string SendAndReadTo(string send, string readTo, int timeoutMillisecs, bool append) {
+            int readTimeout = ReadTimeout;
+            try {
+                if (!append && IsOpen)
+                    DiscardInBuffer();
+                ReadTimeout = timeoutMillisecs;
+                return SendAndReadTo(send, readTo);
+            } catch (Exception) {
+                return "";
+            } finally {
+                try { ReadTimeout = readTimeout; } catch (Exception) { }
+            }
+        }
+
+        /// <summary>
+        /// Sends data, then waits up to waitMillisecs for at least minBytes to arrive, and
+        /// returns what has arrived.
+        /// </summary>
+        public string SendAndRead(string send, int minBytes, int waitMillisecs) {
+            if (Send(send)) {
+                WaitForDataToBecomeAvailable(minBytes, waitMillisecs);
+                try {
+                    if (IsOpen)
+                        return ReadExisting();
+                } catch (Exception) { }
+            }
+            return "";
+        }
 
         /// <summary>
         /// Sends data out comport, then attempts to read string up until number of bytes have been read in.
@@ -635,6 +783,8 @@ namespace IXVALIN {
             // reference, or Dispose, does not reach this method.
             if (IsOpen)
                 SafeClose(this, base.BaseStream);
+            if (_monitor != null && _monitor != Thread.CurrentThread)
+                _monitor.Join(1000);
         }
 
         /// <summary>

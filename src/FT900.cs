@@ -435,8 +435,8 @@ namespace IXVALIN
 
             // Disables pacing and selects VFO A. Any reply or leftover bytes are then drained so
             // the meter probe below reads a clean frame.
-            com.Send(Commands.noPacing, 5);
-            com.Send(Commands.butnVFOA, 5);
+            com.Send(Commands.noPacing, 0, 5);
+            com.Send(Commands.butnVFOA, 0, 5);
 
             com.WaitForDataToBecomeAvailable(1, 200);   //Wait to receive data
             com.ReadAllBytes();   //And empty the buffer because it may contain garbage
@@ -445,14 +445,14 @@ namespace IXVALIN
             string meter;
             // The meter read checks that the radio answers. It is retried once after another
             // drain. A failure only logs info and the connection goes ahead.
-            byte[] raw = com.SendAndRead(Commands.getMeter, 5, 2000, 5);
+            byte[] raw = com.SendAndRead(Commands.getMeter, 5, 2000);
 
             if (!ParseMeter(raw, out meter))
             {
 
                 com.WaitForDataToBecomeAvailable(1, 200);
                 com.ReadAllBytes();
-                raw = com.SendAndRead(Commands.getMeter, 5, 2000, 5);
+                raw = com.SendAndRead(Commands.getMeter, 5, 2000);
 
                 if (!ParseMeter(raw, out meter)) RadioState.FlagInfo("Unable to read smeter from radio.");
             }

@@ -883,7 +883,7 @@ namespace IXVALIN
 							if (com != null)
 							{
 								com.ClearBuffer(readbuffer);
-								int count = com.ReadTo(readbuffer, (byte)0xFD);
+								int count = com.ReadTo(readbuffer, (byte)0xFD, readbuffer.Length, com.ReadTimeout);
 								if (count != 0)
 								{
 									byte[] buffer = new byte[count];

@@ -18,16 +18,13 @@ namespace IXVALIN
         public enum Type : int
         {
             Dummy = -1,
-            ICOM, Kenwood, TS990, YAESU_NEW,
-            FT840, FT890, FT900, FT990, FRG8800,
-            AOR8000, AOR8600, RX320,
-            EK890, XK852, XK853, XK854, XK857, XK858,
-            FLEX, SMARTSDR, RCForb, SDRRadio,
-            Expert2K, Alpha87, Acom2000,
-            ADR2200, ADR2200Independent, COMSWITCH, COMSWITCH3, EDCSC2R, KAT500,
-            KMTRONIC, KMTRONICIndependent, LDG, NUMATO2, NUMATO4,
-            BELTANIX, DENKOVI, DENKOVI42, DENKOVI42Exclusive,
-            COMPTT, CTSDETECT
+            ICOM = 0, Kenwood = 1, TS990 = 2, YAESU_NEW = 3, FT840 = 4, FT890 = 5,
+            FT900 = 6, FT990 = 7, FRG8800 = 8, AOR8000 = 9, AOR8600 = 10, RX320 = 11,
+            EK890 = 12, XK852 = 13, XK853 = 14, XK854 = 15, XK857 = 16, XK858 = 17,
+            FLEX = 18, SMARTSDR = 19, RCForb = 20, SDRRadio = 21, Expert2K = 22, Alpha87 = 23,
+            Acom2000 = 24, ADR2200 = 25, ADR2200Independent = 26, COMSWITCH = 27, COMSWITCH3 = 28, EDCSC2R = 29,
+            KAT500 = 30, KMTRONIC = 31, KMTRONICIndependent = 32, LDG = 33, NUMATO2 = 34, NUMATO4 = 35,
+            BELTANIX = 36, DENKOVI = 37, DENKOVI42 = 38, DENKOVI42Exclusive = 39, COMPTT = 40, CTSDETECT = 41
         }
 
         public enum FreqFormat { Hertz, KHz, MHz }
@@ -101,6 +98,8 @@ namespace IXVALIN
                     RadioState = dummy.RadioState;
                     RadioSetState = dummy.RadioSetState;
                     return dummy;
+                case Type.SDRRadio:
+                    return new Drivers.Basic.SDRRadio(port = new ComPort(), config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;

@@ -11,7 +11,9 @@ if [ -f stubs/build.sh ]; then bash stubs/build.sh; fi
 dotnet build tests/IXVALIN.Tests -nologo -v q
 PACKAGES="$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')"
 set +e
-HOME="$HOME_FOR_SOUND" mono "$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+# serial stand-ins are pseudo-terminals: the modem-line library keeps RTS/DTR/CTS/DSR/CD for them
+export IXVALIN_MODEMLINES="$(mktemp -d)"
+HOME="$HOME_FOR_SOUND" LD_PRELOAD="$PWD/stubs/modemlines.so" mono "$PACKAGES/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/IXVALIN.Tests/bin/Debug/net48/IXVALIN.Tests.dll -parallel none "$@" | tee tests/.last-run.log
 rc=${PIPESTATUS[0]}
 total=$(grep -o 'Total: [0-9]*' tests/.last-run.log | tail -1 | grep -o '[0-9]*')

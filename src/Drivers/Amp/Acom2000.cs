@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.IO.Ports;
 using System.Threading;
@@ -287,7 +288,7 @@ namespace IXVALIN.Drivers.Amp {
           ProcessResponse(data, length);
           return true;
         } else {
-          RadioState.FlagInfo("UNKNOWN: " + ComPort.ByteArrayToHexString(data, length) + " - " + Encoding.ASCII.GetString(data, 0, length));
+          RadioState.FlagInfo("UNKNOWN: " + ComPort.ByteArrayToHexString(data.Take(length).ToArray()) + " - " + Encoding.ASCII.GetString(data, 0, length));
         }
         return false;
       }

@@ -122,7 +122,7 @@ namespace IXVALIN.Drivers.Basic
             this.RadioState.FlagDirtyList("Filter");
             this.RadioState.FlagDirtyDropdown("Filter");
             this.RadioState.FlagDirtyList("AF Gain");
-            this.RadioState.FlagDirtySlider("AF GAin");
+            this.RadioState.FlagDirtySlider("AF Gain");
             this.RadioState.FlagDirtyRange("AF Gain");
         }
         #endregion Initialization
