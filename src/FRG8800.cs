@@ -16,7 +16,6 @@ namespace IXVALIN
         #region Dispose...
         ~FRG8800()
         {
-            isRunning = false;
             Disconnect();
         }
 
@@ -29,7 +28,6 @@ namespace IXVALIN
             {
                 if (disposing)
                 {
-                    isRunning = false;
                     Disconnect();
                 }
 
@@ -248,8 +246,6 @@ namespace IXVALIN
                 RadioState.FlagError("Serial Port Fatal Exception -> " + ex.Message);
                 return false;
             }
-            com.DtrEnable = RadioConfig.GetBool("SerialDTR");
-            com.RtsEnable = RadioConfig.GetBool("SerialRTS");
             // Marks the fixed identity fields and lists dirty so the host receives them again
             // after each connect.
             RadioState.FlagDirty("id");

@@ -14,13 +14,12 @@ namespace IXVALIN
         private volatile bool isRunning = false;
 
         /// <summary>
-        /// Clears isRunning first so both background loops end before the port is closed.
+        /// Disconnect clears isRunning, which ends both background loops, and closes the port.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (!_disposed)
             {
-                isRunning = false;
                 if (disposing)
                 {
                     Disconnect();

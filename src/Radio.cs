@@ -100,6 +100,13 @@ namespace IXVALIN
                     return dummy;
                 case Type.SDRRadio:
                     return new Drivers.Basic.SDRRadio(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.FT840:
+                case Type.FT890:
+                case Type.FT900:
+                case Type.FT990:
+                    return new FT900(port = new ComPort(), config, RadioState, RadioSetState, type);
+                case Type.FRG8800:
+                    return new FRG8800(config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;

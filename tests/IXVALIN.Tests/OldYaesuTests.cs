@@ -1,0 +1,117 @@
+using Xunit;
+
+namespace IXVALIN.Tests
+{
+    public class OldYaesuTests
+    {
+        private static Radio Start(StandIn device, Radio.Type type)
+        {
+            Radio radio = new Radio(RadioConfig.NewRadio((int)type, device.Port, 4800, false, false));
+            Assert.True(radio.Connect());
+            Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
+            return radio;
+        }
+
+        [Fact]
+        public void FT900IsReadAndSetThroughTheHrdPort()
+        {
+            using (StandIn device = new StandIn("oldyaesu.py", "FT-900"))
+            {
+                Radio radio = Start(device, Radio.Type.FT900);
+                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
+                int port = HrdClient.FreePort();
+                try
+                {
+                    Assert.True(server.Start(port));
+                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    {
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7074000", 10000));
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get dropdown-text {Mode}") == "Mode: USB"));
+                        Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9,120,240"));
+                        // BCD, lowest pair first, 10 Hz steps: the single hertz are not sent
+                        client.Send("set frequency-hz 14074567");
+                        Assert.True(device.Received("CMD frequency 14074560"));
+                        client.Send("set dropdown Mode CW 3");
+                        Assert.True(device.Received("CMD mode CW"));
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "14074560"));
+                    }
+                    foreach (string button in new[] { "TX", "Lock", "Split", "ATU" })
+                        Assert.True(radio.SetButton(button, "1"));
+                    Assert.True(device.Received("CMD tx 1"));
+                    Assert.True(device.Received("CMD lock 1"));
+                    Assert.True(device.Received("CMD split 1"));
+                    Assert.True(device.Received("CMD tuner 1"));
+                    // the driver drops what is asked while it is still sending the last batch
+                    Assert.True(HrdClient.WaitFor(() => !radio.RadioSetState.IsDirty));
+                    Assert.True(radio.SetButton("TX", "0"));
+                    Assert.True(device.Received("CMD tx 0"));
+                    Assert.True(radio.SetButton("A / B", "1"));
+                    Assert.True(device.Received("CMD vfo B"));
+                    // the flags read back VFO B as active, and its frequency is shown
+                    Assert.True(HrdClient.WaitFor(() => radio.GetStatus("VFO B") == "True" && radio.GetFrequency() == "14074000"));
+                    Assert.True(radio.SetButton("A=B", "1"));
+                    Assert.True(device.Received("CMD a=b"));
+                    Assert.True(radio.SetButton("Tune", "1"));
+                    Assert.True(device.Received("CMD tune"));
+                    device.Control("swr 1");
+                    Assert.True(HrdClient.WaitFor(() => radio.GetStatus("High SWR") == "True"));
+                }
+                finally
+                {
+                    server.Stop();
+                    radio.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void FT990ReadsItsLongerStatusAndSets250Hz()
+        {
+            using (StandIn device = new StandIn("oldyaesu.py", "FT-990"))
+            {
+                Radio radio = Start(device, Radio.Type.FT990);
+                try
+                {
+                    Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "7074000" && radio.GetDropdown("Mode") == "USB", 10000));
+                    Assert.Equal("FT-990", radio.GetRadio());
+                    Assert.True(radio.SetDropdown("Mode", "CW"));
+                    Assert.True(device.Received("CMD mode CW"));
+                    Assert.True(radio.SetButton("250 Hz", "1"));
+                    Assert.True(device.Received("CMD bandwidth 3"));
+                    Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "CW"));
+                    Assert.True(radio.SetButton("TX", "1"));
+                    Assert.True(HrdClient.WaitFor(() => radio.GetButton("TX") == "1"));
+                }
+                finally { radio.Close(); }
+                Assert.False(radio.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void FRG8800IsDrivenWriteOnlyAndSwitchedOffOnClose()
+        {
+            using (StandIn device = new StandIn("oldyaesu.py", "FRG-8800"))
+            {
+                Radio radio = Start(device, Radio.Type.FRG8800);
+                try
+                {
+                    Assert.True(device.Received("CMD cat on"));
+                    Assert.True(device.Received("CMD power on"));
+                    Assert.True(device.Received("CMD frequency 10000000"));
+                    Assert.True(device.Received("CMD mode AM"));
+                    Assert.True(radio.SetFrequency("9580000"));
+                    Assert.True(device.Received("RX 00 80 95 00 01"));
+                    Assert.True(radio.SetDropdown("Filter", "Narrow"));
+                    Assert.True(device.Received("CMD mode AM-N"));
+                    Assert.True(radio.SetDropdown("Mode", "USB"));
+                    Assert.True(device.Received("CMD mode USB"));
+                    Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Filter") == "Narrow" && radio.GetFrequency() == "9580000"));
+                    Assert.True(radio.SetButton("Power", "0"));
+                    Assert.True(device.Received("CMD power off"));
+                }
+                finally { radio.Close(); }
+                Assert.True(device.Received("CMD cat off"));
+            }
+        }
+    }
+}
