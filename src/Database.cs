@@ -17,6 +17,17 @@ namespace IXVALIN
         private SQLiteConnection db = null;
         bool _disposed = false;
         #endregion
+        #region Events
+        /// <summary>
+        /// Raised when a query fails; the message is passed as the sender
+        /// </summary>
+        public event EventHandler Error;
+        private void OnError(string msg)
+        {
+            if (Error != null)
+                Error(msg, EventArgs.Empty);
+        }
+        #endregion
         #region Construction and Destruction
         /// <summary>
         /// Releases unmanaged and managed resources
@@ -149,10 +160,10 @@ namespace IXVALIN
         {
             try
             {
-                SQLiteConnection.CreateFile(_file.Replace("/", "\\"));
-                if (Load(_file.Replace("/", "\\")))
+                SQLiteConnection.CreateFile(_file);
+                if (Load(_file))
                 {
-                    Query(File.ReadAllText((_file.Replace("/", "\\") + ".sql").ToString()));
+                    Query(File.ReadAllText((_file + ".sql").ToString()));
                     return true;
                 }
             }
@@ -176,7 +187,7 @@ namespace IXVALIN
                 _file = file;
                 if (File.Exists(file))
                 {
-                    string strConn = "Data Source=" + _file.Replace("/", "\\") + ";";
+                    string strConn = "Data Source=" + _file + ";";
                     try
                     {
                         db = new SQLiteConnection(strConn);
@@ -494,8 +505,9 @@ namespace IXVALIN
                     {
                         ret = cmd.ExecuteNonQuery();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        OnError(ex.Message);
                         ret = -1;
                     }
                 }
@@ -537,9 +549,36 @@ namespace IXVALIN
                         }
                     }
                 }
-                catch (Exception) { }
+                catch (Exception ex) { OnError(ex.Message); }
             }
             return rows;
+        }
+        /// <summary>
+        /// Returns the declared type of a table's column, or an empty string if there is no such column
+        /// </summary>
+        /// <param name="table">Table name</param>
+        /// <param name="column">Column name</param>
+        /// <returns></returns>
+        public string GetColumnType(string table, string column)
+        {
+            if (!IsOpen()) return "";
+            using (SQLiteCommand cmd = new SQLiteCommand())
+            {
+                cmd.Connection = db;
+                cmd.CommandText = "SELECT type FROM pragma_table_info(@table) WHERE name=@column;";
+                cmd.Parameters.AddWithValue("@table", table);
+                cmd.Parameters.AddWithValue("@column", column);
+                try
+                {
+                    object type = cmd.ExecuteScalar();
+                    return type == null ? "" : type.ToString();
+                }
+                catch (Exception ex)
+                {
+                    OnError(ex.Message);
+                    return "";
+                }
+            }
         }
         #endregion
     }

@@ -305,7 +305,7 @@ namespace IXVALIN
 							_lg.MemID = Convert.ToInt32(_val);
 							break;
 						case 2://_date 
-							_lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
+							if (_val.Length > 0) _lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
 							break;
 						case 3://_hour 
 							_lg.Hour = Convert.ToInt32(_val);
@@ -375,7 +375,7 @@ namespace IXVALIN
 							_lg.MemID = Convert.ToInt32(_val);
 							break;
 						case 2://_date 
-							_lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
+							if (_val.Length > 0) _lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
 							break;
 						case 3://_hour 
 							_lg.Hour = Convert.ToInt32(_val);
@@ -441,7 +441,7 @@ namespace IXVALIN
 							_lg.MemID = Convert.ToInt32(_val);
 							break;
 						case 2://_date 
-							_lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
+							if (_val.Length > 0) _lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
 							break;
 						case 3://_hour 
 							_lg.Hour = Convert.ToInt32(_val);
