@@ -107,6 +107,10 @@ namespace IXVALIN
                     return new FT900(port = new ComPort(), config, RadioState, RadioSetState, type);
                 case Type.FRG8800:
                     return new FRG8800(config, RadioState, RadioSetState);
+                case Type.COMPTT:
+                    return new COMPTT(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.CTSDETECT:
+                    return new CTSDETECT(port = new ComPort(), config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;
@@ -291,6 +295,33 @@ namespace IXVALIN
         #endregion
 
         #region Statics
+        /// <summary>
+        /// Keys or unkeys PTT on the chosen lines of a serial port: each is set to on, or to the
+        /// opposite when the line works reversed.
+        /// </summary>
+        public static void PTTviaSerial(ComPort port, bool on, bool useDTR, bool useRTS, bool reversed)
+        {
+            if (port == null || !port.IsOpen) return;
+            if (useDTR) port.DtrEnable = on != reversed;
+            if (useRTS) port.RtsEnable = on != reversed;
+        }
+
+        /// <summary>
+        /// Plays the DTMF tone of each character in turn (0-9, A-D, * and #) and returns when all
+        /// have played; other characters are skipped.
+        /// </summary>
+        public static void PlayDTMFTones(string tones)
+        {
+            foreach (char c in (tones ?? "").ToUpperInvariant())
+            {
+                string name = c == '#' ? "DTMFPOUND" : c == '*' ? "DTMFSTAR" : "DTMF" + c;
+                System.IO.Stream sound = Properties.Resources.ResourceManager.GetStream(name, Properties.Resources.Culture);
+                if (sound == null) continue;
+                using (System.Media.SoundPlayer player = new System.Media.SoundPlayer(sound))
+                    player.PlaySync();
+            }
+        }
+
         /// <summary>
         /// The 50 standard CTCSS tones, in the order radios number them.
         /// </summary>

@@ -33,6 +33,10 @@ namespace IXVALIN
                 _playbackThread = new Thread(() =>
                 {
                     isRunning = true;
+                    // Creating and disposing the device can throw where there is no Windows audio;
+                    // that ends this thread, not the process.
+                    try
+                    {
                     // Low latency picks the shorter buffer sizes, 40 versus 80 ms for DirectSound
                     // and 60 versus 100 ms for WaveOut.
                     if (UseDirectSound)
@@ -90,6 +94,11 @@ namespace IXVALIN
                         {
                             System.Diagnostics.Debug.WriteLine("SideTone Various exception: {0}", ex1.Message);
                         }
+                    }
+                    }
+                    catch (Exception ex2)
+                    {
+                        System.Diagnostics.Debug.WriteLine("SideTone device exception: {0}", ex2.Message);
                     }
                     // Clearing the thread field last lets the next PlaySineWave call create a new
                     // device thread.

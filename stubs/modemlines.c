@@ -4,7 +4,8 @@
  * SerialPort uses. Where the real ioctl fails with ENOTTY for TIOCMGET/TIOCMSET/TIOCMBIS/TIOCMBIC,
  * this keeps the lines itself in two files per port, in $IXVALIN_MODEMLINES (default
  * /tmp/ixvalin-modemlines), named after the port with '/' as '_':
- *   <port>.host    RTS/DTR as the program set them (TIOCM_* bits, decimal), read by the stand-in;
+ *   <port>.host    RTS/DTR as the program set them (TIOCM_* bits, decimal), read by the stand-in,
+ *                  and <port>.host.log, every setting in turn;
  *   <port>.device  CTS/DSR/CD/RI as the stand-in sets them, read here.
  * Build: gcc -shared -fPIC -o modemlines.so modemlines.c -ldl
  */
@@ -61,6 +62,12 @@ static void write_host_bits(int fd, int bits)
         fprintf(f, "%d\n", bits & (TIOCM_RTS | TIOCM_DTR));
         fclose(f);
         rename(tmp, path);
+    }
+    snprintf(tmp, sizeof tmp, "%s.log", path);
+    f = fopen(tmp, "a");
+    if (f) {
+        fprintf(f, "%d\n", bits & (TIOCM_RTS | TIOCM_DTR));
+        fclose(f);
     }
 }
 

@@ -5,7 +5,7 @@ SerialStandIn and answers in on_bytes(); everything it receives is reported on s
 "RX <text>" (or hex for binary devices). Lines on stdin control it: "lines cts=1 dsr=0 cd=1" sets
 the modem lines the program reads (through stubs/modemlines.so, LD_PRELOADed into mono), and
 "quit" ends it; a subclass may take more in on_control(). RTS/DTR as the program set them are
-read with host_lines().
+read with host_lines(), and every setting in turn with host_changes().
 """
 import os
 import pty
@@ -44,6 +44,17 @@ class SerialStandIn:
         except (OSError, ValueError):
             bits = 0
         return {"rts": bool(bits & TIOCM_RTS), "dtr": bool(bits & TIOCM_DTR)}
+
+    def host_changes(self):
+        """Each RTS/DTR setting the program made since the last call, in turn."""
+        try:
+            with open(self._state_path("host.log")) as f:
+                f.seek(getattr(self, "_log_pos", 0))
+                entries = f.readlines()
+                self._log_pos = f.tell()
+        except OSError:
+            return []
+        return [{"rts": bool(int(e) & TIOCM_RTS), "dtr": bool(int(e) & TIOCM_DTR)} for e in entries if e.strip()]
 
     def set_lines(self, **lines):
         for name, on in lines.items():
@@ -97,6 +108,8 @@ class SerialStandIn:
 
     def run(self):
         self.set_lines()
+        log = self._state_path("host.log")
+        self._log_pos = os.path.getsize(log) if os.path.exists(log) else 0
         self.report("PORT " + self.port)
         threading.Thread(target=self._control_loop, daemon=True).start()
         while self.running:
