@@ -33,7 +33,7 @@ namespace IXVALIN
             radio.Error += (s, e) => Console.WriteLine("error: " + e.Data);
 
             HrdIpServer server = new HrdIpServer(radio, version);
-            server.Error += (s, e) => Console.WriteLine("server error: " + s);
+            server.Error += (s, e) => Console.WriteLine("server: " + s);
             if (!server.Start(port))
                 return 1;
             Console.WriteLine("serving " + radio.RadioType + " on HRD port " + port + " (" + version + ")");
