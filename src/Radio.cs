@@ -164,9 +164,14 @@ namespace IXVALIN
         private void RaiseDirty(RadioData state)
         {
             List<string> dirty, buttons, dropdowns, sliders, lists, ranges, messages, statuses;
+            string error, warning, info;
             state.Lock();
             try
             {
+                // ClearDirty empties these texts too
+                error = state.error;
+                warning = state.warning;
+                info = state.info;
                 dirty = state.GetDirty();
                 buttons = state.GetDirtyButtons();
                 dropdowns = state.GetDirtyDropdowns();
@@ -183,9 +188,9 @@ namespace IXVALIN
             {
                 switch (item)
                 {
-                    case "error": OnItem(Error, item, state.error); break;
-                    case "warning": OnItem(Warning, item, state.warning); break;
-                    case "info": OnItem(Info, item, state.info); break;
+                    case "error": OnItem(Error, item, error); break;
+                    case "warning": OnItem(Warning, item, warning); break;
+                    case "info": OnItem(Info, item, info); break;
                     case "buttons": OnItem(Buttons, item, state.buttons); break;
                     case "dropdowns": OnItem(Dropdowns, item, state.dropdowns); break;
                     case "sliders": OnItem(Sliders, item, state.sliders); break;

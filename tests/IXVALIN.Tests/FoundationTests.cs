@@ -43,9 +43,10 @@ namespace IXVALIN.Tests
         {
             Radio radio = new Radio(RadioConfig.NewDummy);
             bool connected = false;
-            string frequency = null;
+            string frequency = null, warning = null;
             radio.Connected += (s, e) => connected = true;
             radio.Frequency += (s, e) => frequency = e.Data;
+            radio.Warning += (s, e) => warning = e.Data;
             radio.Connect();
             try
             {
@@ -54,6 +55,8 @@ namespace IXVALIN.Tests
                 Assert.True(HrdClient.WaitFor(() => frequency == "14074000"));
                 Assert.False(radio.SetFrequency("14.074"));
                 Assert.False(radio.SetButton("No Such Button", "1"));
+                radio.RadioState.FlagWarning("low battery");
+                Assert.True(HrdClient.WaitFor(() => warning == "low battery"));
             }
             finally { radio.Close(); }
         }
