@@ -276,7 +276,7 @@ namespace IXVALIN
         {
             if (RecvNetworkDataThread != null)
             {
-                if (RecvNetworkDataThread.IsAlive)
+                if (RecvNetworkDataThread.IsAlive && RecvNetworkDataThread != Thread.CurrentThread)
                 {
                     RecvNetworkDataThread.Abort();
                 }

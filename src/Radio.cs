@@ -101,6 +101,8 @@ namespace IXVALIN
                     RadioState = dummy.RadioState;
                     RadioSetState = dummy.RadioSetState;
                     return dummy;
+                case Type.RCForb:
+                    return new RCForb(config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;
