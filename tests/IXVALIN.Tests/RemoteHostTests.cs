@@ -83,8 +83,10 @@ namespace IXVALIN.Tests
             xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -nolisten tcp -screen 0 800x600x24") { UseShellExecute = false });
             Assert.True(HrdClient.WaitFor(() => File.Exists("/tmp/.X11-unix/X" + n), 10000));
             Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
-            AppDomain.CurrentDomain.DomainUnload += (s, e) => { try { xvfb.Kill(); } catch (Exception) { } };
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { xvfb.Kill(); } catch (Exception) { } };
+            // SIGTERM (not Kill's SIGKILL) lets Xvfb remove its lock files
+            EventHandler stop = (s, e) => { try { Process.Start("kill", xvfb.Id.ToString()).WaitForExit(2000); } catch (Exception) { } };
+            AppDomain.CurrentDomain.DomainUnload += stop;
+            AppDomain.CurrentDomain.ProcessExit += stop;
         }
     }
 
@@ -147,7 +149,7 @@ namespace IXVALIN.Tests
                 try
                 {
                     set.connect = true;
-                    Assert.True(HrdClient.WaitFor(() => driver.isConnected || state.isConnected, 10000));
+                    Assert.True(HrdClient.WaitFor(() => state.isConnected, 10000));
                     state.user = "ann";
                     state.pass = "secret";
                     set.login = true;
