@@ -111,6 +111,8 @@ namespace IXVALIN
                     return new COMPTT(port = new ComPort(), config, RadioState, RadioSetState);
                 case Type.CTSDETECT:
                     return new CTSDETECT(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.RCForb:
+                    return new RCForb(config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;
