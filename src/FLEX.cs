@@ -325,8 +325,8 @@ namespace IXVALIN
                                             SetMessage(dirtyMessages[j], RadioSetState.message[dirtyMessages[j]]);
                                     }
                                 }
-                                RadioSetState?.ClearDirty();
                             }
+                            RadioSetState?.ClearDirty();
                         }
                         catch { }
                     }
