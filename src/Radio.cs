@@ -102,6 +102,8 @@ namespace IXVALIN
                     return new Drivers.Basic.SDRRadio(port = new ComPort(), config, RadioState, RadioSetState);
                 case Type.FLEX:
                     return new FLEX(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.SMARTSDR:
+                    return new SMARTSDR(config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;

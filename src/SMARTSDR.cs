@@ -43,7 +43,7 @@ namespace IXVALIN
         private int MicMeterDelta = 0;
         private Meter CompMeter = null;
         private bool radioFound = false;
-        private Radio FlexRadio = null;
+        private Flex.Smoothlake.FlexLib.Radio FlexRadio = null;
         private string MyGUIClientId = null;
         private List<Flex.Smoothlake.FlexLib.GUIClient> MyGUI_Clients;
         private int BandPowerSetting = 0;
@@ -442,10 +442,8 @@ namespace IXVALIN
                                         }
                                     }
                                 }
-                                // ClearDirty runs after each entry, but the list being walked was
-                                // already read from GetDirty before the loop.
-                                if(RadioSetState != null) RadioSetState.ClearDirty();
                             }
+                            if(RadioSetState != null) RadioSetState.ClearDirty();
                         }
                         catch { }
                     }
@@ -608,15 +606,6 @@ namespace IXVALIN
 
                         // _mtune, _mtuneStarted and _lastHighSWR drive the checks in
                         // OnSwrMeterData; both clocks start here.
-                        _mtune = true;
-                        _mtuneStarted = DateTime.Now;
-                        _lastHighSWR = DateTime.Now;
-
-                        OriginalKeyLine = FlexRadio.TX1Enabled;
-                        FlexRadio.TX1Enabled = false;
-
-                        Thread.Sleep(100);
-
                         _mtune = true;
                         _mtuneStarted = DateTime.Now;
                         _lastHighSWR = DateTime.Now;
@@ -1203,7 +1192,7 @@ namespace IXVALIN
         {
             if (FlexRadio == null)
             {
-                FlexRadio = (Radio)sender;
+                FlexRadio = (Flex.Smoothlake.FlexLib.Radio)sender;
                 if (FlexRadio != null)
                 {
                     radioFound = true;
@@ -1215,7 +1204,7 @@ namespace IXVALIN
         /// <summary>
         /// Reacts only to losing the radio this driver holds.
         /// </summary>
-        private void API_RadioRemoved(Radio sender)
+        private void API_RadioRemoved(Flex.Smoothlake.FlexLib.Radio sender)
         {
             if (FlexRadio == sender)
             {
@@ -1276,8 +1265,8 @@ namespace IXVALIN
                             Thread.Sleep(25);
                             count++;
                         }
-                        int version = Numeric.ToInt(FlexRadio.Versions.Split('#')[0].Split('=')[1].Replace(".", ""));
-                        if (version < 261146)
+                        Version version = new Version(FlexRadio.Versions.Split('#')[0].Split('=')[1]);
+                        if (version < new Version(2, 6, 1, 146))
                         {
                             RadioState.FlagInfo("\nMinimum Version Required: 2.6.1.146");
                             return false;
@@ -1307,10 +1296,10 @@ namespace IXVALIN
 
                         FlexRadio.BoundClientID = FlexRadio.GuiClients[0].ClientID;
 
-                        FlexRadio.SliceAdded += new Radio.SliceAddedEventHandler(OnSliceAdded);
-                        FlexRadio.SliceRemoved += new Radio.SliceRemovedEventHandler(OnSliceRemoved);
-                        FlexRadio.PanadapterAdded += new Radio.PanadapterAddedEventHandler(OnPanadapterAdded);
-                        FlexRadio.PanadapterRemoved += new Radio.PanadapterRemovedEventHandler(OnPanadapterRemoved);
+                        FlexRadio.SliceAdded += new Flex.Smoothlake.FlexLib.Radio.SliceAddedEventHandler(OnSliceAdded);
+                        FlexRadio.SliceRemoved += new Flex.Smoothlake.FlexLib.Radio.SliceRemovedEventHandler(OnSliceRemoved);
+                        FlexRadio.PanadapterAdded += new Flex.Smoothlake.FlexLib.Radio.PanadapterAddedEventHandler(OnPanadapterAdded);
+                        FlexRadio.PanadapterRemoved += new Flex.Smoothlake.FlexLib.Radio.PanadapterRemovedEventHandler(OnPanadapterRemoved);
                         // InitDriver creates every button, dropdown and slider key before radio
                         // property events are attached. The handlers read those keys, and reading
                         // a missing key throws.
@@ -1423,10 +1412,10 @@ namespace IXVALIN
                             // Panadapters are read again from the slices in case they were not yet
                             // known at the first lookup.
                             if (PanA == null) PanA = SliceA.Panadapter;
-                            PanA.PropertyChanged += new PropertyChangedEventHandler(OnPanAdapterAChange);
+                            if (PanA != null) PanA.PropertyChanged += new PropertyChangedEventHandler(OnPanAdapterAChange);
 
                             if (PanB == null) PanB = SliceB.Panadapter;
-                            PanB.PropertyChanged += new PropertyChangedEventHandler(OnPanAdapterBChange);
+                            if (PanB != null) PanB.PropertyChanged += new PropertyChangedEventHandler(OnPanAdapterBChange);
 
                             SliceA.PropertyChanged += new PropertyChangedEventHandler(OnSliceAPropertyChange);
                             SliceA.SMeterDataReady += new Slice.SMeterDataReadyEventHandler(OnSMeterData);
@@ -1463,8 +1452,8 @@ namespace IXVALIN
 
                             // Stream IDs are kept so OnPanadapterRemoved can tell which panadapter
                             // went away.
-                            PanIdA = PanA.StreamID;
-                            PanIdB = PanB.StreamID;
+                            if (PanA != null) PanIdA = PanA.StreamID;
+                            if (PanB != null) PanIdB = PanB.StreamID;
 
                             InitRadioState();
                             RadioState.FlagInfo("\n" + RadioState.radio + " is Ready");
@@ -1501,10 +1490,10 @@ namespace IXVALIN
                     API.RadioAdded -= API_RadioAdded;
                     API.RadioRemoved -= API_RadioRemoved;
                     FlexRadio.PropertyChanged -= OnRadioPropertyChange;
-                    FlexRadio.SliceAdded -= new Radio.SliceAddedEventHandler(OnSliceAdded);
-                    FlexRadio.SliceRemoved -= new Radio.SliceRemovedEventHandler(OnSliceRemoved);
-                    FlexRadio.PanadapterAdded -= new Radio.PanadapterAddedEventHandler(OnPanadapterAdded);
-                    FlexRadio.PanadapterRemoved -= new Radio.PanadapterRemovedEventHandler(OnPanadapterRemoved);
+                    FlexRadio.SliceAdded -= new Flex.Smoothlake.FlexLib.Radio.SliceAddedEventHandler(OnSliceAdded);
+                    FlexRadio.SliceRemoved -= new Flex.Smoothlake.FlexLib.Radio.SliceRemovedEventHandler(OnSliceRemoved);
+                    FlexRadio.PanadapterAdded -= new Flex.Smoothlake.FlexLib.Radio.PanadapterAddedEventHandler(OnPanadapterAdded);
+                    FlexRadio.PanadapterRemoved -= new Flex.Smoothlake.FlexLib.Radio.PanadapterRemovedEventHandler(OnPanadapterRemoved);
                     MicMeter.DataReady -= new Meter.DataReadyEventHandler(OnMicMeterData);
                     PowerMeter.DataReady -= new Meter.DataReadyEventHandler(OnPowerMeterData);
                     SwrMeter.DataReady -= new Meter.DataReadyEventHandler(OnSwrMeterData);
@@ -2153,9 +2142,9 @@ namespace IXVALIN
             {
                 if (sender != null)
                 {
-                    if (sender.GetType() == typeof(Radio))
+                    if (sender.GetType() == typeof(Flex.Smoothlake.FlexLib.Radio))
                     {
-                        Radio rad = (Radio)sender;
+                        Flex.Smoothlake.FlexLib.Radio rad = (Flex.Smoothlake.FlexLib.Radio)sender;
                         sl = rad.ActiveSlice;
                     }
                     else if (sender.GetType() == typeof(Slice))

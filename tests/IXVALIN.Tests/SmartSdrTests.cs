@@ -1,0 +1,300 @@
+using System.Linq;
+using System.Xml;
+using Xunit;
+using FlexLib = Flex.Smoothlake.FlexLib;
+
+namespace IXVALIN.Tests
+{
+    /// <summary>
+    /// The SMARTSDR driver (FLEX-6000 through FlexLib) through Radio against the FlexLib stand-in
+    /// (stubs/FlexLib), a fresh radio for each test.
+    /// </summary>
+    public class SmartSdrTests
+    {
+        private static RadioConfig Config()
+        {
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml("<Radio><Type>" + (int)Radio.Type.SMARTSDR + "</Type></Radio>");
+            return new RadioConfig(xml);
+        }
+
+        private static Radio Connect(bool slicesOnPanadapters = true)
+        {
+            FlexLib.StandIn.Echo = false;
+            FlexLib.StandIn.Reset(slicesOnPanadapters);
+            Radio radio = new Radio(Config());
+            Assert.True(radio.Connect());
+            Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetButton("VFO A") == "1", 10000));
+            return radio;
+        }
+
+        private static bool Reported(string line, int timeoutMs = 10000)
+        {
+            return HrdClient.WaitFor(() => FlexLib.StandIn.Lines.Contains(line), timeoutMs);
+        }
+
+        private static FlexLib.Slice Slice(int index)
+        {
+            return FlexLib.StandIn.Radio.SliceList.First(s => s.Index == index);
+        }
+
+        [Fact]
+        public void SmartSdrIsServedOnTheHrdPortAgainstItsStandIn()
+        {
+            Radio radio = Connect();
+            HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
+            int port = HrdClient.FreePort();
+            try
+            {
+                Assert.True(server.Start(port));
+                using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                {
+                    Assert.Equal("14074000", client.Send("get frequency"));
+                    Assert.Equal("Mode: USB", client.Send("get dropdown-text {Mode}"));
+                    Assert.Equal("OK", client.Send("set frequency-hz 14020000"));
+                    Assert.True(Reported("SET slice A Freq 14.02"));
+                    Assert.Equal("OK", client.Send("set dropdown Mode CW 2"));
+                    Assert.True(Reported("SET slice A DemodMode CW"));
+                    Assert.Equal("OK", client.Send("set button-select NB 1"));
+                    Assert.True(Reported("SET slice A NBOn True"));
+                    Assert.Equal("14020000", client.Send("get frequency"));
+                    Assert.Equal("Mode: CW", client.Send("get dropdown-text {Mode}"));
+                    Assert.Equal("1", client.Send("get button-select NB"));
+                }
+            }
+            finally
+            {
+                server.Stop();
+                radio.Close();
+            }
+        }
+
+        [Fact]
+        public void ConnectBindsToTheGuiClientAndTakesBothSlices()
+        {
+            Radio radio = Connect();
+            try
+            {
+                FlexLib.Radio flex = FlexLib.StandIn.Radio;
+                Assert.Equal(flex.GuiClients[0].ClientID, flex.BoundClientID);
+                Assert.True(flex.DAXOn);
+                Assert.Equal("FLEX-6600", radio.GetRadio());
+                Assert.Equal("14074000", radio.GetFrequency());
+                Assert.Equal("7074000", radio.GetFrequencyB());
+                Assert.Equal(string.Join(",", flex.ActiveSlice.ModeList), radio.GetList("Mode"));
+                Assert.Equal("ANT1,ANT2,RX_A,RX_B,XVTA", radio.GetList("Rx ANT"));
+                Assert.Equal("-8 dB,0 dB,+8 dB,+16 dB,+24 dB,+32 dB", radio.GetList("Pre Amp"));
+            }
+            finally { radio.Close(); }
+        }
+
+        [Fact]
+        public void ConnectChecksTheSoftwareVersionNumberByNumber()
+        {
+            // 2.6.2.9 (the stand-in's) passes although its digits joined are fewer; 2.6.1.99 is older
+            try
+            {
+                FlexLib.StandIn.Version = "2.6.1.99";
+                FlexLib.StandIn.Echo = false;
+                FlexLib.StandIn.Reset();
+                Radio radio = new Radio(Config());
+                try
+                {
+                    Assert.True(radio.Connect());
+                    Assert.True(Reported("CALL radio Connect"));
+                    Assert.False(HrdClient.WaitFor(() => radio.IsConnected, 1500));
+                    Assert.Null(FlexLib.StandIn.Radio.BoundClientID);
+                }
+                finally { radio.Close(); }
+            }
+            finally { FlexLib.StandIn.Version = "2.6.2.9"; }
+        }
+
+        [Fact]
+        public void ReconnectOpensTheSlicesThatWereClosed()
+        {
+            Radio radio = Connect();
+            radio.Close();
+            // no SmartSDR runs here, so the driver closed its slices when it let the radio go
+            Assert.Empty(FlexLib.StandIn.Radio.SliceList);
+            Assert.True(radio.Connect());
+            try
+            {
+                Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
+                Assert.True(Reported("CALL radio RequestSlice USB 14.2"));
+                Assert.True(Reported("CALL radio RequestSlice USB 14.21"));
+                Assert.Equal("14200000", radio.GetFrequency());
+                Assert.Equal("14210000", radio.GetFrequencyB());
+                Assert.NotNull(Slice(0).Panadapter);
+                Assert.True(radio.SetFrequencyB("14250000"));
+                Assert.True(Reported("SET slice B Freq 14.25"));
+            }
+            finally { radio.Close(); }
+        }
+
+        [Fact]
+        public void SlicesWithoutPanadaptersStillConnect()
+        {
+            Radio radio = Connect(false);
+            try
+            {
+                Assert.Null(Slice(0).Panadapter);
+                Assert.True(radio.SetFrequency("7030000"));
+                Assert.True(Reported("SET slice A Freq 7.03"));
+            }
+            finally { radio.Close(); }
+        }
+
+        [Fact]
+        public void FrequenciesAAndBAreSetAndFollowTheRadio()
+        {
+            Radio radio = Connect();
+            try
+            {
+                Assert.True(radio.SetFrequency("21074000"));
+                Assert.True(Reported("SET slice A Freq 21.074"));
+                Assert.True(radio.SetFrequencyB("10136000"));
+                Assert.True(Reported("SET slice B Freq 10.136"));
+                Assert.Equal(21.074, Slice(0).Freq);
+                // tuned at the radio
+                Slice(1).Freq = 7.1;
+                Assert.True(HrdClient.WaitFor(() => radio.GetFrequencyB() == "7100000"));
+                // Lock locks both slices, and a new frequency is not sent
+                Assert.True(radio.SetButton("Lock", "1"));
+                Assert.True(Reported("SET slice B Lock True"));
+                Assert.True(radio.SetFrequency("21080000"));
+                Assert.False(Reported("SET slice A Freq 21.08", 1000));
+            }
+            finally { radio.Close(); }
+        }
+
+        [Fact]
+        public void ModeIsSetAndFollowsTheRadio()
+        {
+            Radio radio = Connect();
+            try
+            {
+                Assert.True(radio.SetDropdown("Mode", "AM"));
+                Assert.True(Reported("SET slice A DemodMode AM"));
+                Assert.True(HrdClient.WaitFor(() => radio.GetRange("Rx Low Cut") == "0,12000, Hz"));
+                // changed at the radio
+                Slice(0).DemodMode = "DIGU";
+                Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "DIGU"));
+            }
+            finally { radio.Close(); }
+        }
+
+        [Fact]
+        public void ButtonsDropdownsAndSlidersReachTheRadio()
+        {
+            Radio radio = Connect();
+            try
+            {
+                Assert.True(radio.SetButton("NR", "1"));
+                Assert.True(Reported("SET slice A NROn True"));
+                Assert.True(radio.SetDropdown("AGC", "Fast"));
+                Assert.True(Reported("SET slice A AGCMode Fast"));
+                Assert.True(radio.SetDropdown("Pre Amp", "+16 dB"));
+                Assert.True(Reported("SET pan 0x40000000 RFGain 16"));
+                Assert.True(radio.SetSlider("RF Power", "50"));
+                Assert.True(Reported("SET radio RFPower 50"));
+                // VFO B makes slice B the active one, and the shared controls show B's
+                Assert.True(radio.SetButton("VFO B", "1"));
+                Assert.True(Reported("SET slice B Active True"));
+                Assert.True(HrdClient.WaitFor(() => radio.GetButton("NR") == "0" && radio.GetDropdown("AGC") == "Slow" && radio.GetButton("VFO A") == "0"));
+                Assert.Equal("50", radio.GetSlider("RF Power"));
+            }
+            finally { radio.Close(); }
+        }
+
+        [Fact]
+        public void MetersFollowReceiveAndTransmit()
+        {
+            Radio radio = Connect();
+            try
+            {
+                Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9,54,108" && radio.GetSmeterB() == "S9,54,108"));
+                FlexLib.StandIn.SignalDbm = -60;
+                Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9 + 13,67,108"));
+                Assert.True(radio.SetSlider("RF Power", "50"));
+                Assert.True(radio.SetButton("TX", "1"));
+                Assert.True(Reported("SET radio Mox True"));
+                Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "-20 dB,20,50"));
+                Assert.True(radio.SetDropdown("Tx Meter", "Power"));
+                Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "50 Watts,50,110"));
+                Assert.True(radio.SetDropdown("Tx Meter", "SWR"));
+                Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "1.3 to 1 SWR,1.3,10"));
+                Assert.True(radio.SetButton("TX", "0"));
+                Assert.True(Reported("SET radio Mox False"));
+                Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9 + 13,67,108"));
+            }
+            finally
+            {
+                FlexLib.StandIn.SignalDbm = -73;
+                radio.Close();
+            }
+        }
+
+        [Fact]
+        public void MTuneTunesAndGivesTheKeyLineBack()
+        {
+            Radio radio = Connect();
+            try
+            {
+                FlexLib.Radio flex = FlexLib.StandIn.Radio;
+                // released by hand
+                Assert.True(radio.SetButton("M-Tune", "1"));
+                Assert.True(Reported("SET radio TXTune True"));
+                Assert.False(flex.TX1Enabled);
+                Assert.True(radio.SetButton("M-Tune", "0"));
+                Assert.True(Reported("SET radio TXTune False"));
+                Assert.True(HrdClient.WaitFor(() => flex.TX1Enabled));
+                // left to finish: the SWR shows in the frequency field until it stayed low for 3 s
+                Assert.True(radio.SetButton("M-Tune", "1"));
+                Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "SWR 1.3"));
+                Assert.False(flex.TX1Enabled);
+                Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "SUCCESS", 10000));
+                Assert.Equal("0", radio.GetButton("M-Tune"));
+                Assert.False(flex.TXTune);
+                Assert.True(flex.TX1Enabled);
+            }
+            finally { radio.Close(); }
+        }
+
+        [Fact]
+        public void CwIsSentThroughCwxInCwMode()
+        {
+            Radio radio = Connect();
+            try
+            {
+                Assert.True(radio.SetMessage("CW", "CQ TEST"));
+                Assert.True(Reported("SET slice A DemodMode CW"));
+                Assert.True(Reported("CALL CWX Send CQ TEST"));
+                Assert.Equal("CW", radio.GetDropdown("Mode"));
+                Assert.True(radio.SetButton("Stop", "1"));
+                Assert.True(Reported("CALL CWX ClearBuffer"));
+            }
+            finally { radio.Close(); }
+        }
+
+        [Fact]
+        public void FrequencyAndButtonSentTogetherBothArrive()
+        {
+            Radio radio = Connect();
+            try
+            {
+                // both are flagged before the driver reads the requests
+                radio.RadioSetState.Lock();
+                try
+                {
+                    Assert.True(radio.SetFrequency("14030000"));
+                    Assert.True(radio.SetButton("ANF", "1"));
+                }
+                finally { radio.RadioSetState.Unlock(); }
+                Assert.True(Reported("SET slice A Freq 14.03"));
+                Assert.True(Reported("SET slice A ANFOn True"));
+            }
+            finally { radio.Close(); }
+        }
+    }
+}
