@@ -113,6 +113,10 @@ namespace IXVALIN
                     return new CTSDETECT(port = new ComPort(), config, RadioState, RadioSetState);
                 case Type.RCForb:
                     return new RCForb(config, RadioState, RadioSetState);
+                case Type.FLEX:
+                    return new FLEX(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.SMARTSDR:
+                    return new SMARTSDR(config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;
