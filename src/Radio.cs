@@ -100,6 +100,32 @@ namespace IXVALIN
                     return dummy;
                 case Type.SDRRadio:
                     return new Drivers.Basic.SDRRadio(port = new ComPort(), config, RadioState, RadioSetState);
+                // switches: each opens and closes its own port (or USB board)
+                case Type.ADR2200:
+                case Type.ADR2200Independent:
+                    return new Drivers.Switch.ADR2200(config, RadioState, RadioSetState, type == Type.ADR2200Independent);
+                case Type.COMSWITCH:
+                case Type.COMSWITCH3:
+                    return new Drivers.Switch.COMSWITCH(config, RadioState, RadioSetState, type == Type.COMSWITCH3);
+                case Type.EDCSC2R:
+                    return new Drivers.Switch.EDCSC2R(config, RadioState, RadioSetState);
+                case Type.KAT500:
+                    return new Drivers.Switch.KAT500(config, RadioState, RadioSetState);
+                case Type.KMTRONIC:
+                case Type.KMTRONICIndependent:
+                    return new Drivers.Switch.KMTRONIC(config, RadioState, RadioSetState, type == Type.KMTRONICIndependent);
+                case Type.LDG:
+                    return new Drivers.Switch.LDG(config, RadioState, RadioSetState);
+                case Type.NUMATO2:
+                case Type.NUMATO4:
+                    return new Drivers.Switch.NUMATO(config, RadioState, RadioSetState, type == Type.NUMATO2 ? 2 : 4);
+                case Type.BELTANIX:
+                    return new Drivers.Switch.BELTANIX(config, RadioState, RadioSetState);
+                case Type.DENKOVI:
+                    return new Drivers.Switch.DENKOVI(config, RadioState, RadioSetState);
+                case Type.DENKOVI42:
+                case Type.DENKOVI42Exclusive:
+                    return new Drivers.Switch.DENKOVI42(config, RadioState, RadioSetState, type == Type.DENKOVI42);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;

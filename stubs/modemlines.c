@@ -4,7 +4,9 @@
  * SerialPort uses. Where the real ioctl fails with ENOTTY for TIOCMGET/TIOCMSET/TIOCMBIS/TIOCMBIC,
  * this keeps the lines itself in two files per port, in $IXVALIN_MODEMLINES (default
  * /tmp/ixvalin-modemlines), named after the port with '/' as '_':
- *   <port>.host    RTS/DTR as the program set them (TIOCM_* bits, decimal), read by the stand-in;
+ *   <port>.host    RTS/DTR as the program set them (TIOCM_* bits, decimal), read by the stand-in,
+ *                  and HOST_BREAK while the program sends a break (mono's BreakState = true calls
+ *                  tcsendbreak, which a pseudo-terminal ignores; kept here for its 0.25 s);
  *   <port>.device  CTS/DSR/CD/RI as the stand-in sets them, read here.
  * Build: gcc -shared -fPIC -o modemlines.so modemlines.c -ldl
  */
@@ -19,6 +21,8 @@
 #include <sys/stat.h>
 #include <termios.h>
 #include <unistd.h>
+
+#define HOST_BREAK 0x10000
 
 static int (*real_ioctl)(int, unsigned long, ...);
 
@@ -58,10 +62,30 @@ static void write_host_bits(int fd, int bits)
     snprintf(tmp, sizeof tmp, "%s.tmp", path);
     FILE *f = fopen(tmp, "w");
     if (f) {
-        fprintf(f, "%d\n", bits & (TIOCM_RTS | TIOCM_DTR));
+        fprintf(f, "%d\n", bits & (TIOCM_RTS | TIOCM_DTR | HOST_BREAK));
         fclose(f);
         rename(tmp, path);
     }
+}
+
+static int is_pty(int fd)
+{
+    char name[64];
+    return ttyname_r(fd, name, sizeof name) == 0 && strncmp(name, "/dev/pts/", 9) == 0;
+}
+
+int tcsendbreak(int fd, int duration)
+{
+    static int (*real_tcsendbreak)(int, int);
+    if (!real_tcsendbreak)
+        real_tcsendbreak = (int (*)(int, int))dlsym(RTLD_NEXT, "tcsendbreak");
+    int rc = real_tcsendbreak(fd, duration);
+    if (rc == 0 && is_pty(fd)) {
+        write_host_bits(fd, read_bits(fd, "host") | HOST_BREAK);
+        usleep(250000);
+        write_host_bits(fd, read_bits(fd, "host") & ~HOST_BREAK);
+    }
+    return rc;
 }
 
 int ioctl(int fd, unsigned long request, ...)
@@ -79,10 +103,10 @@ int ioctl(int fd, unsigned long request, ...)
     int host = read_bits(fd, "host");
     switch (request) {
     case TIOCMGET:
-        *bits = host | (read_bits(fd, "device") & ~(TIOCM_RTS | TIOCM_DTR));
+        *bits = (host & ~HOST_BREAK) | (read_bits(fd, "device") & ~(TIOCM_RTS | TIOCM_DTR));
         return 0;
     case TIOCMSET:
-        write_host_bits(fd, *bits);
+        write_host_bits(fd, (host & HOST_BREAK) | (*bits & ~HOST_BREAK));
         return 0;
     case TIOCMBIS:
         write_host_bits(fd, host | *bits);

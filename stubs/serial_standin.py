@@ -5,7 +5,7 @@ SerialStandIn and answers in on_bytes(); everything it receives is reported on s
 "RX <text>" (or hex for binary devices). Lines on stdin control it: "lines cts=1 dsr=0 cd=1" sets
 the modem lines the program reads (through stubs/modemlines.so, LD_PRELOADed into mono), and
 "quit" ends it; a subclass may take more in on_control(). RTS/DTR as the program set them are
-read with host_lines().
+read with host_lines() (and break, the data line held in break).
 """
 import os
 import pty
@@ -15,6 +15,7 @@ import threading
 import tty
 
 TIOCM_DTR, TIOCM_RTS, TIOCM_CTS, TIOCM_CAR, TIOCM_RNG, TIOCM_DSR = 0x002, 0x004, 0x020, 0x040, 0x080, 0x100
+HOST_BREAK = 0x10000  # modemlines.so's bit for a data line held in break
 LINE_BITS = {"cts": TIOCM_CTS, "dsr": TIOCM_DSR, "cd": TIOCM_CAR, "ri": TIOCM_RNG}
 
 
@@ -37,13 +38,13 @@ class SerialStandIn:
         return os.path.join(folder, self.port.replace("/", "_") + "." + suffix)
 
     def host_lines(self):
-        """RTS and DTR as the program set them: {'rts': bool, 'dtr': bool}."""
+        """RTS, DTR and break as the program set them: {'rts': bool, 'dtr': bool, 'break': bool}."""
         try:
             with open(self._state_path("host")) as f:
                 bits = int(f.read().strip() or "0")
         except (OSError, ValueError):
             bits = 0
-        return {"rts": bool(bits & TIOCM_RTS), "dtr": bool(bits & TIOCM_DTR)}
+        return {"rts": bool(bits & TIOCM_RTS), "dtr": bool(bits & TIOCM_DTR), "break": bool(bits & HOST_BREAK)}
 
     def set_lines(self, **lines):
         for name, on in lines.items():

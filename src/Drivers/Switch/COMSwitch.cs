@@ -375,7 +375,7 @@ namespace IXVALIN.Drivers.Switch
             RadioState.FlagDirty("buttons");
 
             //Set all bits dirty
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < CommaSeparatedValues.Count(defaultNames); i++)
             {
                 RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, i));
             }

@@ -252,9 +252,9 @@ namespace IXVALIN.Drivers.Switch
             }
             else
             {
-                // Relays above 4, or any relay in independent mode, switch off directly. Other
-                // relays are handled below.
-                if (IndependentSwitches || sValue > 4)
+                // Relays above the mutually exclusive group, or any relay in independent mode,
+                // switch off directly. Other relays are handled below.
+                if (IndependentSwitches || sValue > MutuallyExclusiveNumber)
                 {
                     com.Send(new Byte[] { 0xFF, sValue, 0x00 });
                     RadioState.FlagInfo("Setting relay : " + GetCustomNameFromKey(defaultNames, (sValue - 1)) + " off");

@@ -8,7 +8,7 @@ namespace IXVALIN.Drivers.Switch
 {
     /// <summary>
     /// Drives a relay board in one of two modes. With 2 switches, each relay is independent. With
-    /// 4, exactly one relay is on at a time.
+    /// 4, at most one relay is on at a time.
     /// </summary>
     public class NUMATO : IDisposable
     {
@@ -272,11 +272,14 @@ namespace IXVALIN.Drivers.Switch
                     RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, i));
                 }
 
-                // Set state of this button
-                com.Send("relay on " + buttonKey.ToString() + "\r");
-                RadioState.FlagInfo("Setting relay : " + GetCustomNameFromKey(defaultNames, buttonKey) + " on");
-                RadioState.button[GetCustomNameFromKey(defaultNames, buttonKey)] = "1";
-                RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, buttonKey));
+                // Set state of this button (asked off, it stays off with the others)
+                if (Numeric.ToBool(Data))
+                {
+                    com.Send("relay on " + buttonKey.ToString() + "\r");
+                    RadioState.FlagInfo("Setting relay : " + GetCustomNameFromKey(defaultNames, buttonKey) + " on");
+                    RadioState.button[GetCustomNameFromKey(defaultNames, buttonKey)] = "1";
+                    RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, buttonKey));
+                }
             }
         }
 

@@ -365,7 +365,7 @@ namespace IXVALIN.Drivers.Switch
 
         private void InitDriverFeatures()
         {
-            RadioState.radio = "ADR " + Model;
+            RadioState.radio = "BELTANIX" + Model;
             RadioState.version = "0.1";
             // The registered names are the custom names. Requests and state changes must use these
             // names, not "SW n".
@@ -413,7 +413,7 @@ namespace IXVALIN.Drivers.Switch
                     RadioState.FlagDirty("version");
                     RadioState.FlagDirty("radio");
                     RadioState.FlagDirty("buttons");
-                    for (int i = 0; i < 8; i++) RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames,i)); // send all at start.
+                    for (int i = 0; i < CommaSeparatedValues.Count(defaultNames); i++) RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames,i)); // send all at start.
                     break;
                 case 1:
                     // Discards anything the board sent, since its replies are never used.
