@@ -5,7 +5,8 @@ SerialStandIn and answers in on_bytes(); everything it receives is reported on s
 "RX <text>" (or hex for binary devices). Lines on stdin control it: "lines cts=1 dsr=0 cd=1" sets
 the modem lines the program reads (through stubs/modemlines.so, LD_PRELOADed into mono), and
 "quit" ends it; a subclass may take more in on_control(). RTS/DTR as the program set them are
-read with host_lines(), and every setting in turn with host_changes().
+read with host_lines() (and break, the data line held in break), and every setting in turn with
+host_changes().
 """
 import os
 import pty
@@ -15,6 +16,7 @@ import threading
 import tty
 
 TIOCM_DTR, TIOCM_RTS, TIOCM_CTS, TIOCM_CAR, TIOCM_RNG, TIOCM_DSR = 0x002, 0x004, 0x020, 0x040, 0x080, 0x100
+HOST_BREAK = 0x10000  # modemlines.so's bit for a data line held in break
 LINE_BITS = {"cts": TIOCM_CTS, "dsr": TIOCM_DSR, "cd": TIOCM_CAR, "ri": TIOCM_RNG}
 
 
@@ -37,13 +39,13 @@ class SerialStandIn:
         return os.path.join(folder, self.port.replace("/", "_") + "." + suffix)
 
     def host_lines(self):
-        """RTS and DTR as the program set them: {'rts': bool, 'dtr': bool}."""
+        """RTS, DTR and break as the program set them: {'rts': bool, 'dtr': bool, 'break': bool}."""
         try:
             with open(self._state_path("host")) as f:
                 bits = int(f.read().strip() or "0")
         except (OSError, ValueError):
             bits = 0
-        return {"rts": bool(bits & TIOCM_RTS), "dtr": bool(bits & TIOCM_DTR)}
+        return {"rts": bool(bits & TIOCM_RTS), "dtr": bool(bits & TIOCM_DTR), "break": bool(bits & HOST_BREAK)}
 
     def host_changes(self):
         """Each RTS/DTR setting the program made since the last call, in turn."""
@@ -54,7 +56,8 @@ class SerialStandIn:
                 self._log_pos = f.tell()
         except OSError:
             return []
-        return [{"rts": bool(int(e) & TIOCM_RTS), "dtr": bool(int(e) & TIOCM_DTR)} for e in entries if e.strip()]
+        return [{"rts": bool(int(e) & TIOCM_RTS), "dtr": bool(int(e) & TIOCM_DTR), "break": bool(int(e) & HOST_BREAK)}
+                for e in entries if e.strip()]
 
     def set_lines(self, **lines):
         for name, on in lines.items():
