@@ -531,9 +531,9 @@ namespace IXVALIN
             com.Send("RF\r\n");
             com.Send("AT0\r\n");
             // RX is sent three times and only the last reply is kept and parsed.
-            string sData = com.SendAndReadTo("RX\r\n", " ");
-            sData = com.SendAndReadTo("RX\r\n", " ");
-            sData = com.SendAndReadTo("RX\r\n", " ");
+            string sData = com.SendAndReadTo("RX\r\n", "\r\n");
+            sData = com.SendAndReadTo("RX\r\n", "\r\n");
+            sData = com.SendAndReadTo("RX\r\n", "\r\n");
 
             string sFreq;
             if (!ParseFreq(sData, out sFreq))
@@ -727,7 +727,7 @@ namespace IXVALIN
                 case 1:
                     {
                         // Check Radio Status
-                        sResult = com.SendAndReadTo("RX\r\n", " ");
+                        sResult = com.SendAndReadTo("RX\r\n", "\r\n");
                         // The result is ignored; ParseRadioStatus updates the frequency itself.
                         if (ParseRadioStatus(sResult)) { };
 

@@ -345,10 +345,6 @@ namespace IXVALIN
             try
             {
                 string[] items = data.Split(' ');
-                items[0] = "RF";
-                items[1] = "ST";
-                items[2] = "AU";
-                items[3] = "MD";
                 string sFreq = items[1].TrimStart('R').TrimStart('F').TrimStart('0');
                 freq = sFreq;
                 return true;

@@ -107,6 +107,19 @@ namespace IXVALIN
                     return new FT900(port = new ComPort(), config, RadioState, RadioSetState, type);
                 case Type.FRG8800:
                     return new FRG8800(config, RadioState, RadioSetState);
+                case Type.AOR8000:
+                    return new AOR8000(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.AOR8600:
+                    return new AOR8600(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.RX320:
+                    return new Drivers.TenTec.RX320(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.EK890:
+                case Type.XK852:
+                case Type.XK853:
+                case Type.XK854:
+                case Type.XK857:
+                case Type.XK858:
+                    return new Drivers.RohdeSchwarz.EK890(config, RadioState, RadioSetState, type);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;

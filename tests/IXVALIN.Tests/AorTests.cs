@@ -1,0 +1,119 @@
+using Xunit;
+
+namespace IXVALIN.Tests
+{
+    public class AorTests
+    {
+        private static Radio Start(StandIn device, Radio.Type type)
+        {
+            Radio radio = new Radio(RadioConfig.NewRadio((int)type, device.Port, 9600, false, false));
+            Assert.True(radio.Connect());
+            Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
+            return radio;
+        }
+
+        [Fact]
+        public void AR8000ConnectsFromItsStatusLineAndIsSetThroughTheHrdPort()
+        {
+            using (StandIn device = new StandIn("aor.py", "AR8000"))
+            {
+                Radio radio = Start(device, Radio.Type.AOR8000);
+                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
+                int port = HrdClient.FreePort();
+                try
+                {
+                    Assert.True(device.Received("RX RF"));
+                    Assert.True(device.Received("RX AT0"));
+                    Assert.True(server.Start(port));
+                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    {
+                        // the frequency comes from the RX status line
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "145500000", 10000));
+                        client.Send("set frequency-hz 433925000");
+                        Assert.True(device.Received("RX RF0433925000"));
+                        client.Send("set dropdown Mode AM 0");
+                        Assert.True(device.Received("CMD mode AM"));
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "433925000"
+                            && client.Send("get dropdown-text {Mode}") == "Mode: AM"));
+                    }
+                }
+                finally
+                {
+                    server.Stop();
+                    radio.Close();
+                }
+                Assert.True(device.Received("CMD exit remote"));
+            }
+        }
+
+        [Fact]
+        public void AR8000AttenuatorSquelchGainAndScan()
+        {
+            using (StandIn device = new StandIn("aor.py", "AR8000"))
+            {
+                Radio radio = Start(device, Radio.Type.AOR8000);
+                try
+                {
+                    device.Control("signal 11");
+                    Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9,11,20", 10000));
+                    Assert.True(radio.SetButton("ATT", "1"));
+                    Assert.True(device.Received("CMD att 1"));
+                    Assert.True(radio.SetButton("SQL", "1"));
+                    Assert.True(device.Received("CMD squelch-mode 2"));
+                    Assert.True(radio.SetSlider("Squelch", "45"));
+                    Assert.True(device.Received("RX SQ0045;"));
+                    Assert.True(radio.SetSlider("AF Gain", "7"));
+                    Assert.True(device.Received("CMD af-gain 7"));
+                    Assert.True(radio.SetSlider("RF Gain", "45"));
+                    Assert.True(device.Received("CMD rf-gain 45"));
+                    // the levels are polled back from the device
+                    Assert.True(HrdClient.WaitFor(() => radio.GetSlider("Squelch") == "45" && radio.GetSlider("RF Gain") == "45", 10000));
+                    // a memory scan reports the channel the receiver stops on
+                    Assert.True(radio.SetButton("Scan", "1"));
+                    Assert.True(device.Received("CMD scan memory"));
+                    Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "433500000", 10000));
+                    Assert.Equal("True", radio.GetStatus("Mem Scan"));
+                    Assert.True(radio.SetButton("Scan", "0"));
+                    Assert.True(device.Received("CMD vfo"));
+                    Assert.True(device.Received("CMD frequency 468800000"));
+                }
+                finally { radio.Close(); }
+            }
+        }
+
+        [Fact]
+        public void AR8600IsSetWithoutPolling()
+        {
+            using (StandIn device = new StandIn("aor.py", "AR8600"))
+            {
+                Radio radio = Start(device, Radio.Type.AOR8600);
+                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
+                int port = HrdClient.FreePort();
+                try
+                {
+                    // its start-up state
+                    Assert.True(device.Received("CMD frequency 468800000"));
+                    Assert.True(device.Received("CMD mode NFM"));
+                    Assert.True(server.Start(port));
+                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    {
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "468800000", 10000));
+                        client.Send("set frequency-hz 118700000");
+                        Assert.True(device.Received("CMD frequency 118700000"));
+                        client.Send("set dropdown Mode AM 0");
+                        Assert.True(device.Received("CMD mode AM"));
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "118700000"
+                            && client.Send("get dropdown-text {Mode}") == "Mode: AM"));
+                    }
+                    Assert.DoesNotContain(device.Lines, l => l == "RX RX");
+                }
+                finally
+                {
+                    server.Stop();
+                    radio.Close();
+                }
+                Assert.True(device.Received("CMD external control off"));
+            }
+        }
+    }
+}
