@@ -1,0 +1,131 @@
+using Xunit;
+
+namespace IXVALIN.Tests
+{
+    public class EK890Tests
+    {
+        private static Radio Start(StandIn device, Radio.Type type)
+        {
+            Radio radio = new Radio(RadioConfig.NewRadio((int)type, device.Port, 9600, false, false));
+            Assert.True(radio.Connect());
+            Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
+            return radio;
+        }
+
+        [Fact]
+        public void EK890IsReadAndSetThroughTheHrdPort()
+        {
+            using (StandIn device = new StandIn("ek890.py", "EK890"))
+            {
+                Radio radio = Start(device, Radio.Type.EK890);
+                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
+                int port = HrdClient.FreePort();
+                try
+                {
+                    Assert.True(server.Start(port));
+                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    {
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7050000"
+                            && client.Send("get dropdown-text {Mode}") == "Mode: USB", 10000));
+                        client.Send("set frequency-hz 9580000");
+                        Assert.True(device.Received("CMD frequency 9580000"));
+                        client.Send("set dropdown Mode AM 0");
+                        Assert.True(device.Received("CMD mode AM"));
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "9580000"
+                            && client.Send("get dropdown-text {Mode}") == "Mode: AM"));
+                    }
+                    Assert.True(radio.SetDropdown("Filter", "6.0kHz"));
+                    Assert.True(device.Received("CMD bandwidth 60"));
+                    Assert.True(radio.SetDropdown("Gain", "MGC"));
+                    Assert.True(device.Received("CMD gain 5"));
+                    Assert.True(radio.SetSlider("BFO", "-1200"));
+                    Assert.True(device.Received("CMD bfo -1200"));
+                    Assert.True(radio.SetSlider("PBT", "-300"));
+                    Assert.True(device.Received("CMD passband -300"));
+                    device.Control("level 45");
+                    // all of them are polled back from the receiver
+                    Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9+10,45,120" && radio.GetDropdown("Filter") == "6.0kHz"
+                        && radio.GetDropdown("Gain") == "MGC" && radio.GetSlider("BFO") == "-1200" && radio.GetSlider("PBT") == "-300", 10000));
+                }
+                finally
+                {
+                    server.Stop();
+                    radio.Close();
+                }
+                Assert.False(radio.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void XK858NotchPowerTxAndTune()
+        {
+            using (StandIn device = new StandIn("ek890.py", "XK858"))
+            {
+                Radio radio = Start(device, Radio.Type.XK858);
+                try
+                {
+                    Assert.True(radio.SetSlider("Notch", "1500"));
+                    Assert.True(device.Received("CMD notch 1500 on"));
+                    Assert.True(radio.SetButton("Notch", "0"));
+                    Assert.True(device.Received("CMD notch 1500 off"));
+                    Assert.True(radio.SetDropdown("Power", "100 W"));
+                    Assert.True(device.Received("CMD power 1"));
+                    Assert.True(radio.SetButton("TX", "1"));
+                    Assert.True(device.Received("CMD tx 1"));
+                    // while sending, the power out is polled onto the meter
+                    Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "100 W,4,15" && radio.GetButton("Notch") == "0", 10000));
+                    Assert.True(radio.SetButton("TX", "0"));
+                    Assert.True(device.Received("CMD tx 0"));
+                    Assert.True(radio.SetButton("Tune", "1"));
+                    Assert.True(device.Received("CMD tune"));
+                    // the tuner reports itself done
+                    Assert.True(HrdClient.WaitFor(() => radio.GetButton("Tune") == "0" && radio.GetDropdown("Power") == "100 W", 10000));
+                }
+                finally { radio.Close(); }
+            }
+        }
+
+        [Fact]
+        public void XK852IsReadFromItsStatusLinesAndSetThroughTheHrdPort()
+        {
+            using (StandIn device = new StandIn("ek890.py", "XK852"))
+            {
+                Radio radio = Start(device, Radio.Type.XK852);
+                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
+                int port = HrdClient.FreePort();
+                try
+                {
+                    Assert.True(server.Start(port));
+                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    {
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7050000", 10000));
+                        client.Send("set frequency-hz 14230000");
+                        Assert.True(device.Received("RX *F1423000"));
+                        client.Send("set dropdown Mode LSB 2");
+                        Assert.True(device.Received("CMD mode LSB"));
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "14230000"
+                            && client.Send("get dropdown-text {Mode}") == "Mode: LSB"));
+                    }
+                    Assert.True(radio.SetSlider("BFO", "1700"));
+                    Assert.True(device.Received("RX *B12-"));
+                    Assert.True(radio.SetDropdown("Power", "500 W"));
+                    Assert.True(device.Received("CMD power 3"));
+                    Assert.True(radio.SetButton("TX", "1"));
+                    Assert.True(device.Received("CMD tx 1"));
+                    Assert.True(HrdClient.WaitFor(() => radio.GetStatus("Modulation") == "1", 10000));
+                    Assert.True(radio.SetButton("TX", "0"));
+                    Assert.True(device.Received("CMD tx 0"));
+                    Assert.True(HrdClient.WaitFor(() => radio.GetStatus("Modulation") == "0", 10000));
+                    Assert.True(radio.SetButton("Tune", "1"));
+                    Assert.True(device.Received("RX *Y"));
+                    Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Power") == "500 W"));
+                }
+                finally
+                {
+                    server.Stop();
+                    radio.Close();
+                }
+            }
+        }
+    }
+}
