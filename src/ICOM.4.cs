@@ -316,11 +316,9 @@ namespace IXVALIN
 							break;
 						case 0x55:
 							if (Controls.Contains("rooffltr") == false) Controls = Controls + "rooffltr ";
-							// This compares against the dropdown "Roof Fltr" but writes the button
-							// entry and flags the button. The 0x1A/0x09 path below writes the
-							// dropdown.
+							// Writes the "Roof Fltr" dropdown, as the 0x1A/0x09 path below does.
 							if (ParseRoofFltr(data_in, out answer))
-							{ if (answer != RadioState.dropdown["Roof Fltr"]) { RadioState.button["Roof Fltr"] = answer; RadioState.FlagDirtyButton("Roof Fltr"); } }
+							{ if (answer != RadioState.dropdown["Roof Fltr"]) { RadioState.dropdown["Roof Fltr"] = answer; RadioState.FlagDirtyDropdown("Roof Fltr"); } }
 							break;
 						case 0x42:
 							if (Controls.Contains("tonebutn") == false) Controls = Controls + "tonebutn ";
@@ -664,7 +662,7 @@ namespace IXVALIN
 					case 0x06: mode = "WFM"; break;
 					case 0x07: mode = "CW-R"; break;
 					case 0x08: mode = "RTTY-R"; break;
-					case 0x11: mode = "DV"; break;
+					case 0x17: mode = "DV"; break;
 					// Unknown mode codes return false, so the Mode dropdown keeps its current
 					// value.
 					default: mode = "LSB"; return false;

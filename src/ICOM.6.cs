@@ -212,7 +212,7 @@ namespace IXVALIN
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x16, 0x55, 0xFF, 0xFD };
                     switch (data)
                     {
-                        case "1.2 khz":
+                        case "1.2 kHz":
                             serialCommand[6] = 0x03;
                             break;
                         case "3 kHz":

@@ -19,9 +19,8 @@ namespace IXVALIN
             {
                 if (disposing)
                 {
-                    // isRunning is cleared before disconnecting so the monitor loop and timer
-                    // callbacks stop acting on the port.
-                    isRunning = false;
+                    // Disconnect clears isRunning itself, so the monitor loop and timer callbacks
+                    // stop acting on the port, and closes the port and timers.
                     Disconnect();
                 }
                 _disposed = true;
@@ -240,7 +239,7 @@ namespace IXVALIN
                     RadioState.list["ATT"] = "Off,10 dB"; 
                     break;
                 default:
-                    RadioState.list["ATT"] = "Off,20 db";
+                    RadioState.list["ATT"] = "Off,20 dB";
                     break;
             }
             switch (RadioModel)
@@ -344,7 +343,7 @@ namespace IXVALIN
             if ((RadioModel == 0x7A) || (RadioModel == 0x8E) || (RadioModel == 0x98))
             {
                 RadioState.dropdowns += ",APF";
-                RadioState.list["APF"] = "Off,Wide,Mid,Nar";
+                RadioState.list["APF"] = "Off,Wide,Med,Nar";
             }
 
             // These two calls must follow all list assignments above. A dropdown without an

@@ -100,6 +100,8 @@ namespace IXVALIN
                     return dummy;
                 case Type.SDRRadio:
                     return new Drivers.Basic.SDRRadio(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.ICOM:
+                    return new ICOM(port = new ComPort(), config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;

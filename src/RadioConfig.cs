@@ -341,13 +341,13 @@ namespace IXVALIN
         }
 
         /// <summary>
-        /// The address is written in decimal by int.ToString, so the default 0x6E is stored as
-        /// "110".
+        /// The address is written as two hex digits, so the default 0x6E is stored as "6E", as
+        /// the ICOM driver reads it.
         /// </summary>
         public static RadioConfig NewIcomRadio(int type, string port, int rate, bool dtr, bool rts, int SerialCIV = 0x6E)
         {
             XmlDocument xml = new XmlDocument();
-            xml.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\" ?><Radio><Type>" + type.ToString() + "</Type><SerialPort>" + port + "</SerialPort><SerialRate>" + rate.ToString() + "</SerialRate><SerialDTR>" + dtr.ToString() + "</SerialDTR><SerialRTS>" + rts.ToString() + "</SerialRTS><SerialCIV>" + SerialCIV.ToString() + "</SerialCIV></Radio>");
+            xml.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\" ?><Radio><Type>" + type.ToString() + "</Type><SerialPort>" + port + "</SerialPort><SerialRate>" + rate.ToString() + "</SerialRate><SerialDTR>" + dtr.ToString() + "</SerialDTR><SerialRTS>" + rts.ToString() + "</SerialRTS><SerialCIV>" + SerialCIV.ToString("X2") + "</SerialCIV></Radio>");
             return new RadioConfig(xml);
         }
 
