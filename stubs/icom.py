@@ -15,8 +15,10 @@ Start: python3 stubs/icom.py [MODEL] [--address HH] [--no-id]
   MODEL is a name from MODELS (default IC-7300, ID 94) or a two-digit hex ID; the CI-V address is
   the model's ID unless --address gives another; --no-id answers FA to the ID request.
 It prints "PORT /dev/pts/N", then "RX <hex>" for each frame. Control lines on stdin: "smeter N",
-"po N", "swr N", "alc N", "comp N" set a meter's raw reading (0-255); "freq HZ" turns the dial of
-the selected VFO; "show" prints the state as "STATE ..."; "quit".
+"po N", "swr N", "alc N", "comp N" set a meter's raw reading (0-255); "freq HZ" and
+"mode HH [FILTER]" (e.g. "mode 17 1" for DV) change the selected VFO as its front panel would;
+"show" prints the state as "STATE ..."; "quit". It starts on VFO A 14.025 MHz CW filter 2, VFO B 7.074 MHz USB (144.025 and
+145.5 MHz on a VHF model), roof filter 6 kHz where it has one.
 """
 import sys
 import threading
@@ -65,13 +67,15 @@ class Icom(SerialStandIn):
         self.state_lock = threading.Lock()
         self.powered = True
         self.vfo = "A"
-        self.freq = {"A": 14025000, "B": 7074000}
+        self.freq = {"A": 14025000, "B": 7074000} if self.low < 7000000 else {"A": 144025000, "B": 145500000}
         self.mode = {"A": [0x03, 0x02], "B": [0x01, 0x01]}
         self.split = 0
         self.duplex = 0x10
         self.dual_watch = 0
         self.functions = {f: 0 for f in COMMON_FUNCTIONS + extra}
         self.functions[0x12] = 0x03  # AGC slow
+        if 0x55 in self.functions:
+            self.functions[0x55] = 0x01  # roof filter 6 kHz
         self.levels = {l: 128 for l in (0x01, 0x06, 0x07, 0x08, 0x0B, 0x0D, 0x0E, 0x0F, 0x10, 0x12)}
         self.levels.update({0x02: 255, 0x03: 0, 0x0A: 255})
         self.att = 0x00
@@ -286,6 +290,10 @@ class Icom(SerialStandIn):
             with self.state_lock:
                 self.freq[self.vfo] = int(words[1])
             self.report("OK freq")
+        elif words[0] == "mode" and len(words) in (2, 3):
+            with self.state_lock:
+                self.mode[self.vfo] = [int(words[1], 16), int(words[2]) if len(words) == 3 else self.mode[self.vfo][1]]
+            self.report("OK mode")
         elif words[0] == "show":
             self.report("STATE model=%s id=%02X address=%02X vfo=%s freqA=%d freqB=%d modeA=%02X/%d modeB=%02X/%d "
                         "tx=%d split=%d nb=%d att=%02X agc=%d preamp=%d level0A=%d"
