@@ -229,14 +229,15 @@ namespace IXVALIN.Tests
                 }
                 finally { radio.Close(); }
             }
-            using (StandIn device = new StandIn("icom.py", "IC-706MKIIG --no-id"))
+            using (StandIn device = new StandIn("icom.py", "IC-775 --no-id"))
             {
-                Radio radio = Connect(device, 0x58);
+                Radio radio = Connect(device, 0x46);
                 try
                 {
-                    Assert.Equal("Ic-706MkIIG", radio.GetRadio());
+                    Assert.Equal("Ic-775", radio.GetRadio());
                     Assert.Contains("A/B", radio.GetButtons());
-                    Assert.Equal("Off,On", radio.GetList("Pre Amp"));
+                    // the default attenuator list's entry sends its code
+                    Send(device, "RX FE FE 46 E0 11 20 FD", () => radio.SetDropdown("ATT", radio.GetList("ATT").Split(',')[1]));
                 }
                 finally { radio.Close(); }
             }
