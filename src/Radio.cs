@@ -156,6 +156,8 @@ namespace IXVALIN
                 case Type.XK857:
                 case Type.XK858:
                     return new Drivers.RohdeSchwarz.EK890(config, RadioState, RadioSetState, type);
+                case Type.ICOM:
+                    return new ICOM(port = new ComPort(), config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;
