@@ -442,7 +442,7 @@ namespace IXVALIN
                             }
                         }
                         // Toggle A/B to show which VFO is receiving.
-                        if (RadioState.button["A / B"] != _currFR)
+                        if (RadioState.button.ContainsKey("A / B") && RadioState.button["A / B"] != _currFR)
                         {
                             RadioState.button["A / B"] = _currFR;
                             RadioState.FlagDirtyButton("A / B");
@@ -477,7 +477,7 @@ namespace IXVALIN
                             }
                         }
                         // Toggle A/B to show which VFO is receiving.
-                        if (RadioState.button["A / B"] != _currFR)
+                        if (RadioState.button.ContainsKey("A / B") && RadioState.button["A / B"] != _currFR)
                         {
                             RadioState.button["A / B"] = _currFR;
                             RadioState.FlagDirtyButton("A / B");
@@ -1204,8 +1204,9 @@ namespace IXVALIN
                     case "SM":
                         // The && binds before ||, so this reads as: TX is "0", or TX is "1" with
                         // the Power meter chosen. While transmitting with any other meter choice,
-                        // SM replies are ignored and the RM handler supplies the meter.
-                        if (RadioState.button["TX"] == "0" || RadioState.button["TX"] == "1" && RadioState.dropdown["Tx Meter"] == "Power")
+                        // SM replies are ignored and the RM handler supplies the meter. A model
+                        // without a Tx Meter dropdown has only the Power meter.
+                        if (RadioState.button["TX"] == "0" || RadioState.button["TX"] == "1" && (!RadioState.dropdown.ContainsKey("Tx Meter") || RadioState.dropdown["Tx Meter"] == "Power"))
                         {
                             // Handle extended SM commands (ie 'SM$0001...')
                             if (data.Length > 2)

@@ -48,7 +48,8 @@ namespace IXVALIN
                     }
                     // Both flags set means "Both RX/TX", RX alone means "TX Only", and anything
                     // else means "Off". The dropdown is only written and flagged when its value
-                    // actually changes.
+                    // actually changes, on models that have the dropdown.
+                    if (RadioState.dropdown.ContainsKey("Auto Tune"))
                     if (ATU & RX)
                     {
                         if (RadioState.dropdown["Auto Tune"] != "Both RX/TX")

@@ -100,6 +100,10 @@ namespace IXVALIN
                     return dummy;
                 case Type.SDRRadio:
                     return new Drivers.Basic.SDRRadio(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.Kenwood:
+                    return new Kenwood(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.TS990:
+                    return new TS990(port = new ComPort(), config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;

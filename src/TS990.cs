@@ -903,7 +903,7 @@ namespace IXVALIN
 				case 4:
 					if (RadioState.button["TX"] == "1" && RadioState.smeter.ToLower().Contains("in tx"))
 					{
-						if (RadioState.dropdown["TX Meter"] != "Power")
+						if (RadioState.dropdown["Tx Meter"] != "Power")
 							myComSend("RM;", true);
 						else
 							myComSend("SM;", true);
