@@ -1,0 +1,148 @@
+using System.Linq;
+using Xunit;
+using static IXVALIN.Tests.KenwoodTests;
+
+namespace IXVALIN.Tests
+{
+    /// <summary>
+    /// The TS990 driver (Radio.Type.TS990) against stubs/kenwood.py started as a TS-990 (ID 022).
+    /// </summary>
+    public class TS990Tests
+    {
+        // the poll step after the one that reads the modes
+        private const string Polled = "RX TF0;";
+
+        [Fact]
+        public void TS990IsServedOnTheHrdPort()
+        {
+            using (StandIn device = new StandIn("kenwood.py", "022"))
+            {
+                Radio radio = Connect(device, Radio.Type.TS990, Polled);
+                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
+                int port = HrdClient.FreePort();
+                try
+                {
+                    Assert.True(server.Start(port));
+                    Assert.True(device.Received("RX AI2;"));
+                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    {
+                        Assert.Equal("TS-990", radio.GetRadio());
+                        Assert.Equal("14074000", client.Send("get frequency"));
+                        Assert.Equal("Mode: USB", client.Send("get dropdown-text {Mode}"));
+                        Assert.Equal("OK", client.Send("set frequency-hz 7100000"));
+                        Assert.True(device.Received("RX FA00007100000;"));
+                        client.Send("set dropdown Mode CW 1");
+                        Assert.True(device.Received("RX OM03;"));
+                        client.Send("set button-select NB1 1");
+                        Assert.True(device.Received("RX NB101;"));
+                        Assert.True(Eventually(() => client.Send("get frequency") == "7100000"));
+                        // a poll answered before the change may show the old state until the next one
+                        Assert.True(Eventually(() => client.Send("get dropdown-text {Mode}") == "Mode: CW" && client.Send("get button-select NB1") == "1"));
+                    }
+                }
+                finally
+                {
+                    server.Stop();
+                    radio.Close();
+                }
+            }
+        }
+
+        [Fact]
+        public void ReadsAndSetsBothVfosAndTheSubMode()
+        {
+            using (StandIn device = new StandIn("kenwood.py", "022"))
+            using (Radio radio = Connect(device, Radio.Type.TS990, Polled))
+            {
+                Assert.Equal("7074000", radio.GetFrequencyB());
+                Assert.True(radio.SetFrequencyB("10136000"));
+                Assert.True(device.Received("RX FB00010136000;"));
+                Assert.True(radio.SetDropdown("Mode(s)", "USB-D1"));
+                Assert.True(device.Received("RX OM1D;"));
+                // turned on the radio itself: auto-information reports it
+                device.Control("set FA 00003573000 OM0 1 OM1 5");
+                Assert.True(Eventually(() => radio.GetFrequency() == "3573000" && radio.GetDropdown("Mode") == "LSB" && radio.GetDropdown("Mode(s)") == "AM"));
+            }
+        }
+
+        [Fact]
+        public void SetsADropdownAndASlider()
+        {
+            using (StandIn device = new StandIn("kenwood.py", "022"))
+            using (Radio radio = Connect(device, Radio.Type.TS990, Polled))
+            {
+                Assert.True(radio.SetSlider("RF Power", "50"));
+                Assert.True(device.Received("RX PC050;"));
+                Assert.True(radio.SetDropdown("Ant", "Two"));
+                Assert.True(device.Received("RX AN00299;"));
+                // the radio's own answer to the next poll keeps it
+                device.Control("set PC 075");
+                Assert.True(Eventually(() => radio.GetSlider("RF Power") == "75" && radio.GetDropdown("Ant") == "Two"));
+            }
+        }
+
+        [Fact]
+        public void ReadsTheSmeterTheRadioSendsByItself()
+        {
+            using (StandIn device = new StandIn("kenwood.py", "022"))
+            using (Radio radio = Connect(device, Radio.Type.TS990, Polled))
+            {
+                Assert.True(Eventually(() => radio.GetSmeter() == "S3,12,65"));
+                device.Control("smeter 30");
+                Assert.True(Eventually(() => radio.GetSmeter() == "S8,30,65"));
+                Assert.DoesNotContain("RX SM0;", device.Lines);
+            }
+        }
+
+        [Fact]
+        public void SwitchesTheRadioOffAndOn()
+        {
+            using (StandIn device = new StandIn("kenwood.py", "022"))
+            using (Radio radio = Connect(device, Radio.Type.TS990, Polled))
+            {
+                Assert.True(radio.SetButton("PWR", "0"));
+                Assert.True(device.Received("POWER off"));
+                Assert.True(Eventually(() => radio.GetButton("PWR") == "0" && radio.GetFrequency() == "PWROFF"));
+                Assert.True(radio.SetButton("PWR", "1"));
+                Assert.True(device.Received("POWER on"));
+                Assert.True(Eventually(() => radio.GetButton("PWR") == "1" && radio.GetFrequency() == "14074000"));
+            }
+        }
+
+        [Fact]
+        public void ConnectSwitchesOnARadioThatIsOff()
+        {
+            using (StandIn device = new StandIn("kenwood.py", "022 --off"))
+            using (Radio radio = Connect(device, Radio.Type.TS990, Polled))
+            {
+                Assert.True(device.Received("RX PS1;"));
+                Assert.Equal("14074000", radio.GetFrequency());
+            }
+        }
+
+        [Fact]
+        public void KeysCwTextAndPostsItsElements()
+        {
+            using (StandIn device = new StandIn("kenwood.py", "022"))
+            using (Radio radio = Connect(device, Radio.Type.TS990, Polled))
+            {
+                Assert.True(radio.SetMessage("CW", "CQ TEST"));
+                Assert.True(device.Received("RX KY CQ TEST" + new string(' ', 17) + ";"));
+                Assert.True(device.Received("CW CQ TEST"));
+                Assert.True(Eventually(() => radio.GetMessage("Elements").StartsWith("-.-. --.-  - . ... -")));
+            }
+        }
+
+        [Fact]
+        public void AcceptsOnlyATS990()
+        {
+            using (StandIn device = new StandIn("kenwood.py", "019"))
+            using (Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.TS990, device.Port, 115200, false, false)))
+            {
+                Assert.True(radio.Connect());
+                Assert.True(device.Received("RX ID;"));
+                Assert.False(HrdClient.WaitFor(() => radio.IsConnected || device.Lines.Contains("RX AI2;"), 1500));
+            }
+        }
+    }
+}
