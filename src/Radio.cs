@@ -158,6 +158,10 @@ namespace IXVALIN
                     return new Drivers.RohdeSchwarz.EK890(config, RadioState, RadioSetState, type);
                 case Type.ICOM:
                     return new ICOM(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.Kenwood:
+                    return new Kenwood(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.TS990:
+                    return new TS990(port = new ComPort(), config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;
