@@ -100,6 +100,8 @@ namespace IXVALIN
                     return dummy;
                 case Type.SDRRadio:
                     return new Drivers.Basic.SDRRadio(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.YAESU_NEW:
+                    return new YAESU_NEW(port = new ComPort(), config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;

@@ -220,6 +220,29 @@ namespace IXVALIN
             } //lock
         } //SetFrequencyB
 
+        /// <summary>
+        /// FA/FB carry the frequency in Hz, zero-padded to the digit count ParseFreqA reads back:
+        /// 9 digits on the FT991, FT891, FT101, FT10 and FT710, 8 on the others.
+        /// </summary>
+        private void SetFreqA(string _value)
+        {
+            com.Send("FA" + _value.PadLeft(FreqDigits, '0') + ";");
+        } //SetFreqA
+
+        private void SetFreqB(string _value)
+        {
+            com.Send("FB" + _value.PadLeft(FreqDigits, '0') + ";");
+        } //SetFreqB
+
+        private int FreqDigits
+        {
+            get
+            {
+                return (RadioModel == Model.FT991 || RadioModel == Model.FT891 || RadioModel == Model.FT101 ||
+                    RadioModel == Model.FT10 || RadioModel == Model.FT710) ? 9 : 8;
+            }
+        }
+
         private void SetButton(string Name, string Data)
         {
             var data = Numeric.ToBool(Data);

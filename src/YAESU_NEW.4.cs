@@ -280,7 +280,7 @@ namespace IXVALIN
                         }
                         else
                         {
-                            if (Numeric.ToBool(RadioState.button["Tx-s"]))
+                            if (RadioState.button.ContainsKey("Tx-s") && Numeric.ToBool(RadioState.button["Tx-s"]))
                             {
                                 if (tmp != RadioState.frequencyB)
                                 {
@@ -325,7 +325,7 @@ namespace IXVALIN
                         }
                         else
                         {
-                            if (Numeric.ToBool(RadioState.button["Tx-s"]))
+                            if (RadioState.button.ContainsKey("Tx-s") && Numeric.ToBool(RadioState.button["Tx-s"]))
                             {
                                 if (tmp != RadioState.frequency)
                                 {
@@ -518,7 +518,7 @@ namespace IXVALIN
                     // shorter replies can still throw there.
                     if ((RadioModel == "FT950" && data_in.Substring(0, 5) == "EX070") ||
                         (RadioModel == "FT1200" && data_in.Substring(0, 5) == "EX108") ||
-                        (RadioModel.Contains("FT-2000") && data_in.Substring(0, 5) == "EX092") ||
+                        (RadioModel.Contains("FT2000") && data_in.Substring(0, 5) == "EX092") ||
                         (RadioModel == "FT3000" && data_in.Substring(0, 5) == "EX108") ||
                         (RadioModel == "FT5000" && data_in.Substring(0, 5) == "EX112") ||
                         (RadioModel == "FT9000" && data_in.Substring(0, 5) == "EX085") ||

@@ -1422,6 +1422,196 @@ namespace IXVALIN
                 return false;
             }
         }
+
+        /// <summary>
+        /// RI0 reply (high SWR): the on/off digit follows the selector at index 3.
+        /// </summary>
+        private bool ParseStatusSWR(string data, out string answer)
+        {
+            try
+            {
+                answer = data.Substring(3, 1);
+                return answer == "0" || answer == "1";
+            }
+            catch
+            {
+                answer = "0";
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Inverse of SetSldrBKINDly. The FT101, FT10 and FT710 report the index of the delay in
+        /// BKINDelays (ms), and the slider reads 0 while FullBreakIn101 is on; the other models
+        /// report the delay in ms as four digits, which the slider holds in steps of 10 ms.
+        /// </summary>
+        private bool ParseSldrBKIN_Dly(string data, out string answer)
+        {
+            try
+            {
+                switch (RadioModel)
+                {
+                    case Model.FT101:
+                    case Model.FT10:
+                    case Model.FT710:
+                        answer = FullBreakIn101 ? "0" : BKINDelays[Convert.ToInt32(data.Substring(2, 2))].ToString();
+                        break;
+                    default:
+                        answer = (Convert.ToInt32(data.Substring(2, 4)) / 10).ToString();
+                        break;
+                }
+                return true;
+            }
+            catch
+            {
+                answer = "0";
+                return false;
+            }
+        }
+
+        private static readonly int[] BKINDelays = { 30, 50, 100, 150, 200, 250, 300, 400, 500, 600, 700, 800,
+                                900, 1000, 1100, 1200, 1300, 1400, 1500, 1600, 1700, 1800, 1900, 2000,
+                                2100, 2200, 2300, 2400, 2500, 2600, 2700, 2800, 2900, 3000 };
+
+        /// <summary>
+        /// Inverse of SetSldrIfShift: the signed offset (sign and four digits) is added to the
+        /// slider centre. The FT891, FT101, FT10 and FT710 centre on 1200 and put a digit before
+        /// the sign, which on the FT891 is 0 while the shift is off; the others centre on 1000.
+        /// </summary>
+        private bool ParseSldrIfShift(string data, out string answer)
+        {
+            try
+            {
+                if (RadioModel == Model.FT891 || RadioModel == Model.FT101 || RadioModel == Model.FT10 || RadioModel == Model.FT710)
+                    answer = (RadioModel == Model.FT891 && data.Substring(3, 1) == "0") ? "1200" : (1200 + Convert.ToInt32(data.Substring(4, 5))).ToString();
+                else
+                    answer = (1000 + Convert.ToInt32(data.Substring(3, 5))).ToString();
+                return true;
+            }
+            catch
+            {
+                answer = "0";
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Inverse of SetSldrContrLvl. The FT450 answers CO00 with -2..02, shown on its five
+        /// slider steps 0..24 (other CO0 replies carry no level). The others answer their EX menu
+        /// with a signed two-digit offset from the slider centre 40, after a menu number of six
+        /// digits on the FT101, FT10 and FT710, four on the FT891 and three on the rest.
+        /// </summary>
+        private bool ParseSldrCntrLevel(string data, out string answer)
+        {
+            answer = "0";
+            try
+            {
+                if (RadioModel == Model.FT450)
+                {
+                    if (data.Substring(3, 1) != "0") return false;
+                    answer = ((Convert.ToInt32(data.Substring(4, 2)) + 2) * 6).ToString();
+                }
+                else
+                {
+                    int start = (RadioModel == Model.FT101 || RadioModel == Model.FT10 || RadioModel == Model.FT710) ? 8 : (RadioModel == Model.FT891 ? 6 : 5);
+                    answer = (40 + Convert.ToInt32(data.Substring(start, 3))).ToString();
+                }
+                return true;
+            }
+            catch
+            {
+                answer = "0";
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Inverse of SetSldrContrFreq, from a CO reply whose parameter (index 3) is 1: the FT450's
+        /// step code is turned back into Hz, the other models report the slider value itself.
+        /// </summary>
+        private bool ParseSldrCntrFrequency(string data, out string answer)
+        {
+            answer = "0";
+            try
+            {
+                if (data.Substring(3, 1) != "1") return false;
+                if (RadioModel == Model.FT450)
+                {
+                    switch (data.Substring(4, 2))
+                    {
+                        case "04": answer = "250"; break;
+                        case "11": answer = "500"; break;
+                        case "17": answer = "1000"; break;
+                        case "23": answer = "2000"; break;
+                        case "29": answer = "4000"; break;
+                        default: return false;
+                    }
+                }
+                else
+                    answer = Convert.ToInt32(data.Substring(4)).ToString();
+                return true;
+            }
+            catch
+            {
+                answer = "0";
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Inverse of SetSldrApfFreq before its scaling, which the caller applies per model: the
+        /// value of a CO reply whose parameter (index 3) is 3 on the FT991, FT891, FT101, FT10 and
+        /// FT710 and 2 on the others.
+        /// </summary>
+        private bool ParseSldrApfFrequency(string data, out string answer)
+        {
+            answer = "0";
+            try
+            {
+                bool fourDigits = RadioModel == Model.FT991 || RadioModel == Model.FT891 || RadioModel == Model.FT101 ||
+                    RadioModel == Model.FT10 || RadioModel == Model.FT710;
+                if (data.Substring(3, 1) != (fourDigits ? "3" : "2")) return false;
+                answer = Convert.ToInt32(data.Substring(4)).ToString();
+                return true;
+            }
+            catch
+            {
+                answer = "0";
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Inverse of SetSldrFilterWidth. The FT2000, FT2000D and FT9000 report the slider value
+        /// itself; the others a filter index (after the receiver digit, and one more digit on the
+        /// FT891, FT101, FT10 and FT710) that the sideband table, or the CW table outside SSB, of
+        /// that receiver's mode turns back into Hz.
+        /// </summary>
+        private bool ParseSldrFilterWidth(string data, out string answer)
+        {
+            answer = "0";
+            try
+            {
+                if (RadioModel == Model.FT2000 || RadioModel == Model.FT2000D || RadioModel == Model.FT9000)
+                {
+                    answer = Convert.ToInt32(data.Substring(3, 2)).ToString();
+                    return true;
+                }
+                bool extraDigit = RadioModel == Model.FT891 || RadioModel == Model.FT101 || RadioModel == Model.FT10 || RadioModel == Model.FT710;
+                string index = data.Substring(extraDigit ? 4 : 3, 2);
+                string mode = RadioState.dropdown[data.Substring(2, 1) == "0" ? "Mode" : "Mode(s)"];
+                string width;
+                if (!(mode.Contains("SB") ? SidebandFilterIndexToFreq : CwFilterIndexToFreq).TryGetValue(index, out width))
+                    return false;
+                answer = width;
+                return true;
+            }
+            catch
+            {
+                answer = "0";
+                return false;
+            }
+        }
     }
 
 }

@@ -178,6 +178,56 @@ namespace IXVALIN
             com.Send("SH" + vfo + ";");
         }
 
+        /// <summary>
+        /// Sets the range of the width slider to the scale SetSldrFilterWidth uses for this mode
+        /// and filter, so a width read afterwards falls inside it. The FT2000 family and FT9000
+        /// (raw index) and the FT101, FT10 and FT710 keep the one range InitDriver gave them.
+        /// </summary>
+        private void ResetFltrWidthSlider(string mode, string filter)
+        {
+            SetFltrWidthRange("Fltr Width", mode, filter, "200");
+        }
+
+        /// <summary>
+        /// As ResetFltrWidthSlider for the sub receiver, whose narrow sideband scale starts at 50.
+        /// </summary>
+        private void ResetFltrWidthSliderSub(string mode, string filter)
+        {
+            SetFltrWidthRange("Fltr Width(s)", mode, filter, "50");
+        }
+
+        private void SetFltrWidthRange(string slider, string mode, string filter, string narrowSidebandMin)
+        {
+            if (!RadioState.range.ContainsKey(slider) ||
+                RadioModel == Model.FT2000 || RadioModel == Model.FT2000D || RadioModel == Model.FT9000 ||
+                RadioModel == Model.FT101 || RadioModel == Model.FT10 || RadioModel == Model.FT710)
+                return;
+
+            string range;
+            if (mode.Contains("SB"))
+            {
+                // The wide sideband tops are the ones InitDriver starts with.
+                if (filter.Contains("Nar"))
+                    range = narrowSidebandMin + ",1800, Hz";
+                else if (RadioModel == Model.FT950)
+                    range = "1800,3000, Hz";
+                else if (RadioModel == Model.FT991 || RadioModel == Model.FT891)
+                    range = "1800,3100, Hz";
+                else
+                    range = "1800,4000, Hz";
+            }
+            else if (filter.Contains("Nar"))
+                range = (RadioModel == Model.FT950 ? "100" : "50") + ",500, Hz";
+            else
+                range = "500,2400, Hz";
+
+            if (RadioState.range[slider] != range)
+            {
+                RadioState.range[slider] = range;
+                RadioState.FlagDirtyRange(slider);
+            }
+        }
+
         private void SetSldrSQL(string data, string vfo)
         {
             // The squelch level is padded to three digits, so 5 is sent as "SQ0005;" for VFO 0.
@@ -286,13 +336,13 @@ namespace IXVALIN
             {
                 case Model.FT101:
                     // Below 30 the code selects the menu value for semi break-in and resets the
-                    // slider to 0. The trailing EX020111 is sent without a ";".
+                    // slider to 0, then reads the menu back.
                     if (Numeric.ToInt(data) < 30)
                     {
                         com.Send("EX0201111;");
                         RadioState.slider["BK-IN Dly"] = "0";
                         RadioState.FlagDirtySlider("BK-IN Dly");
-                        com.Send("EX020111");
+                        com.Send("EX020111;");
                         return;
                     }
                     // This menu write sends the unrounded slider value padded to two digits.
@@ -318,14 +368,13 @@ namespace IXVALIN
                     return;
 
                 case Model.FT710:
-                    // Same logic as the FT101 but with menu 020116, and the low-value write again
-                    // lacks ";".
+                    // Same logic as the FT101 but with menu 020116.
                     if (Numeric.ToInt(data) < 30)
                     {
                         com.Send("EX0201161;");
                         RadioState.slider["BK-IN Dly"] = "0";
                         RadioState.FlagDirtySlider("BK-IN Dly");
-                        com.Send("EX020116");
+                        com.Send("EX020116;");
                         return;
                     }
                     com.Send("EX020116" + data.PadLeft(2, '0') + ";");
@@ -352,7 +401,7 @@ namespace IXVALIN
                         com.Send("EX0201131;");
                         RadioState.slider["BK-IN Dly"] = "0";
                         RadioState.FlagDirtySlider("BK-IN Dly");
-                        com.Send("EX020113");
+                        com.Send("EX020113;");
                         return;
                     }
                     com.Send("EX020113" + data.PadLeft(2, '0') + ";");

@@ -432,6 +432,173 @@ namespace IXVALIN
         }
 
         /// <summary>
+        /// Keys or releases the radio. TxFromClient marks a transmission the client started, the
+        /// only kind the power and SWR checks in ParseMeterPower and ParseMeterSWR abort. While
+        /// "Test" is on a press releases instead, and a press is refused while CheckPowerLimitMode
+        /// finds RF Power above the AM or FSK limit.
+        /// </summary>
+        private void SetButnTX(bool data)
+        {
+            if (data && RadioState.button["Test"] == "0")
+            {
+                if (CheckPowerLimitMode())
+                {
+                    RadioState.message["Fault"] = "Tx refused: RF Power above the limit for this mode";
+                    RadioState.FlagDirtyMessage("Fault");
+                    RadioState.FlagInfo("Tx refused: RF Power above the limit for this mode");
+                    TimerFault.Change(TimeSpan.FromSeconds(10.0), TimeSpan.FromSeconds(10.0));
+                    return;
+                }
+                TxFromClient = true;
+                com.Send(Commands.setButnTXOn);
+            }
+            else
+            {
+                TxFromClient = false;
+                com.Send(Commands.setButnTXOff);
+            }
+        }
+
+        /// <summary>
+        /// Turns the radio off (PS0) or on (the wake-up Connect uses, unless the radio already
+        /// answers PS1 because it was switched on at its panel). A change comes at most once in 10
+        /// seconds; a press within that time only shows the "PWR butn disabled" fault, which
+        /// PollTransitoryControls clears. While the radio is off, _ignorePoll stops the polling
+        /// and the data handler is detached, so PollingThread reads its PS replies itself.
+        /// </summary>
+        private void SetButnPWR(bool data)
+        {
+            lock (_powerlock)
+            {
+                // _ignorePoll is true while the radio is off, so only a change is acted on.
+                if (!RadioState.button.ContainsKey("PWR") || data != _ignorePoll) return;
+
+                if (DateTime.Now - _lastPwrButn < TimeSpan.FromSeconds(10.0))
+                {
+                    RadioState.message["Fault"] = "PWR butn disabled for 10 seconds";
+                    RadioState.FlagDirtyMessage("Fault");
+                    return;
+                }
+                _lastPwrButn = DateTime.Now;
+
+                if (!data)
+                {
+                    RadioState.FlagInfo("Turning radio off...");
+                    _ignorePoll = true;
+                    if (_comEventAttached)
+                    {
+                        _comEventAttached = false;
+                        com.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(com_DataReceived);
+                    }
+                    com.Send("PS0;");
+                    RadioState.button["PWR"] = "0";
+                    RadioState.FlagDirtyButton("PWR");
+                    RadioState.frequency = "PWROFF";
+                    RadioState.FlagDirty("frequency");
+                    return;
+                }
+
+                RadioState.FlagInfo("Turning radio on...");
+                RadioState.frequency = "PWR ON";
+                RadioState.FlagDirty("frequency");
+                com.ReadAllBytes();
+                if (!com.SendAndReadTo("PS;", ";", 400).Contains("PS1"))
+                {
+                    com.Send(";;");
+                    Thread.Sleep(1500);
+                    com.Send("PS1;PS1;");
+                    com.Send(";;");
+                    Thread.Sleep(1500);
+                    com.Send("PS1;PS1;");
+                    Thread.Sleep(3000); // Allow 3 seconds for Radio to power up
+                }
+                com.ReadAllBytes();
+                string freq;
+                if (!ParseFreqA(com.SendAndReadTo(Commands.getFreqA, ";", MyWait), out freq))
+                {
+                    // The radio stays off for the driver: polling and the handler stay stopped.
+                    RadioState.FlagInfo("Radio failed to turn on.");
+                    RadioState.frequency = "PWROFF";
+                    RadioState.FlagDirty("frequency");
+                    RadioState.message["Fault"] = "Failed to PWR On.";
+                    RadioState.FlagDirtyMessage("Fault");
+                    return;
+                }
+                RadioState.frequency = freq;
+                RadioState.FlagDirty("frequency");
+                com.Send("AI1;");
+                if (!_comEventAttached)
+                {
+                    com.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(com_DataReceived);
+                    _comEventAttached = true;
+                }
+                LastDataReceived = DateTime.Now;
+                _ignorePoll = false;
+                RadioState.button["PWR"] = "1";
+                RadioState.FlagDirtyButton("PWR");
+                RadioState.FlagInfo("Done.");
+            }
+        }
+
+        /// <summary>
+        /// Manual tune: the mode and RF Power are saved in _orgMode and _org_pwr, the radio is put
+        /// in FSK (RTTY-L on the FT101, FT10 and FT710) at low power and keyed; _isMTuning keeps
+        /// the high SWR abort off meanwhile. The power the radio reports in FSK is kept in
+        /// _orgFSKPower, so release restores it there before going back to the saved mode and
+        /// power. TimerExternalTune releases after 30 seconds at the latest; ParseMeterSWR releases
+        /// once the SWR has been low for 3 seconds.
+        /// </summary>
+        private void SetButnMTune(bool value)
+        {
+            if (value && RadioState.button["Test"] == "0")
+            {
+                RadioState.FlagInfo("Manual Tune started");
+                _orgMode = RadioState.dropdown["Mode"];
+                _org_pwr = RadioState.slider["RF Power"];
+                string tuneMode = (RadioModel == "FT101" || RadioModel == "FT10" || RadioModel == "FT710") ? "RTTY-L" : "FSK";
+                string tunePower = "10";
+
+                SetDpdwMode(tuneMode, "0");
+                Thread.Sleep(100);
+                com.ReadAllBytes();
+                string power;
+                _orgFSKPower = ParseSldrPower(mySendAndReadTo(Commands.getSldrPower), out power) ? power : _org_pwr;
+                SetSldrPower(tunePower);
+                RadioState.dropdown["Mode"] = tuneMode;
+                RadioState.FlagDirtyDropdown("Mode");
+                RadioState.slider["RF Power"] = tunePower;
+                RadioState.FlagDirtySlider("RF Power");
+
+                _isMTuning = true;
+                _lastHighSwr = DateTime.Now;
+                SetButnTX(true);
+                TimerExternalTune.Change(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
+            }
+            else
+            {
+                _isMTuning = false;
+                SetButnTX(false);
+                RadioState.button["TX"] = "0";
+                RadioState.FlagDirtyButton("TX");
+                TimerExternalTune.Change(Timeout.Infinite, Timeout.Infinite);
+                // Only a release after a start has anything to restore.
+                if (_orgMode != "")
+                {
+                    Thread.Sleep(100);
+                    SetSldrPower(_orgFSKPower);
+                    SetDpdwMode(_orgMode, "0");
+                    SetSldrPower(_org_pwr);
+                    RadioState.dropdown["Mode"] = _orgMode;
+                    RadioState.FlagDirtyDropdown("Mode");
+                    RadioState.slider["RF Power"] = _org_pwr;
+                    RadioState.FlagDirtySlider("RF Power");
+                    _orgMode = "";
+                    RadioState.FlagInfo("Manual Tune finished");
+                }
+            }
+        }
+
+        /// <summary>
         /// Starts a tune cycle only on press and only while "Test" reads "0". Release sends nothing
         /// and leaves _isTuning unchanged here. FT710 uses the AC command in place of
         /// Commands.setButnTune.

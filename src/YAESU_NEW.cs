@@ -25,9 +25,7 @@ namespace IXVALIN
             {
                 if (disposing)
                 {
-                    // Cleared before Disconnect. isRunning is volatile, so other threads reading
-                    // it see the change without a lock.
-                    isRunning = false;
+                    // Disconnect clears isRunning itself once the port is closed.
                     this.Disconnect();
                 }
 
