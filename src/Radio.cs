@@ -162,6 +162,8 @@ namespace IXVALIN
                     return new Kenwood(port = new ComPort(), config, RadioState, RadioSetState);
                 case Type.TS990:
                     return new TS990(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.YAESU_NEW:
+                    return new YAESU_NEW(port = new ComPort(), config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;
