@@ -100,6 +100,12 @@ namespace IXVALIN
                     return dummy;
                 case Type.SDRRadio:
                     return new Drivers.Basic.SDRRadio(port = new ComPort(), config, RadioState, RadioSetState);
+                case Type.Expert2K:
+                    return new Drivers.Amp.Expert2K(config, RadioState, RadioSetState);
+                case Type.Alpha87:
+                    return new Drivers.Amp.Alpha87(config, RadioState, RadioSetState);
+                case Type.Acom2000:
+                    return new Drivers.Amp.Acom2000(config, RadioState, RadioSetState);
             }
             OnItem(Error, "error", "No driver for radio type " + type);
             return null;
