@@ -319,7 +319,7 @@ namespace IXVALIN
                                     case "connected":
                                         if (Connected != null) Connected(this, EventArgs.Empty);
                                         break;
-                                    case "disconneted":
+                                    case "disconnected":
                                         if (Disconnected != null) Disconnected(this, EventArgs.Empty);
                                         break;
                                     case "bug":

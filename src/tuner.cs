@@ -149,7 +149,7 @@ namespace IXVALIN
                                     if (Connected != null)
                                         Connected(this, EventArgs.Empty);
                                     break;
-                                case "disconneted":
+                                case "disconnected":
                                     if (Disconnected != null)
                                         Disconnected(this, EventArgs.Empty);
                                     break;

@@ -763,7 +763,7 @@ namespace IXVALIN.Drivers.Amps.Elecraft
 
                     if (dataReceivedEventAttached)
                     {
-                        dataReceivedEventAttached = true;
+                        dataReceivedEventAttached = false;
                         _com.DataReceived -= _com_DataReceived;
                     }
 
@@ -854,11 +854,10 @@ namespace IXVALIN.Drivers.Amps.Elecraft
                              TcpClient = null;
                          
                         }
-
-                    if (readState != null)
-                        readState.isConnected = false;
                 }
 
+                if (readState != null)
+                    readState.isConnected = false;
              
 
             }

@@ -204,7 +204,8 @@ namespace IXVALIN.Drivers.Tuners.Elecraft
                             switch (dirtyKeys[i])
                             {
                                 case "connect":
-                                    this.Connect();
+                                    if (this.Connect())
+                                        readState.FlagDirty("connected");
                                     break;
                                 case "disconnect":
                                     this.Disconnect();
