@@ -90,6 +90,8 @@ namespace IXVALIN.Tests
                 try
                 {
                     Assert.True(amp.ConnectAndWait(10000));
+                    // requests made before the driver is done with the connect are dropped with it
+                    Assert.True(events.Saw("Connected"));
                     Assert.True(amp.SetButton("OPER", "1"));
                     Assert.True(device.Received("SET operate True"));
                     Assert.True(events.Saw("Button OPER=1"));
@@ -123,8 +125,8 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("SET on True"));
                     Assert.True(events.Saw("Connected"));
                     Assert.True(events.Saw("Button ANT1=1"));
-                    // each request is taken in once the one before it is done with (a request
-                    // made while the driver works through others is dropped with them)
+                    // each request is made once the one before it is done with: a request made
+                    // while the driver works through others is dropped with them
                     Assert.True(amp.SetButton("OPER", "1"));
                     Assert.True(device.Received("SET operate True"));
                     Assert.True(events.Saw("Button OPER=1"));
@@ -154,9 +156,11 @@ namespace IXVALIN.Tests
             using (StandIn device = new StandIn("kpa1500.py"))
             {
                 Amplifier amp = new Amplifier(Amplifier.Drivers.KPA1500, device.Port, 38400, Timeout);
+                Events events = Watch(amp);
                 try
                 {
                     Assert.True(amp.ConnectAndWait(10000));
+                    Assert.True(events.Saw("Connected"));
                     AmpState state = amp.AmpState;
                     Stopwatch watch = Stopwatch.StartNew();
                     amp.Close();
