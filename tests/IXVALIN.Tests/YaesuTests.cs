@@ -170,6 +170,9 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetButton("PWR", "1"));
                     Assert.True(Wait(() => radio.GetMessage("Fault") == "PWR butn disabled for 10 seconds"));
                     Assert.DoesNotContain("RX PS1;", device.Lines);
+                    // the refused press still shows PWR on, which stops the power-on watch: back to off
+                    Assert.True(radio.SetButton("PWR", "0"));
+                    Assert.True(Wait(() => !radio.RadioSetState.IsDirty && radio.GetButton("PWR") == "0"));
                     // switched on at the radio: the PS polls find it on and polling resumes
                     device.Control("switch on");
                     Assert.True(Wait(() => radio.GetButton("PWR") == "1" && radio.GetFrequency() == "14074000"));
