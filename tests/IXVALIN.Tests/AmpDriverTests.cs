@@ -17,11 +17,10 @@ namespace IXVALIN.Tests
                     device.Control(frontPanel);
                     Assert.True(device.Received("OK "));
                 }
-                Radio radio = new Radio(RadioConfig.NewRadio((int)type, device.Port, 9600, false, false));
+                Radio radio = ServedRadio.OnStandIn(device, type);
                 try
                 {
-                    Assert.True(radio.Connect());
-                    Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
+                    ServedRadio.Connect(radio);
                     test(device, radio);
                 }
                 finally { radio.Close(); }
@@ -34,14 +33,12 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("expert2k.py"))
             {
-                Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.Expert2K, device.Port, 115200, false, false));
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = ServedRadio.OnStandIn(device, Radio.Type.Expert2K, 115200);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
-                    Assert.True(server.Start(port));
+                    served.Start();
                     Assert.True(radio.Connect());
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => client.Send("get radio") == "2K-FA", 10000));
                         Assert.Equal("0", client.Send("get button-select OPER"));
@@ -62,11 +59,6 @@ namespace IXVALIN.Tests
                         Assert.True(device.Received("SET antenna 3"));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get dropdown-text {Antenna}").Contains("ANT3")));
                     }
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
             }
         }
@@ -141,7 +133,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("alpha87.py", "60"))
             {
-                Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.Alpha87, device.Port, 9600, false, false));
+                Radio radio = ServedRadio.OnStandIn(device, Radio.Type.Alpha87);
                 try
                 {
                     Assert.True(radio.Connect());

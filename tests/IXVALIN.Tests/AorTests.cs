@@ -4,28 +4,18 @@ namespace IXVALIN.Tests
 {
     public class AorTests
     {
-        private static Radio Start(StandIn device, Radio.Type type)
-        {
-            Radio radio = new Radio(RadioConfig.NewRadio((int)type, device.Port, 9600, false, false));
-            Assert.True(radio.Connect());
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
-            return radio;
-        }
-
         [Fact]
         public void AR8000ConnectsFromItsStatusLineAndIsSetThroughTheHrdPort()
         {
             using (StandIn device = new StandIn("aor.py", "AR8000"))
             {
-                Radio radio = Start(device, Radio.Type.AOR8000);
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = ServedRadio.Connect(device, Radio.Type.AOR8000);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
                     Assert.True(device.Received("RX RF"));
                     Assert.True(device.Received("RX AT0"));
-                    Assert.True(server.Start(port));
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    served.Start();
+                    using (HrdClient client = served.Client())
                     {
                         // the frequency comes from the RX status line
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "145500000", 10000));
@@ -37,11 +27,6 @@ namespace IXVALIN.Tests
                             && client.Send("get dropdown-text {Mode}") == "Mode: AM"));
                     }
                 }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
-                }
                 Assert.True(device.Received("CMD exit remote"));
             }
         }
@@ -51,7 +36,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("aor.py", "AR8000"))
             {
-                Radio radio = Start(device, Radio.Type.AOR8000);
+                Radio radio = ServedRadio.Connect(device, Radio.Type.AOR8000);
                 try
                 {
                     device.Control("signal 11");
@@ -86,16 +71,14 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("aor.py", "AR8600"))
             {
-                Radio radio = Start(device, Radio.Type.AOR8600);
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = ServedRadio.Connect(device, Radio.Type.AOR8600);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v4))
                 {
                     // its start-up state
                     Assert.True(device.Received("CMD frequency 468800000"));
                     Assert.True(device.Received("CMD mode NFM"));
-                    Assert.True(server.Start(port));
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    served.Start();
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "468800000", 10000));
                         client.Send("set frequency-hz 118700000");
@@ -106,11 +89,6 @@ namespace IXVALIN.Tests
                             && client.Send("get dropdown-text {Mode}") == "Mode: AM"));
                     }
                     Assert.DoesNotContain(device.Lines, l => l == "RX RX");
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
                 Assert.True(device.Received("CMD external control off"));
             }

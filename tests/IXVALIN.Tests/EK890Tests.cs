@@ -4,26 +4,16 @@ namespace IXVALIN.Tests
 {
     public class EK890Tests
     {
-        private static Radio Start(StandIn device, Radio.Type type)
-        {
-            Radio radio = new Radio(RadioConfig.NewRadio((int)type, device.Port, 9600, false, false));
-            Assert.True(radio.Connect());
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
-            return radio;
-        }
-
         [Fact]
         public void EK890IsReadAndSetThroughTheHrdPort()
         {
             using (StandIn device = new StandIn("ek890.py", "EK890"))
             {
-                Radio radio = Start(device, Radio.Type.EK890);
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = ServedRadio.Connect(device, Radio.Type.EK890);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
-                    Assert.True(server.Start(port));
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    served.Start();
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7050000"
                             && client.Send("get dropdown-text {Mode}") == "Mode: USB", 10000));
@@ -47,11 +37,6 @@ namespace IXVALIN.Tests
                     Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9+10,45,120" && radio.GetDropdown("Filter") == "6.0kHz"
                         && radio.GetDropdown("Gain") == "MGC" && radio.GetSlider("BFO") == "-1200" && radio.GetSlider("PBT") == "-300", 10000));
                 }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
-                }
                 Assert.False(radio.IsConnected);
             }
         }
@@ -61,7 +46,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("ek890.py", "XK858"))
             {
-                Radio radio = Start(device, Radio.Type.XK858);
+                Radio radio = ServedRadio.Connect(device, Radio.Type.XK858);
                 try
                 {
                     Assert.True(radio.SetSlider("Notch", "1500"));
@@ -90,13 +75,11 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("ek890.py", "XK852"))
             {
-                Radio radio = Start(device, Radio.Type.XK852);
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = ServedRadio.Connect(device, Radio.Type.XK852);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v4))
                 {
-                    Assert.True(server.Start(port));
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    served.Start();
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7050000", 10000));
                         client.Send("set frequency-hz 14230000");
@@ -119,11 +102,6 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetButton("Tune", "1"));
                     Assert.True(device.Received("RX *Y"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Power") == "500 W"));
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
             }
         }

@@ -11,10 +11,7 @@ namespace IXVALIN.Tests
     {
         private static Radio Connect(StandIn device)
         {
-            Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.FLEX, device.Port, 9600, false, false));
-            Assert.True(radio.Connect());
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetFrequency() != "", 10000));
-            return radio;
+            return ServedRadio.Connect(ServedRadio.OnStandIn(device, Radio.Type.FLEX), radio => radio.GetFrequency() != "");
         }
 
         [Fact]
@@ -22,14 +19,12 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.FLEX, device.Port, 9600, false, false));
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = ServedRadio.OnStandIn(device, Radio.Type.FLEX);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
-                    Assert.True(server.Start(port));
+                    served.Start();
                     Assert.True(radio.Connect());
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7074000", 10000));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get dropdown-text {Mode}") == "Mode: USB", 10000));
@@ -43,11 +38,6 @@ namespace IXVALIN.Tests
                         Assert.Equal("Mode: LSB", client.Send("get dropdown-text {Mode}"));
                         Assert.Equal("1", client.Send("get button-select NB"));
                     }
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
             }
         }
@@ -74,7 +64,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn(Path.Combine("..", "tests", "IXVALIN.Tests", "scripted_device.py")))
             {
-                Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.FLEX, device.Port, 9600, false, false));
+                Radio radio = ServedRadio.OnStandIn(device, Radio.Type.FLEX);
                 try
                 {
                     Assert.True(radio.Connect());

@@ -10,14 +10,12 @@ namespace IXVALIN.Tests
         public void DummyRadioIsServedOnTheHrdPort(HrdIpServer.EmulateVersion version)
         {
             Radio radio = new Radio(RadioConfig.NewDummy);
-            HrdIpServer server = new HrdIpServer(radio, version);
-            int port = HrdClient.FreePort();
-            try
+            using (ServedRadio served = new ServedRadio(radio, version))
             {
-                Assert.True(server.Start(port));
+                served.Start();
                 Assert.True(radio.Connect());
                 Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetFrequency() != ""));
-                using (HrdClient client = new HrdClient(port, version))
+                using (HrdClient client = served.Client())
                 {
                     Assert.Equal(radio.GetFrequency(), client.Send("get frequency"));
                     Assert.Equal("OK", client.Send("set frequency-hz 7100000"));
@@ -29,11 +27,6 @@ namespace IXVALIN.Tests
                     client.Send("set ky-command {CQ}");
                     Assert.Equal("7100000", client.Send("get frequency"));
                 }
-            }
-            finally
-            {
-                server.Stop();
-                radio.Close();
             }
             Assert.False(radio.IsConnected);
         }

@@ -8,12 +8,14 @@ namespace IXVALIN.Tests
     /// </summary>
     public class ICOMTests
     {
+        private static Radio NewRadio(StandIn device, int civ)
+        {
+            return new Radio(RadioConfig.NewIcomRadio((int)Radio.Type.ICOM, device.Port, 19200, false, false, civ));
+        }
+
         private static Radio Connect(StandIn device, int civ)
         {
-            Radio radio = new Radio(RadioConfig.NewIcomRadio((int)Radio.Type.ICOM, device.Port, 19200, false, false, civ));
-            Assert.True(radio.Connect());
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000), "not connected");
-            return radio;
+            return ServedRadio.Connect(NewRadio(device, civ));
         }
 
         /// <summary>
@@ -44,14 +46,12 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("icom.py", "IC-7300"))
             {
-                Radio radio = new Radio(RadioConfig.NewIcomRadio((int)Radio.Type.ICOM, device.Port, 19200, false, false, 0x94));
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = NewRadio(device, 0x94);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
-                    Assert.True(server.Start(port));
+                    served.Start();
                     Assert.True(radio.Connect());
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => radio.IsConnected && client.Send("get radio") == "Ic-7300", 10000));
                         Assert.True(device.Received("RX FE FE 94 E0 19 00 FD"));
@@ -66,11 +66,6 @@ namespace IXVALIN.Tests
                         Assert.Contains("freqA=7100000 freqB=7074000 modeA=01/2", State(device));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get button-select NB") == "1"));
                     }
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
             }
         }

@@ -16,7 +16,7 @@ namespace IXVALIN.Tests
         /// </summary>
         internal static Radio Connect(StandIn device, Radio.Type type, string polled = "RX IF;")
         {
-            Radio radio = new Radio(RadioConfig.NewRadio((int)type, device.Port, 9600, false, false));
+            Radio radio = ServedRadio.OnStandIn(device, type);
             Assert.True(radio.Connect());
             // the poll step that sends this comes after the frequency and mode were read
             if (!Eventually(() => radio.IsConnected && device.Lines.Contains(polled)))
@@ -35,41 +35,42 @@ namespace IXVALIN.Tests
             return HrdClient.WaitFor(condition, 10000);
         }
 
+        /// <summary>
+        /// Serves the connected radio on the HRD port, waits for the auto-information lines, and
+        /// reads and sets the frequency, CW mode and the noise blanker through an HRD client.
+        /// </summary>
+        internal static void IsServedOnTheHrdPort(StandIn device, Radio radio, HrdIpServer.EmulateVersion version, string[] autoInformation,
+            string model, string cwSent, string noiseBlanker, string noiseBlankerSent)
+        {
+            using (ServedRadio served = new ServedRadio(radio, version))
+            {
+                served.Start();
+                foreach (string line in autoInformation)
+                    Assert.True(device.Received(line));
+                using (HrdClient client = served.Client())
+                {
+                    Assert.Equal(model, radio.GetRadio());
+                    Assert.Equal("14074000", client.Send("get frequency"));
+                    Assert.Equal("Mode: USB", client.Send("get dropdown-text {Mode}"));
+                    Assert.Equal("OK", client.Send("set frequency-hz 7100000"));
+                    Assert.True(device.Received("RX FA00007100000;"));
+                    client.Send("set dropdown Mode CW 1");
+                    Assert.True(device.Received(cwSent));
+                    client.Send("set button-select " + noiseBlanker + " 1");
+                    Assert.True(device.Received(noiseBlankerSent));
+                    Assert.True(Eventually(() => client.Send("get frequency") == "7100000"));
+                    // a poll answered before the change may show the old state until the next one
+                    Assert.True(Eventually(() => client.Send("get dropdown-text {Mode}") == "Mode: CW" && client.Send("get button-select " + noiseBlanker) == "1"));
+                }
+            }
+        }
+
         [Fact]
         public void TS2000IsServedOnTheHrdPort()
         {
             using (StandIn device = new StandIn("kenwood.py", "019"))
-            {
-                Radio radio = Connect(device, Radio.Type.Kenwood);
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
-                {
-                    Assert.True(server.Start(port));
-                    Assert.True(device.Received("RX AI0;"));
-                    Assert.True(device.Received("RX AI2;"));
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
-                    {
-                        Assert.Equal("TS-2000", radio.GetRadio());
-                        Assert.Equal("14074000", client.Send("get frequency"));
-                        Assert.Equal("Mode: USB", client.Send("get dropdown-text {Mode}"));
-                        Assert.Equal("OK", client.Send("set frequency-hz 7100000"));
-                        Assert.True(device.Received("RX FA00007100000;"));
-                        client.Send("set dropdown Mode CW 1");
-                        Assert.True(device.Received("RX MD3;"));
-                        client.Send("set button-select NB 1");
-                        Assert.True(device.Received("RX NB1;"));
-                        Assert.True(Eventually(() => client.Send("get frequency") == "7100000"));
-                        // a poll answered before the change may show the old state until the next one
-                        Assert.True(Eventually(() => client.Send("get dropdown-text {Mode}") == "Mode: CW" && client.Send("get button-select NB") == "1"));
-                    }
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
-                }
-            }
+                IsServedOnTheHrdPort(device, Connect(device, Radio.Type.Kenwood), HrdIpServer.EmulateVersion.v5,
+                    new[] { "RX AI0;", "RX AI2;" }, "TS-2000", "RX MD3;", "NB", "RX NB1;");
         }
 
         [Fact]

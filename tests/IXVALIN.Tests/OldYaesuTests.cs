@@ -4,26 +4,16 @@ namespace IXVALIN.Tests
 {
     public class OldYaesuTests
     {
-        private static Radio Start(StandIn device, Radio.Type type)
-        {
-            Radio radio = new Radio(RadioConfig.NewRadio((int)type, device.Port, 4800, false, false));
-            Assert.True(radio.Connect());
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
-            return radio;
-        }
-
         [Fact]
         public void FT900IsReadAndSetThroughTheHrdPort()
         {
             using (StandIn device = new StandIn("oldyaesu.py", "FT-900"))
             {
-                Radio radio = Start(device, Radio.Type.FT900);
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = ServedRadio.Connect(device, Radio.Type.FT900, 4800);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v4))
                 {
-                    Assert.True(server.Start(port));
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    served.Start();
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7074000", 10000));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get dropdown-text {Mode}") == "Mode: USB"));
@@ -56,11 +46,6 @@ namespace IXVALIN.Tests
                     device.Control("swr 1");
                     Assert.True(HrdClient.WaitFor(() => radio.GetStatus("High SWR") == "True"));
                 }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
-                }
             }
         }
 
@@ -69,7 +54,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("oldyaesu.py", "FT-990"))
             {
-                Radio radio = Start(device, Radio.Type.FT990);
+                Radio radio = ServedRadio.Connect(device, Radio.Type.FT990, 4800);
                 try
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "7074000" && radio.GetDropdown("Mode") == "USB", 10000));
@@ -92,7 +77,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("oldyaesu.py", "FRG-8800"))
             {
-                Radio radio = Start(device, Radio.Type.FRG8800);
+                Radio radio = ServedRadio.Connect(device, Radio.Type.FRG8800, 4800);
                 try
                 {
                     Assert.True(device.Received("CMD cat on"));

@@ -17,10 +17,7 @@ namespace IXVALIN.Tests
 
         private static Radio Connect(RadioConfig config)
         {
-            Radio radio = new Radio(config);
-            Assert.True(radio.Connect());
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected));
-            return radio;
+            return ServedRadio.Connect(new Radio(config), timeoutMs: 5000);
         }
 
         [Fact]
@@ -29,12 +26,10 @@ namespace IXVALIN.Tests
             using (StandIn device = new StandIn("modemline.py"))
             {
                 Radio radio = Connect(Config(Radio.Type.COMPTT, device.Port, "<StaticFreqRX>146520000</StaticFreqRX><StaticFreqTX>147120000</StaticFreqTX>"));
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
-                int port = HrdClient.FreePort();
-                try
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v4))
                 {
-                    Assert.True(server.Start(port));
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    served.Start();
+                    using (HrdClient client = served.Client())
                     {
                         client.Send("set button-select TX 1");
                         Assert.True(device.Received("LINES rts=1"));
@@ -55,11 +50,6 @@ namespace IXVALIN.Tests
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("TX") == "1"));
                     Thread.Sleep(300);
                     Assert.Equal(before + 2, device.Lines.Count);
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
             }
         }

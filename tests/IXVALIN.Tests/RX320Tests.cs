@@ -19,18 +19,15 @@ namespace IXVALIN.Tests
                 File.WriteAllText("rx320_state.data", "7050000,USB,Fast,2400,300,48,60,20");
                 using (StandIn device = new StandIn("rx320.py"))
                 {
-                    Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.RX320, device.Port, 1200, false, false));
-                    HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
-                    int port = HrdClient.FreePort();
-                    try
+                    Radio radio = ServedRadio.OnStandIn(device, Radio.Type.RX320, 1200);
+                    using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v4))
                     {
-                        Assert.True(radio.Connect());
-                        Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
+                        ServedRadio.Connect(radio);
                         foreach (string line in new[] { "CMD mode USB", "CMD agc fast", "CMD filter 2400", "CMD line-out 25", "CMD speaker 50", "RX 58 0D" })
                             Assert.True(device.Received(line), line);
                         Assert.EndsWith("CMD frequency 7050000", device.Lines.FindLast(l => l.StartsWith("CMD frequency")));
-                        Assert.True(server.Start(port));
-                        using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                        served.Start();
+                        using (HrdClient client = served.Client())
                         {
                             Assert.Equal("7050000", client.Send("get frequency"));
                             Assert.Equal("Mode: USB", client.Send("get dropdown-text {Mode}"));
@@ -60,11 +57,6 @@ namespace IXVALIN.Tests
                         Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S8,108,255", 10000));
                         device.Control("signal 1100");
                         Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9+50,240,255", 10000));
-                    }
-                    finally
-                    {
-                        server.Stop();
-                        radio.Close();
                     }
                 }
                 // and saves it for the next start

@@ -98,18 +98,16 @@ namespace IXVALIN.Tests
             using (HostStandIn host = new HostStandIn())
             {
                 Radio radio = new Radio(host.Config());
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
-                    Assert.True(server.Start(port));
+                    served.Start();
                     Assert.True(radio.Connect());
                     Assert.True(host.Received("set protocol rcs"));
                     Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetFrequency() == "14074000" && radio.GetButton("NB") == "0", 10000));
                     Assert.Equal("Host Radio", radio.GetRadio());
                     Assert.Equal("LSB,USB,CW,AM,FM,DATA", radio.GetList("Mode"));
                     Assert.True(host.Received("post::heartbeat::0"));
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    using (HrdClient client = served.Client())
                     {
                         Assert.Equal("14074000", client.Send("get frequency"));
                         Assert.Equal("OK", client.Send("set frequency-hz 7100000"));
@@ -123,11 +121,6 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetDropdown("Mode", "CW"));
                     Assert.True(radio.SetMessage("CW", "CQ"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetSlider("AF Gain") == "75" && radio.GetDropdown("Mode") == "CW" && radio.GetMessage("CW") == "CQ", 10000));
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
                 Assert.False(radio.IsConnected);
             }

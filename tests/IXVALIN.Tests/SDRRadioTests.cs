@@ -9,14 +9,12 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("sdrradio.py"))
             {
-                Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.SDRRadio, device.Port, 9600, false, false));
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = ServedRadio.OnStandIn(device, Radio.Type.SDRRadio);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v4))
                 {
-                    Assert.True(server.Start(port));
+                    served.Start();
                     Assert.True(radio.Connect());
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7074000", 10000));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get dropdown-text {Mode}").Contains("USB"), 10000));
@@ -26,11 +24,6 @@ namespace IXVALIN.Tests
                         Assert.True(device.Received("RX MD3;"));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "14074000"));
                     }
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
             }
         }

@@ -22,10 +22,7 @@ namespace IXVALIN.Tests
         {
             FlexLib.StandIn.Echo = false;
             FlexLib.StandIn.Reset(slicesOnPanadapters);
-            Radio radio = new Radio(Config());
-            Assert.True(radio.Connect());
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetButton("VFO A") == "1", 10000));
-            return radio;
+            return ServedRadio.Connect(new Radio(Config()), radio => radio.GetButton("VFO A") == "1");
         }
 
         private static bool Reported(string line, int timeoutMs = 10000)
@@ -42,12 +39,10 @@ namespace IXVALIN.Tests
         public void SmartSdrIsServedOnTheHrdPortAgainstItsStandIn()
         {
             Radio radio = Connect();
-            HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-            int port = HrdClient.FreePort();
-            try
+            using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
             {
-                Assert.True(server.Start(port));
-                using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                served.Start();
+                using (HrdClient client = served.Client())
                 {
                     Assert.Equal("14074000", client.Send("get frequency"));
                     Assert.Equal("Mode: USB", client.Send("get dropdown-text {Mode}"));
@@ -61,11 +56,6 @@ namespace IXVALIN.Tests
                     Assert.Equal("Mode: CW", client.Send("get dropdown-text {Mode}"));
                     Assert.Equal("1", client.Send("get button-select NB"));
                 }
-            }
-            finally
-            {
-                server.Stop();
-                radio.Close();
             }
         }
 

@@ -22,22 +22,15 @@ namespace IXVALIN.Tests
                 xml.LoadXml("<Radio><Type>" + (int)type + "</Type><SerialPort>" + (standIn == null ? "" : standIn.Port) +
                     "</SerialPort><SerialRate>9600</SerialRate>" + (names == null ? "" : "<Names>" + names + "</Names>") + "</Radio>");
                 Radio radio = new Radio(new RadioConfig(xml));
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
-                int port = HrdClient.FreePort();
-                try
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v4))
                 {
-                    Assert.True(server.Start(port));
+                    served.Start();
                     Assert.True(radio.Connect());
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => radio.IsConnected, 10000));
                         body(standIn, client);
                     }
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
             }
         }

@@ -16,36 +16,8 @@ namespace IXVALIN.Tests
         public void TS990IsServedOnTheHrdPort()
         {
             using (StandIn device = new StandIn("kenwood.py", "022"))
-            {
-                Radio radio = Connect(device, Radio.Type.TS990, Polled);
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v4);
-                int port = HrdClient.FreePort();
-                try
-                {
-                    Assert.True(server.Start(port));
-                    Assert.True(device.Received("RX AI2;"));
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v4))
-                    {
-                        Assert.Equal("TS-990", radio.GetRadio());
-                        Assert.Equal("14074000", client.Send("get frequency"));
-                        Assert.Equal("Mode: USB", client.Send("get dropdown-text {Mode}"));
-                        Assert.Equal("OK", client.Send("set frequency-hz 7100000"));
-                        Assert.True(device.Received("RX FA00007100000;"));
-                        client.Send("set dropdown Mode CW 1");
-                        Assert.True(device.Received("RX OM03;"));
-                        client.Send("set button-select NB1 1");
-                        Assert.True(device.Received("RX NB101;"));
-                        Assert.True(Eventually(() => client.Send("get frequency") == "7100000"));
-                        // a poll answered before the change may show the old state until the next one
-                        Assert.True(Eventually(() => client.Send("get dropdown-text {Mode}") == "Mode: CW" && client.Send("get button-select NB1") == "1"));
-                    }
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
-                }
-            }
+                IsServedOnTheHrdPort(device, Connect(device, Radio.Type.TS990, Polled), HrdIpServer.EmulateVersion.v4,
+                    new[] { "RX AI2;" }, "TS-990", "RX OM03;", "NB1", "RX NB101;");
         }
 
         [Fact]
@@ -137,7 +109,7 @@ namespace IXVALIN.Tests
         public void AcceptsOnlyATS990()
         {
             using (StandIn device = new StandIn("kenwood.py", "019"))
-            using (Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.TS990, device.Port, 115200, false, false)))
+            using (Radio radio = ServedRadio.OnStandIn(device, Radio.Type.TS990, 115200))
             {
                 Assert.True(radio.Connect());
                 Assert.True(device.Received("RX ID;"));

@@ -11,16 +11,13 @@ namespace IXVALIN.Tests
     {
         private static Radio NewRadio(StandIn device)
         {
-            return new Radio(RadioConfig.NewRadio((int)Radio.Type.YAESU_NEW, device.Port, 38400, false, false));
+            return ServedRadio.OnStandIn(device, Radio.Type.YAESU_NEW, 38400);
         }
 
         private static Radio Connect(StandIn device)
         {
-            Radio radio = NewRadio(device);
-            Assert.True(radio.Connect());
             // the model's controls are there once Connect has run InitDriver
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetMessages() == "Fault", 10000));
-            return radio;
+            return ServedRadio.Connect(NewRadio(device), radio => radio.GetMessages() == "Fault");
         }
 
         private static bool Wait(Func<bool> condition)
@@ -34,13 +31,11 @@ namespace IXVALIN.Tests
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
                 Radio radio = NewRadio(device);
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
-                    Assert.True(server.Start(port));
+                    served.Start();
                     Assert.True(radio.Connect());
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(Wait(() => client.Send("get frequency") == "14074000"));
                         Assert.Equal("FT-991", client.Send("get radio"));
@@ -56,11 +51,6 @@ namespace IXVALIN.Tests
                         device.Control("set FA 014200000");
                         Assert.True(Wait(() => client.Send("get frequency") == "14200000"));
                     }
-                }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
                 }
             }
         }
