@@ -133,8 +133,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("alpha87.py", "60"))
             {
-                Radio radio = ServedRadio.OnStandIn(device, Radio.Type.Alpha87);
-                try
+                using (Radio radio = ServedRadio.OnStandIn(device, Radio.Type.Alpha87))
                 {
                     Assert.True(radio.Connect());
                     Assert.True(device.Received("RX OPER"));
@@ -142,7 +141,6 @@ namespace IXVALIN.Tests
                     Assert.True(HrdClient.WaitFor(() => !radio.RadioSetState.IsDirty));
                     Assert.False(device.Received("RX OPER ON", 300));
                 }
-                finally { radio.Close(); }
             }
         }
 

@@ -36,8 +36,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("aor.py", "AR8000"))
             {
-                Radio radio = ServedRadio.Connect(device, Radio.Type.AOR8000);
-                try
+                using (Radio radio = ServedRadio.Connect(device, Radio.Type.AOR8000))
                 {
                     device.Control("signal 11");
                     Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9,11,20", 10000));
@@ -62,7 +61,6 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("CMD vfo"));
                     Assert.True(device.Received("CMD frequency 468800000"));
                 }
-                finally { radio.Close(); }
             }
         }
 

@@ -46,8 +46,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("ek890.py", "XK858"))
             {
-                Radio radio = ServedRadio.Connect(device, Radio.Type.XK858);
-                try
+                using (Radio radio = ServedRadio.Connect(device, Radio.Type.XK858))
                 {
                     Assert.True(radio.SetSlider("Notch", "1500"));
                     Assert.True(device.Received("CMD notch 1500 on"));
@@ -66,7 +65,6 @@ namespace IXVALIN.Tests
                     // the tuner reports itself done
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("Tune") == "0" && radio.GetDropdown("Power") == "100 W", 10000));
                 }
-                finally { radio.Close(); }
             }
         }
 

@@ -47,15 +47,13 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py", "2"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.Equal("7074000", radio.GetFrequency());
                     Assert.Equal("Flex 3000", radio.GetRadio());
                     Assert.Equal("Attn,Off,Pre 1,Pre 2", radio.GetList("Pre Amp"));
                     Assert.True(device.Received("RX ZZAI1;"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -64,14 +62,12 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn(Path.Combine("..", "tests", "IXVALIN.Tests", "scripted_device.py")))
             {
-                Radio radio = ServedRadio.OnStandIn(device, Radio.Type.FLEX);
-                try
+                using (Radio radio = ServedRadio.OnStandIn(device, Radio.Type.FLEX))
                 {
                     Assert.True(radio.Connect());
                     Assert.True(device.Received("RX 5A 5A 46 41 3B"));   // ZZFA;
                     Assert.False(HrdClient.WaitFor(() => radio.IsConnected, 2500));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -80,8 +76,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequencyB() == "14074000"));
                     Assert.True(radio.SetFrequency("7010000"));
@@ -93,7 +88,6 @@ namespace IXVALIN.Tests
                     device.Control("freq 3573000");
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "3573000", 10000));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -102,15 +96,13 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "USB", 10000));
                     Assert.True(radio.SetDropdown("Mode", "AM"));
                     Assert.True(device.Received("RX ZZMD06;"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "AM"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -119,8 +111,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("NR") == "0", 10000));
                     Assert.True(radio.SetButton("NR", "1"));
@@ -140,7 +131,6 @@ namespace IXVALIN.Tests
                     Assert.Equal("Fast", radio.GetDropdown("AGC"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetSlider("AF Gain") == "075"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -149,8 +139,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "-80 dBm,120,260", 10000));
                     device.Control("smeter 140");
@@ -169,7 +158,6 @@ namespace IXVALIN.Tests
                     device.Control("power 0");
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "SDROFF" && radio.GetSmeter() == "Radio Off,0,255", 10000));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -178,8 +166,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "USB", 10000));
                     Assert.True(radio.SetMessage("CW", "CQ DE"));
@@ -188,7 +175,6 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("CW Q"));
                     Assert.Equal("CWL", radio.GetDropdown("Mode"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -197,8 +183,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("NB2") == "0", 10000));
                     // both are flagged before the driver reads the requests
@@ -212,7 +197,6 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("RX ZZFA00021074000;"));
                     Assert.True(device.Received("RX ZZNB1;"));
                 }
-                finally { radio.Close(); }
             }
         }
     }

@@ -75,8 +75,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("icom.py", "IC-7300"))
             {
-                Radio radio = Connect(device, 0x94);
-                try
+                using (Radio radio = Connect(device, 0x94))
                 {
                     Assert.Equal("14025000", radio.GetFrequency());
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequencyB() == "7074000"));
@@ -90,7 +89,6 @@ namespace IXVALIN.Tests
                     Assert.True(ReceivedSince(device, from, "RX FE FE 94 E0 00 00 10 10 07 00 FD"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "7101000" && radio.GetFrequencyB() == "7150000"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -99,8 +97,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("icom.py", "IC-7100"))
             {
-                Radio radio = Connect(device, 0x88);
-                try
+                using (Radio radio = Connect(device, 0x88))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "CW" && radio.GetDropdown("Filter") == "Medium"));
                     Send(device, "RX FE FE 88 E0 06 01 02 FD", () => radio.SetDropdown("Mode", "USB"));
@@ -113,7 +110,6 @@ namespace IXVALIN.Tests
                     Send(device, "RX FE FE 88 E0 06 17 01 FD", () => radio.SetDropdown("Mode", "DV"));
                     Assert.Contains("modeA=17/1", State(device));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -122,8 +118,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("icom.py", "IC-7300"))
             {
-                Radio radio = Connect(device, 0x94);
-                try
+                using (Radio radio = Connect(device, 0x94))
                 {
                     // AF gain 0128 of 0255 reads as 50 %
                     Assert.True(HrdClient.WaitFor(() => radio.GetSlider("AF Gain") == "50" && radio.GetDropdown("AGC") == "Slow", 10000));
@@ -139,7 +134,6 @@ namespace IXVALIN.Tests
                     Assert.Contains("tx=0 split=0 nb=1 att=20 agc=1 preamp=1 level0A=127", State(device));
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("NB") == "1" && radio.GetButton("TX") == "0" && radio.GetSlider("RF Power") == "50"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -148,8 +142,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("icom.py", "IC-7300"))
             {
-                Radio radio = Connect(device, 0x94);
-                try
+                using (Radio radio = Connect(device, 0x94))
                 {
                     device.Control("smeter 167");
                     Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9 + 20,167,255", 10000));
@@ -166,7 +159,6 @@ namespace IXVALIN.Tests
                     Send(device, "RX FE FE 94 E0 1C 00 00 FD", () => radio.SetButton("TX", "0"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9 + 20,167,255", 10000));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -175,8 +167,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("icom.py", "IC-7300"))
             {
-                Radio radio = Connect(device, 0x94);
-                try
+                using (Radio radio = Connect(device, 0x94))
                 {
                     // in CW the driver leaves keying alone; in USB it sends TX off itself
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Filter") == "Medium", 10000));
@@ -188,7 +179,6 @@ namespace IXVALIN.Tests
                     Assert.True(HrdClient.WaitFor(() => radio.GetMessage("Faults") == "Tx Abort: High SWR"), "fault " + radio.GetMessage("Faults"));
                     Assert.Contains("tx=0", State(device));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -197,8 +187,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("icom.py", "IC-9700"))
             {
-                Radio radio = Connect(device, 0xA2);
-                try
+                using (Radio radio = Connect(device, 0xA2))
                 {
                     Assert.Equal("144025000", radio.GetFrequency());
                     Send(device, "RX FE FE A2 E0 00 56 34 12 96 12 FD", () => radio.SetFrequency("1296123456"));
@@ -206,7 +195,6 @@ namespace IXVALIN.Tests
                     device.Control("freq 432987654");
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "432987654", 10000));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -215,26 +203,22 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("icom.py", "IC-7610 --address 6E"))
             {
-                Radio radio = Connect(device, 0x6E);
-                try
+                using (Radio radio = Connect(device, 0x6E))
                 {
                     Assert.Equal("Ic-7610", radio.GetRadio());
                     Assert.Contains("M/S", radio.GetButtons());
                     Assert.Equal("Off,3 dB,6 dB,9 dB,12 dB,15 dB,18 dB,21 dB,24 dB,27 dB,30 dB,33 dB,36 dB,39 dB,42 dB,45 dB", radio.GetList("ATT"));
                 }
-                finally { radio.Close(); }
             }
             using (StandIn device = new StandIn("icom.py", "IC-775 --no-id"))
             {
-                Radio radio = Connect(device, 0x46);
-                try
+                using (Radio radio = Connect(device, 0x46))
                 {
                     Assert.Equal("Ic-775", radio.GetRadio());
                     Assert.Contains("A/B", radio.GetButtons());
                     // the default attenuator list's entry sends its code
                     Send(device, "RX FE FE 46 E0 11 20 FD", () => radio.SetDropdown("ATT", radio.GetList("ATT").Split(',')[1]));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -243,8 +227,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("icom.py", "IC-7850"))
             {
-                Radio radio = Connect(device, 0x8E);
-                try
+                using (Radio radio = Connect(device, 0x8E))
                 {
                     // the 16 55 reply sets the roof filter dropdown
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Roof Fltr") == "6 kHz", 10000));
@@ -259,7 +242,6 @@ namespace IXVALIN.Tests
                     Assert.Equal(4, apf.Length);
                     Assert.Equal(4, roof.Length);
                 }
-                finally { radio.Close(); }
             }
         }
 

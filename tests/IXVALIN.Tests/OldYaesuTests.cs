@@ -77,8 +77,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("oldyaesu.py", "FRG-8800"))
             {
-                Radio radio = ServedRadio.Connect(device, Radio.Type.FRG8800, 4800);
-                try
+                using (Radio radio = ServedRadio.Connect(device, Radio.Type.FRG8800, 4800))
                 {
                     Assert.True(device.Received("CMD cat on"));
                     Assert.True(device.Received("CMD power on"));
@@ -94,7 +93,6 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetButton("Power", "0"));
                     Assert.True(device.Received("CMD power off"));
                 }
-                finally { radio.Close(); }
                 Assert.True(device.Received("CMD cat off"));
             }
         }

@@ -59,8 +59,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("modemline.py"))
             {
-                Radio radio = Connect(Config(Radio.Type.COMPTT, device.Port, "<SerialPTTPin>DTR</SerialPTTPin><SerialPTTPinReversed>True</SerialPTTPinReversed>"));
-                try
+                using (Radio radio = Connect(Config(Radio.Type.COMPTT, device.Port, "<SerialPTTPin>DTR</SerialPTTPin><SerialPTTPinReversed>True</SerialPTTPinReversed>")))
                 {
                     Assert.True(radio.SetButton("TX", "1"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("TX") == "1"));
@@ -69,7 +68,6 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetButton("TX", "1"));
                     Assert.True(HrdClient.WaitFor(() => device.Lines[device.Lines.Count - 1] == "LINES rts=0 dtr=0"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -97,15 +95,13 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("modemline.py"))
             {
-                Radio radio = Connect(Config(Radio.Type.CTSDETECT, device.Port));
-                try
+                using (Radio radio = Connect(Config(Radio.Type.CTSDETECT, device.Port)))
                 {
                     device.Control("lines cts=1");
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("TX") == "1"));
                     device.Control("lines cts=0");
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("TX") == "0"));
                 }
-                finally { radio.Close(); }
             }
             using (StandIn device = new StandIn("modemline.py"))
             {

@@ -161,8 +161,7 @@ namespace IXVALIN.Tests
         {
             using (HostStandIn host = new HostStandIn())
             {
-                Radio radio = new Radio(host.Config(unicode: true));
-                try
+                using (Radio radio = new Radio(host.Config(unicode: true)))
                 {
                     radio.Connect();
                     Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetFrequency() == "14074000", 10000));
@@ -170,7 +169,6 @@ namespace IXVALIN.Tests
                     Assert.True(host.Received("post::message::CW::73 ÄÖ"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetMessage("CW") == "73 ÄÖ", 10000));
                 }
-                finally { radio.Close(); }
             }
         }
 

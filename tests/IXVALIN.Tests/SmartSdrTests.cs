@@ -62,8 +62,7 @@ namespace IXVALIN.Tests
         [Fact]
         public void ConnectBindsToTheGuiClientAndTakesBothSlices()
         {
-            Radio radio = Connect();
-            try
+            using (Radio radio = Connect())
             {
                 FlexLib.Radio flex = FlexLib.StandIn.Radio;
                 Assert.Equal(flex.GuiClients[0].ClientID, flex.BoundClientID);
@@ -75,7 +74,6 @@ namespace IXVALIN.Tests
                 Assert.Equal("ANT1,ANT2,RX_A,RX_B,XVTA", radio.GetList("Rx ANT"));
                 Assert.Equal("-8 dB,0 dB,+8 dB,+16 dB,+24 dB,+32 dB", radio.GetList("Pre Amp"));
             }
-            finally { radio.Close(); }
         }
 
         [Fact]
@@ -87,15 +85,13 @@ namespace IXVALIN.Tests
                 FlexLib.StandIn.Version = "2.6.1.99";
                 FlexLib.StandIn.Echo = false;
                 FlexLib.StandIn.Reset();
-                Radio radio = new Radio(Config());
-                try
+                using (Radio radio = new Radio(Config()))
                 {
                     Assert.True(radio.Connect());
                     Assert.True(Reported("CALL radio Connect"));
                     Assert.False(HrdClient.WaitFor(() => radio.IsConnected, 1500));
                     Assert.Null(FlexLib.StandIn.Radio.BoundClientID);
                 }
-                finally { radio.Close(); }
             }
             finally { FlexLib.StandIn.Version = "2.6.2.9"; }
         }
@@ -125,21 +121,18 @@ namespace IXVALIN.Tests
         [Fact]
         public void SlicesWithoutPanadaptersStillConnect()
         {
-            Radio radio = Connect(false);
-            try
+            using (Radio radio = Connect(false))
             {
                 Assert.Null(Slice(0).Panadapter);
                 Assert.True(radio.SetFrequency("7030000"));
                 Assert.True(Reported("SET slice A Freq 7.03"));
             }
-            finally { radio.Close(); }
         }
 
         [Fact]
         public void FrequenciesAAndBAreSetAndFollowTheRadio()
         {
-            Radio radio = Connect();
-            try
+            using (Radio radio = Connect())
             {
                 Assert.True(radio.SetFrequency("21074000"));
                 Assert.True(Reported("SET slice A Freq 21.074"));
@@ -155,14 +148,12 @@ namespace IXVALIN.Tests
                 Assert.True(radio.SetFrequency("21080000"));
                 Assert.False(Reported("SET slice A Freq 21.08", 1000));
             }
-            finally { radio.Close(); }
         }
 
         [Fact]
         public void ModeIsSetAndFollowsTheRadio()
         {
-            Radio radio = Connect();
-            try
+            using (Radio radio = Connect())
             {
                 Assert.True(radio.SetDropdown("Mode", "AM"));
                 Assert.True(Reported("SET slice A DemodMode AM"));
@@ -171,14 +162,12 @@ namespace IXVALIN.Tests
                 Slice(0).DemodMode = "DIGU";
                 Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "DIGU"));
             }
-            finally { radio.Close(); }
         }
 
         [Fact]
         public void ButtonsDropdownsAndSlidersReachTheRadio()
         {
-            Radio radio = Connect();
-            try
+            using (Radio radio = Connect())
             {
                 Assert.True(radio.SetButton("NR", "1"));
                 Assert.True(Reported("SET slice A NROn True"));
@@ -194,7 +183,6 @@ namespace IXVALIN.Tests
                 Assert.True(HrdClient.WaitFor(() => radio.GetButton("NR") == "0" && radio.GetDropdown("AGC") == "Slow" && radio.GetButton("VFO A") == "0"));
                 Assert.Equal("50", radio.GetSlider("RF Power"));
             }
-            finally { radio.Close(); }
         }
 
         [Fact]
@@ -228,8 +216,7 @@ namespace IXVALIN.Tests
         [Fact]
         public void MTuneTunesAndGivesTheKeyLineBack()
         {
-            Radio radio = Connect();
-            try
+            using (Radio radio = Connect())
             {
                 FlexLib.Radio flex = FlexLib.StandIn.Radio;
                 // released by hand
@@ -248,14 +235,12 @@ namespace IXVALIN.Tests
                 Assert.False(flex.TXTune);
                 Assert.True(flex.TX1Enabled);
             }
-            finally { radio.Close(); }
         }
 
         [Fact]
         public void CwIsSentThroughCwxInCwMode()
         {
-            Radio radio = Connect();
-            try
+            using (Radio radio = Connect())
             {
                 Assert.True(radio.SetMessage("CW", "CQ TEST"));
                 Assert.True(Reported("SET slice A DemodMode CW"));
@@ -264,14 +249,12 @@ namespace IXVALIN.Tests
                 Assert.True(radio.SetButton("Stop", "1"));
                 Assert.True(Reported("CALL CWX ClearBuffer"));
             }
-            finally { radio.Close(); }
         }
 
         [Fact]
         public void FrequencyAndButtonSentTogetherBothArrive()
         {
-            Radio radio = Connect();
-            try
+            using (Radio radio = Connect())
             {
                 // both are flagged before the driver reads the requests
                 radio.RadioSetState.Lock();
@@ -284,7 +267,6 @@ namespace IXVALIN.Tests
                 Assert.True(Reported("SET slice A Freq 14.03"));
                 Assert.True(Reported("SET slice A ANFOn True"));
             }
-            finally { radio.Close(); }
         }
     }
 }

@@ -60,8 +60,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0241 off"))
             {
-                Radio radio = NewRadio(device);
-                try
+                using (Radio radio = NewRadio(device))
                 {
                     Assert.True(radio.Connect());
                     // PS goes unanswered, so Connect wakes the radio (about 6 s) before FA and ID
@@ -73,7 +72,6 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetFrequencyB("7100000"));
                     Assert.True(device.Received("RX FB07100000;"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -82,8 +80,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetButton("A>B", "1"));
                     Assert.True(device.Received("RX AB;"));
@@ -96,7 +93,6 @@ namespace IXVALIN.Tests
                     device.Control("set GT0 3");
                     Assert.True(Wait(() => radio.GetDropdown("AGC") == "Slow"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -105,8 +101,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetDropdown("Tx Meter", "SWR"));
                     // keyed at the radio: the high SWR is shown, the transmission left alone
@@ -122,7 +117,6 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("RX TX0;"));
                     Assert.True(Wait(() => radio.GetFrequency() == "HIGHSWR"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -131,8 +125,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetDropdown("Mode", "AM"));
                     Assert.True(device.Received("RX MD05;"));
@@ -141,7 +134,6 @@ namespace IXVALIN.Tests
                     Assert.True(Wait(() => radio.GetMessage("Fault").Contains("refused")));
                     Assert.DoesNotContain("RX TX1;", device.Lines);
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -150,8 +142,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetButton("PWR", "0"));
                     Assert.True(device.Received("RX PS0;"));
@@ -169,7 +160,6 @@ namespace IXVALIN.Tests
                     device.Control("set FA 014200000");
                     Assert.True(Wait(() => radio.GetFrequency() == "14200000"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -178,8 +168,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(Wait(() => radio.GetSlider("RF Power") == "50"));
                     Assert.True(radio.SetButton("M-Tune", "1"));
@@ -191,7 +180,6 @@ namespace IXVALIN.Tests
                     Assert.Equal(new[] { "RX MD06;", "RX PC010;", "RX TX1;", "RX TX0;", "RX PC050;", "RX MD02;", "RX PC050;" }, sent);
                     Assert.True(Wait(() => radio.GetDropdown("Mode") == "USB"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -207,8 +195,7 @@ namespace IXVALIN.Tests
             using (StandIn device = new StandIn("yaesu.py", id))
             {
                 if (preset != "") device.Control(preset);
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.Equal(name, radio.GetRadio());
                     // 9 or 8 digits, as the model sends them
@@ -218,7 +205,6 @@ namespace IXVALIN.Tests
                     Assert.DoesNotContain("," + lacks + ",", items);
                     if (id == "0682") Assert.Equal("0,200,0 W", radio.GetRange("RF Power"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -270,8 +256,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0650"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetButton("TX", "1"));
                     Assert.True(device.Received("RX TX1;"));
@@ -279,7 +264,6 @@ namespace IXVALIN.Tests
                     device.Control("set FA 007100000");
                     Assert.True(Wait(() => radio.GetFrequency() == "7100000"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -288,15 +272,13 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0681"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetSlider("BK-IN Dly", "10"));
                     Assert.True(device.Received("RX EX0201111;"));
                     // the read-back follows as its own command, not glued to the next one
                     Assert.True(Wait(() => device.Lines.SkipWhile(l => l != "RX EX0201111;").Skip(1).FirstOrDefault() == "RX EX020111;"));
                 }
-                finally { radio.Close(); }
             }
         }
 
