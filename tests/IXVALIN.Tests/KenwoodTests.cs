@@ -127,19 +127,25 @@ namespace IXVALIN.Tests
             }
         }
 
+        /// <summary>
+        /// Switches the connected radio off with PWR, sees it read as off, and back on.
+        /// </summary>
+        internal static void SwitchesOffAndOn(StandIn device, Radio radio)
+        {
+            Assert.True(radio.SetButton("PWR", "0"));
+            Assert.True(device.Received("POWER off"));
+            Assert.True(Eventually(() => radio.GetButton("PWR") == "0" && radio.GetFrequency() == "PWROFF"));
+            Assert.True(radio.SetButton("PWR", "1"));
+            Assert.True(device.Received("POWER on"));
+            Assert.True(Eventually(() => radio.GetButton("PWR") == "1" && radio.GetFrequency() == "14074000"));
+        }
+
         [Fact]
         public void SwitchesTheRadioOffAndOn()
         {
             using (StandIn device = new StandIn("kenwood.py", "019"))
             using (Radio radio = Connect(device, Radio.Type.Kenwood))
-            {
-                Assert.True(radio.SetButton("PWR", "0"));
-                Assert.True(device.Received("POWER off"));
-                Assert.True(Eventually(() => radio.GetButton("PWR") == "0" && radio.GetFrequency() == "PWROFF"));
-                Assert.True(radio.SetButton("PWR", "1"));
-                Assert.True(device.Received("POWER on"));
-                Assert.True(Eventually(() => radio.GetButton("PWR") == "1" && radio.GetFrequency() == "14074000"));
-            }
+                SwitchesOffAndOn(device, radio);
         }
 
         [Fact]

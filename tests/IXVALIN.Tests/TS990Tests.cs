@@ -71,14 +71,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("kenwood.py", "022"))
             using (Radio radio = Connect(device, Radio.Type.TS990, Polled))
-            {
-                Assert.True(radio.SetButton("PWR", "0"));
-                Assert.True(device.Received("POWER off"));
-                Assert.True(Eventually(() => radio.GetButton("PWR") == "0" && radio.GetFrequency() == "PWROFF"));
-                Assert.True(radio.SetButton("PWR", "1"));
-                Assert.True(device.Received("POWER on"));
-                Assert.True(Eventually(() => radio.GetButton("PWR") == "1" && radio.GetFrequency() == "14074000"));
-            }
+                SwitchesOffAndOn(device, radio);
         }
 
         [Fact]
