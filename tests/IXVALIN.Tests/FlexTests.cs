@@ -11,10 +11,7 @@ namespace IXVALIN.Tests
     {
         private static Radio Connect(StandIn device)
         {
-            Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.FLEX, device.Port, 9600, false, false));
-            Assert.True(radio.Connect());
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetFrequency() != "", 10000));
-            return radio;
+            return ServedRadio.Connect(ServedRadio.OnStandIn(device, Radio.Type.FLEX), radio => radio.GetFrequency() != "");
         }
 
         [Fact]
@@ -22,14 +19,12 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.FLEX, device.Port, 9600, false, false));
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
+                Radio radio = ServedRadio.OnStandIn(device, Radio.Type.FLEX);
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
-                    Assert.True(server.Start(port));
+                    served.Start();
                     Assert.True(radio.Connect());
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7074000", 10000));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get dropdown-text {Mode}") == "Mode: USB", 10000));
@@ -44,11 +39,6 @@ namespace IXVALIN.Tests
                         Assert.Equal("1", client.Send("get button-select NB"));
                     }
                 }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
-                }
             }
         }
 
@@ -57,15 +47,13 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py", "2"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.Equal("7074000", radio.GetFrequency());
                     Assert.Equal("Flex 3000", radio.GetRadio());
                     Assert.Equal("Attn,Off,Pre 1,Pre 2", radio.GetList("Pre Amp"));
                     Assert.True(device.Received("RX ZZAI1;"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -74,14 +62,12 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn(Path.Combine("..", "tests", "IXVALIN.Tests", "scripted_device.py")))
             {
-                Radio radio = new Radio(RadioConfig.NewRadio((int)Radio.Type.FLEX, device.Port, 9600, false, false));
-                try
+                using (Radio radio = ServedRadio.OnStandIn(device, Radio.Type.FLEX))
                 {
                     Assert.True(radio.Connect());
                     Assert.True(device.Received("RX 5A 5A 46 41 3B"));   // ZZFA;
                     Assert.False(HrdClient.WaitFor(() => radio.IsConnected, 2500));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -90,8 +76,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequencyB() == "14074000"));
                     Assert.True(radio.SetFrequency("7010000"));
@@ -103,7 +88,6 @@ namespace IXVALIN.Tests
                     device.Control("freq 3573000");
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "3573000", 10000));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -112,15 +96,13 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "USB", 10000));
                     Assert.True(radio.SetDropdown("Mode", "AM"));
                     Assert.True(device.Received("RX ZZMD06;"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "AM"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -129,8 +111,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("NR") == "0", 10000));
                     Assert.True(radio.SetButton("NR", "1"));
@@ -150,7 +131,6 @@ namespace IXVALIN.Tests
                     Assert.Equal("Fast", radio.GetDropdown("AGC"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetSlider("AF Gain") == "075"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -159,8 +139,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "-80 dBm,120,260", 10000));
                     device.Control("smeter 140");
@@ -179,7 +158,6 @@ namespace IXVALIN.Tests
                     device.Control("power 0");
                     Assert.True(HrdClient.WaitFor(() => radio.GetFrequency() == "SDROFF" && radio.GetSmeter() == "Radio Off,0,255", 10000));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -188,8 +166,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "USB", 10000));
                     Assert.True(radio.SetMessage("CW", "CQ DE"));
@@ -198,7 +175,6 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("CW Q"));
                     Assert.Equal("CWL", radio.GetDropdown("Mode"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -207,8 +183,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("flex.py"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("NB2") == "0", 10000));
                     // both are flagged before the driver reads the requests
@@ -222,7 +197,6 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("RX ZZFA00021074000;"));
                     Assert.True(device.Received("RX ZZNB1;"));
                 }
-                finally { radio.Close(); }
             }
         }
     }

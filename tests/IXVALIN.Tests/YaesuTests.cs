@@ -11,16 +11,13 @@ namespace IXVALIN.Tests
     {
         private static Radio NewRadio(StandIn device)
         {
-            return new Radio(RadioConfig.NewRadio((int)Radio.Type.YAESU_NEW, device.Port, 38400, false, false));
+            return ServedRadio.OnStandIn(device, Radio.Type.YAESU_NEW, 38400);
         }
 
         private static Radio Connect(StandIn device)
         {
-            Radio radio = NewRadio(device);
-            Assert.True(radio.Connect());
             // the model's controls are there once Connect has run InitDriver
-            Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetMessages() == "Fault", 10000));
-            return radio;
+            return ServedRadio.Connect(NewRadio(device), radio => radio.GetMessages() == "Fault");
         }
 
         private static bool Wait(Func<bool> condition)
@@ -34,13 +31,11 @@ namespace IXVALIN.Tests
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
                 Radio radio = NewRadio(device);
-                HrdIpServer server = new HrdIpServer(radio, HrdIpServer.EmulateVersion.v5);
-                int port = HrdClient.FreePort();
-                try
+                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
-                    Assert.True(server.Start(port));
+                    served.Start();
                     Assert.True(radio.Connect());
-                    using (HrdClient client = new HrdClient(port, HrdIpServer.EmulateVersion.v5))
+                    using (HrdClient client = served.Client())
                     {
                         Assert.True(Wait(() => client.Send("get frequency") == "14074000"));
                         Assert.Equal("FT-991", client.Send("get radio"));
@@ -57,11 +52,6 @@ namespace IXVALIN.Tests
                         Assert.True(Wait(() => client.Send("get frequency") == "14200000"));
                     }
                 }
-                finally
-                {
-                    server.Stop();
-                    radio.Close();
-                }
             }
         }
 
@@ -70,8 +60,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0241 off"))
             {
-                Radio radio = NewRadio(device);
-                try
+                using (Radio radio = NewRadio(device))
                 {
                     Assert.True(radio.Connect());
                     // PS goes unanswered, so Connect wakes the radio (about 6 s) before FA and ID
@@ -83,7 +72,6 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetFrequencyB("7100000"));
                     Assert.True(device.Received("RX FB07100000;"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -92,8 +80,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetButton("A>B", "1"));
                     Assert.True(device.Received("RX AB;"));
@@ -106,7 +93,6 @@ namespace IXVALIN.Tests
                     device.Control("set GT0 3");
                     Assert.True(Wait(() => radio.GetDropdown("AGC") == "Slow"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -115,8 +101,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetDropdown("Tx Meter", "SWR"));
                     // keyed at the radio: the high SWR is shown, the transmission left alone
@@ -132,7 +117,6 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("RX TX0;"));
                     Assert.True(Wait(() => radio.GetFrequency() == "HIGHSWR"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -141,8 +125,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetDropdown("Mode", "AM"));
                     Assert.True(device.Received("RX MD05;"));
@@ -151,7 +134,6 @@ namespace IXVALIN.Tests
                     Assert.True(Wait(() => radio.GetMessage("Fault").Contains("refused")));
                     Assert.DoesNotContain("RX TX1;", device.Lines);
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -160,8 +142,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetButton("PWR", "0"));
                     Assert.True(device.Received("RX PS0;"));
@@ -179,7 +160,6 @@ namespace IXVALIN.Tests
                     device.Control("set FA 014200000");
                     Assert.True(Wait(() => radio.GetFrequency() == "14200000"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -188,8 +168,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(Wait(() => radio.GetSlider("RF Power") == "50"));
                     Assert.True(radio.SetButton("M-Tune", "1"));
@@ -201,7 +180,6 @@ namespace IXVALIN.Tests
                     Assert.Equal(new[] { "RX MD06;", "RX PC010;", "RX TX1;", "RX TX0;", "RX PC050;", "RX MD02;", "RX PC050;" }, sent);
                     Assert.True(Wait(() => radio.GetDropdown("Mode") == "USB"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -217,8 +195,7 @@ namespace IXVALIN.Tests
             using (StandIn device = new StandIn("yaesu.py", id))
             {
                 if (preset != "") device.Control(preset);
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.Equal(name, radio.GetRadio());
                     // 9 or 8 digits, as the model sends them
@@ -228,7 +205,6 @@ namespace IXVALIN.Tests
                     Assert.DoesNotContain("," + lacks + ",", items);
                     if (id == "0682") Assert.Equal("0,200,0 W", radio.GetRange("RF Power"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -280,8 +256,7 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0650"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetButton("TX", "1"));
                     Assert.True(device.Received("RX TX1;"));
@@ -289,7 +264,6 @@ namespace IXVALIN.Tests
                     device.Control("set FA 007100000");
                     Assert.True(Wait(() => radio.GetFrequency() == "7100000"));
                 }
-                finally { radio.Close(); }
             }
         }
 
@@ -298,15 +272,13 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("yaesu.py", "0681"))
             {
-                Radio radio = Connect(device);
-                try
+                using (Radio radio = Connect(device))
                 {
                     Assert.True(radio.SetSlider("BK-IN Dly", "10"));
                     Assert.True(device.Received("RX EX0201111;"));
                     // the read-back follows as its own command, not glued to the next one
                     Assert.True(Wait(() => device.Lines.SkipWhile(l => l != "RX EX0201111;").Skip(1).FirstOrDefault() == "RX EX020111;"));
                 }
-                finally { radio.Close(); }
             }
         }
 
