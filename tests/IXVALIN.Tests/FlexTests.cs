@@ -50,8 +50,9 @@ namespace IXVALIN.Tests
                 using (Radio radio = Connect(device))
                 {
                     Assert.Equal("7074000", radio.GetFrequency());
+                    // the driver reports connected before it has filled the model's lists
+                    Assert.True(HrdClient.WaitFor(() => radio.GetList("Pre Amp") == "Attn,Off,Pre 1,Pre 2"));
                     Assert.Equal("Flex 3000", radio.GetRadio());
-                    Assert.Equal("Attn,Off,Pre 1,Pre 2", radio.GetList("Pre Amp"));
                     Assert.True(device.Received("RX ZZAI1;"));
                 }
             }
