@@ -92,6 +92,7 @@ namespace IXVALIN.Tests
                     Assert.True(amp.ConnectAndWait(10000));
                     // requests made before the driver is done with the connect are dropped with it
                     Assert.True(events.Saw("Connected"));
+                    Assert.True(events.Saw("Dropdown Band=20m"));
                     Assert.True(amp.SetButton("OPER", "1"));
                     Assert.True(device.Received("SET operate True"));
                     Assert.True(events.Saw("Button OPER=1"));
