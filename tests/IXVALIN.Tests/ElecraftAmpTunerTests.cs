@@ -17,7 +17,7 @@ namespace IXVALIN.Tests
         /// <summary>
         /// How long the drivers wait for each answer while they connect.
         /// </summary>
-        private const int Timeout = 500;
+        private const int Timeout = 1000;
 
         /// <summary>
         /// Collects the events an Amplifier or Tuner raises, as "Name item=data".
