@@ -66,10 +66,10 @@ class ComSwitch(SerialStandIn):
         self.report_rx(data)
 
     def tick(self):
-        lines = self.host_lines()
-        if lines != self.seen:
-            self.seen = lines
-            self.report("LINES " + " ".join("%s=%d" % (k, v) for k, v in sorted(lines.items())))
+        for lines in self.host_changes() or [self.host_lines()]:
+            if lines != self.seen:
+                self.seen = lines
+                self.report("LINES " + " ".join("%s=%d" % (k, v) for k, v in sorted(lines.items())))
 
 
 class EdcSc2r(Relays, SerialStandIn):
