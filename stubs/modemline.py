@@ -11,18 +11,12 @@ from serial_standin import SerialStandIn
 
 
 class ModemLine(SerialStandIn):
-    def __init__(self):
-        super().__init__()
-        self.last = None
-
     def on_bytes(self, data):
         self.report_rx(data)
 
     def tick(self):
-        for lines in self.host_changes() or [self.host_lines()]:
-            if lines != self.last:
-                self.last = lines
-                self.report("LINES rts=%d dtr=%d" % (lines["rts"], lines["dtr"]))
+        for lines in self.new_host_lines():
+            self.report("LINES rts=%d dtr=%d" % (lines["rts"], lines["dtr"]))
 
 
 if __name__ == "__main__":

@@ -59,6 +59,16 @@ class SerialStandIn:
         return [{"rts": bool(int(e) & TIOCM_RTS), "dtr": bool(int(e) & TIOCM_DTR), "break": bool(int(e) & HOST_BREAK)}
                 for e in entries if e.strip()]
 
+    def new_host_lines(self):
+        """RTS/DTR/break states the program set since the last call, in turn, each one that
+        differs from the state before it."""
+        states = []
+        for lines in self.host_changes() or [self.host_lines()]:
+            if lines != getattr(self, "_last_host_lines", None):
+                self._last_host_lines = lines
+                states.append(lines)
+        return states
+
     def set_lines(self, **lines):
         for name, on in lines.items():
             if on:

@@ -58,18 +58,12 @@ class Adr2200(Relays, CommandStandIn):
 
 
 class ComSwitch(SerialStandIn):
-    def __init__(self):
-        super().__init__()
-        self.seen = None
-
     def on_bytes(self, data):
         self.report_rx(data)
 
     def tick(self):
-        for lines in self.host_changes() or [self.host_lines()]:
-            if lines != self.seen:
-                self.seen = lines
-                self.report("LINES " + " ".join("%s=%d" % (k, v) for k, v in sorted(lines.items())))
+        for lines in self.new_host_lines():
+            self.report("LINES " + " ".join("%s=%d" % (k, v) for k, v in sorted(lines.items())))
 
 
 class EdcSc2r(Relays, SerialStandIn):
