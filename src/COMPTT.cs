@@ -238,6 +238,9 @@ namespace IXVALIN
                     return;
                 }
 
+                // The PTT line starts at its unkeyed level.
+                Radio.PTTviaSerial(_serialPort, false, _useDTR, _useRTS, _reversed);
+
                 // Marks the static fields dirty so that clients receive the full description once
                 // connected.
                 RadioState.isConnected = true;

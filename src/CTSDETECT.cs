@@ -161,11 +161,11 @@ namespace IXVALIN
                 RadioState.FlagDirty("radio");
 
                 RadioState.FlagDirty("buttons");
-                RadioState.FlagDirtyButton("TX");
 
-                // Reads the initial CTS level but does not publish it; TX shows "0" until the
-                // first CTS change.
+                // Publishes the initial CTS level, so TX shows a line already raised at connect.
                 _pttState = _serialPort.CtsHolding;
+                RadioState.button["TX"] = Numeric.FromBool(_pttState);
+                RadioState.FlagDirtyButton("TX");
                 
 
                 // PinChanged fires on a serial-port worker thread, so RadioState is written from

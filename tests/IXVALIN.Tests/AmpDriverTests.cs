@@ -42,6 +42,10 @@ namespace IXVALIN.Tests
                     {
                         Assert.True(HrdClient.WaitFor(() => client.Send("get radio") == "2K-FA", 10000));
                         Assert.Equal("0", client.Send("get button-select OPER"));
+                        // already in standby: the toggle frame is not sent
+                        Assert.Equal("OK", client.Send("set button-select OPER 0"));
+                        Assert.True(HrdClient.WaitFor(() => !radio.RadioSetState.IsDirty));
+                        Assert.False(device.Received("SET operate", 500));
                         Assert.Equal("OK", client.Send("set button-select OPER 1"));
                         Assert.True(device.Received("SET operate True"));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get button-select OPER") == "1"));
@@ -99,12 +103,15 @@ namespace IXVALIN.Tests
         {
             WithAmp(Radio.Type.Alpha87, "alpha87.py", (device, radio) =>
             {
-                // the amplifier's state is asked for once, in the first round of polls
                 Assert.True(HrdClient.WaitFor(() => radio.GetButton("PWR") == "1" && radio.GetButton("OPER") == "1"));
                 device.Control("refl 40");
                 device.Control("power 1000");
                 Assert.True(HrdClient.WaitFor(() => radio.GetSlider("PowerOut") == "1000" && radio.GetSlider("Reflected") == "40"));
                 Assert.True(HrdClient.WaitFor(() => radio.GetSlider("VSWR") == "1.5"));
+                // back at 0 W the full round of polls runs again: a standby at the panel reads back
+                device.Control("power 0");
+                device.Control("operate 0");
+                Assert.True(HrdClient.WaitFor(() => radio.GetSlider("PowerOut") == "0" && radio.GetButton("OPER") == "0"));
                 device.Control("fault HEATSINK");
                 Assert.True(HrdClient.WaitFor(() => radio.GetMessage("Faults") == "FAULT = HEATSINK"));
             }, "operate 1");

@@ -61,12 +61,13 @@ namespace IXVALIN.Tests
             {
                 using (Radio radio = Connect(Config(Radio.Type.COMPTT, device.Port, "<SerialPTTPin>DTR</SerialPTTPin><SerialPTTPinReversed>True</SerialPTTPinReversed>")))
                 {
-                    Assert.True(radio.SetButton("TX", "1"));
-                    Assert.True(HrdClient.WaitFor(() => radio.GetButton("TX") == "1"));
-                    Assert.True(radio.SetButton("TX", "0"));
+                    // unkeyed from the connect on: the reversed line sits high
                     Assert.True(device.Received("LINES rts=0 dtr=1"));
+                    Assert.Equal("0", radio.GetButton("TX"));
                     Assert.True(radio.SetButton("TX", "1"));
                     Assert.True(HrdClient.WaitFor(() => device.Lines[device.Lines.Count - 1] == "LINES rts=0 dtr=0"));
+                    Assert.True(radio.SetButton("TX", "0"));
+                    Assert.True(HrdClient.WaitFor(() => device.Lines[device.Lines.Count - 1] == "LINES rts=0 dtr=1"));
                 }
             }
         }
@@ -95,9 +96,11 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("modemline.py"))
             {
+                // CTS already raised at connect reads TX
+                device.Control("lines cts=1");
+                Assert.True(device.Received("OK lines"));
                 using (Radio radio = Connect(Config(Radio.Type.CTSDETECT, device.Port)))
                 {
-                    device.Control("lines cts=1");
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("TX") == "1"));
                     device.Control("lines cts=0");
                     Assert.True(HrdClient.WaitFor(() => radio.GetButton("TX") == "0"));

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -14,10 +13,16 @@ namespace IXVALIN.Tests
     /// </summary>
     public class SwitchTests
     {
-        private static void Run(Radio.Type type, string device, string names, Action<StandIn, HrdClient> body)
+        private static void Run(Radio.Type type, string device, string names, Action<StandIn, HrdClient> body, string frontPanel = null)
         {
             using (StandIn standIn = device == null ? null : new StandIn("switches.py", device))
             {
+                if (frontPanel != null)
+                {
+                    // a relay switched by hand before the program starts
+                    standIn.Control(frontPanel);
+                    Assert.True(standIn.Received("RELAYS"));
+                }
                 XmlDocument xml = new XmlDocument();
                 xml.LoadXml("<Radio><Type>" + (int)type + "</Type><SerialPort>" + (standIn == null ? "" : standIn.Port) +
                     "</SerialPort><SerialRate>9600</SerialRate>" + (names == null ? "" : "<Names>" + names + "</Names>") + "</Radio>");
@@ -132,19 +137,20 @@ namespace IXVALIN.Tests
         }
 
         [Fact]
-        public void NumatoFourSwitchesTurnsARelayOffWhenAskedOff()
+        public void NumatoFourSwitchesKeepsExactlyOneRelayOn()
         {
             Run(Radio.Type.NUMATO4, "numato", null, (device, client) =>
             {
                 Assert.Equal("SW 1,SW 2,SW 3,SW 4", client.Send("get buttons"));
-                Assert.True(device.Received("RELAYS 10000000"));
+                // relay 3, left on from before, is switched off at connect
+                Assert.True(HrdClient.WaitFor(() => device.Lines.Last(l => l.StartsWith("RELAYS")) == "RELAYS 10000000", 10000));
                 Press(client, "SW 2");
                 Assert.True(device.Received("RELAYS 01000000"));
+                // a release switches the pressed relay on again, the others off
                 Press(client, "SW 2", "0");
-                Assert.True(HrdClient.WaitFor(() => device.Lines.Count(l => l.StartsWith("RX relay off 3")) == 2, 10000));
-                Thread.Sleep(300);
-                Assert.Equal("RELAYS 00000000", device.Lines.Last(l => l.StartsWith("RELAYS")));
-            });
+                Assert.True(HrdClient.WaitFor(() => device.Lines.Count(l => l.StartsWith("RX relay on 1")) == 2, 10000));
+                Assert.True(HrdClient.WaitFor(() => device.Lines.Last(l => l.StartsWith("RELAYS")) == "RELAYS 01000000"));
+            }, "set 3 1");
         }
 
         [Fact]

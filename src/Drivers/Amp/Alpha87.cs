@@ -1254,9 +1254,9 @@ namespace IXVALIN.Drivers.Amp
                     break;
                 case 28:
                     this.TryWriteLine("REFL");
-                    // Transmit loop: indexes 19 to 28 repeat, covering PWR, REFL, GRID, METER IP
-                    // and FREQ.
-                    return 19;
+                    // Transmit loop: while output is above 0, indexes 19 to 28 repeat, covering
+                    // PWR, REFL, GRID, METER IP and FREQ; at 0 W the full cycle starts again at 1.
+                    return double.Parse(this.RadioState.slider["PowerOut"]) > 0 ? 19 : 1;
                 case 30:
                     this.TryWriteLine("OPER");
                     break;

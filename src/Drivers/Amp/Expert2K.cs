@@ -768,9 +768,10 @@ namespace IXVALIN.Drivers.Amp
                     }
                     return true;
                 case "OPER":
-                    // The same frame is sent whatever data holds, so the operate state is changed
-                    // by the amp, not set to a given value.
-                    this.com.Send(this.BuildCommand(0x0D));
+                    // The frame toggles operate, so it is sent only when the amp's state differs
+                    // from the one asked for.
+                    if (Numeric.ToBool(this.RadioState.button["OPER"]) != Numeric.ToBool(data))
+                        this.com.Send(this.BuildCommand(0x0D));
                     return true;
                 case "Tune":
                     // Only a press ("1") sends a command. The release is done by PollingThread.

@@ -8,7 +8,7 @@ namespace IXVALIN.Drivers.Switch
 {
     /// <summary>
     /// Drives a relay board in one of two modes. With 2 switches, each relay is independent. With
-    /// 4, at most one relay is on at a time.
+    /// 4, exactly one relay is on at a time.
     /// </summary>
     public class NUMATO : IDisposable
     {
@@ -272,14 +272,11 @@ namespace IXVALIN.Drivers.Switch
                     RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, i));
                 }
 
-                // Set state of this button (asked off, it stays off with the others)
-                if (Numeric.ToBool(Data))
-                {
-                    com.Send("relay on " + buttonKey.ToString() + "\r");
-                    RadioState.FlagInfo("Setting relay : " + GetCustomNameFromKey(defaultNames, buttonKey) + " on");
-                    RadioState.button[GetCustomNameFromKey(defaultNames, buttonKey)] = "1";
-                    RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, buttonKey));
-                }
+                // Set state of this button
+                com.Send("relay on " + buttonKey.ToString() + "\r");
+                RadioState.FlagInfo("Setting relay : " + GetCustomNameFromKey(defaultNames, buttonKey) + " on");
+                RadioState.button[GetCustomNameFromKey(defaultNames, buttonKey)] = "1";
+                RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, buttonKey));
             }
         }
 
@@ -319,9 +316,9 @@ namespace IXVALIN.Drivers.Switch
             // isConnected is set before the relays are initialised.
             RadioState.isConnected = true;
             com.ReceivedBytesThreshold = 1;  // there is known delay after sending commands to board - we need to clear the buffer or we can mis-sync the output
-            // Only relays 0 and 1 are switched off here, each with a 50 ms gap. In 4-switch mode
-            // relay 0 is then turned on, so the board starts with the first switch selected.
-            for (byte id = 0; id < 2; id++)
+            // Each of the board's relays is switched off here, each with a 50 ms gap. In 4-switch
+            // mode relay 0 is then turned on, so the board starts with the first switch selected.
+            for (byte id = 0; id < NumberOfSwitches; id++)
             {
                 com.ReadAllBytes();
                 com.Send("relay off " + id.ToString() + "\r");
