@@ -260,7 +260,7 @@ namespace IXVALIN
             string freq;
 
             /* Try to Read Frequency */
-            msg = com.SendAndReadTo(Commands.getFreqA, "\r\n");
+            msg = com.SendAndReadTo(Commands.getFreqA + "\r\n", "\r\n");
             if (!ParseFreq(msg, out freq))
             {
                

@@ -1152,8 +1152,8 @@ namespace IXVALIN
                     break;
                 case "RI":
                     if (data_in.Length < 3) return;
-                    // Only an exact "RI0" reply is parsed.
-                    if (data_in == "RI0")
+                    // Only the replies to "RI0" (RI00, RI01) are parsed.
+                    if (data_in.StartsWith("RI0"))
                     {
                         if (ParseStatusSWR(data_in, out tmp))
                         {

@@ -449,6 +449,9 @@ namespace IXVALIN
                     TimerFault.Change(TimeSpan.FromSeconds(10.0), TimeSpan.FromSeconds(10.0));
                     return;
                 }
+                // A refused press's fault timer would clear TxFromClient during this
+                // transmission: its fault ends here instead.
+                if (RadioState.message["Fault"].StartsWith("Tx refused")) TimerFaultCallback(null);
                 TxFromClient = true;
                 com.Send(Commands.setButnTXOn);
             }

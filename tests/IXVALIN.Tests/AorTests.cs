@@ -72,7 +72,8 @@ namespace IXVALIN.Tests
                 Radio radio = ServedRadio.Connect(device, Radio.Type.AOR8600);
                 using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v4))
                 {
-                    // its start-up state
+                    // its start-up state, each command on its own line after the frequency read
+                    Assert.True(device.Received("CMD att 1"));
                     Assert.True(device.Received("CMD frequency 468800000"));
                     Assert.True(device.Received("CMD mode NFM"));
                     served.Start();

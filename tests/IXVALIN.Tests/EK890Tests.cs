@@ -99,7 +99,8 @@ namespace IXVALIN.Tests
                     Assert.True(HrdClient.WaitFor(() => radio.GetStatus("Modulation") == "0", 10000));
                     Assert.True(radio.SetButton("Tune", "1"));
                     Assert.True(device.Received("RX *Y"));
-                    Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Power") == "500 W"));
+                    // the BFO is polled back with its sign
+                    Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Power") == "500 W" && radio.GetSlider("BFO") == "1700"));
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace IXVALIN.Tests
@@ -109,6 +110,8 @@ namespace IXVALIN.Tests
                     device.Control("ptt 1");
                     Assert.True(Wait(() => radio.GetSmeter().StartsWith("SWR 4.7 to 1")));
                     Assert.DoesNotContain("RX TX0;", device.Lines);
+                    device.Control("set RI0 1");
+                    Assert.True(Wait(() => radio.GetStatus("High SWR") == "1"));
                     device.Control("ptt 0");
                     Assert.True(Wait(() => radio.GetButton("TX") == "0"));
 
@@ -132,7 +135,19 @@ namespace IXVALIN.Tests
                     Assert.True(Wait(() => radio.GetDropdown("Mode") == "AM" && radio.GetSlider("RF Power") == "50"));
                     Assert.True(radio.SetButton("TX", "1"));
                     Assert.True(Wait(() => radio.GetMessage("Fault").Contains("refused")));
+                    DateTime refused = DateTime.Now;
                     Assert.DoesNotContain("RX TX1;", device.Lines);
+                    // the refusal's fault timer does not end the abort of the next transmission
+                    Assert.True(radio.SetDropdown("Mode", "USB"));
+                    Assert.True(Wait(() => radio.GetDropdown("Mode") == "USB"));
+                    Assert.True(radio.SetDropdown("Tx Meter", "SWR"));
+                    Assert.True(Wait(() => !radio.RadioSetState.IsDirty));
+                    Assert.True(radio.SetButton("TX", "1"));
+                    Assert.True(device.Received("RX TX1;"));
+                    int aborts = device.Lines.Count(l => l == "RX TX0;");
+                    Thread.Sleep(refused.AddSeconds(11) - DateTime.Now);
+                    device.Control("swr 200");
+                    Assert.True(Wait(() => device.Lines.Count(l => l == "RX TX0;") > aborts));
                 }
             }
         }

@@ -1160,8 +1160,8 @@ namespace IXVALIN.Drivers.RohdeSchwarz
 
                     off = mult + off;
 
-                    // Numeric.ToInt receives the sign-prefixed string such as "-12" or "+05".
-                    int offset = Numeric.ToInt(off) * 100 + 2900;
+                    // The sign and the digits of a string such as "-12" or "+05" are read apart.
+                    int offset = (mult == "-" ? -1 : 1) * Numeric.ToInt(off.Substring(1)) * 100 + 2900;
 
                     if (RadioState.slider["BFO"] != offset.ToString())
                     {
