@@ -83,6 +83,8 @@ namespace IXVALIN
             catch (Exception e) { OnItem(Error, "error", e.Message); return false; }
             if (driver == null) return false;
             RadioSetState.connect = true;
+            // the driver logs in once connected (only RCForb has a user)
+            RadioSetState.login = RadioState.user != "";
             monitoring = true;
             monitor = new Thread(MonitorThread) { IsBackground = true };
             monitor.Start();
@@ -112,7 +114,13 @@ namespace IXVALIN
                 case Type.CTSDETECT:
                     return new CTSDETECT(port = new ComPort(), config, RadioState, RadioSetState);
                 case Type.RCForb:
-                    return new RCForb(config, RadioState, RadioSetState);
+                    RCForb rcforb = new RCForb(config, RadioState, RadioSetState);
+                    rcforb.Info += (s, e) => OnItem(Info, e.Item, e.Data);
+                    rcforb.Warning += (s, e) => OnItem(Warning, e.Item, e.Data);
+                    rcforb.Error += (s, e) => OnItem(Error, e.Item, e.Data);
+                    RadioState.user = config.GetValue("ORBUser");
+                    RadioState.pass = config.GetValue("ORBPassword");
+                    return rcforb;
                 case Type.FLEX:
                     return new FLEX(port = new ComPort(), config, RadioState, RadioSetState);
                 case Type.SMARTSDR:

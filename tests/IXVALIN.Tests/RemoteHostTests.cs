@@ -59,11 +59,12 @@ namespace IXVALIN.Tests
             if (!process.HasExited) { process.Kill(); process.WaitForExit(5000); }
         }
 
-        public RadioConfig Config(bool unicode = false)
+        public RadioConfig Config(bool unicode = false, string user = "", string password = "")
         {
             XmlDocument xml = new XmlDocument();
             xml.LoadXml("<Radio><Type>" + (int)Radio.Type.RCForb + "</Type><TCPDomain>127.0.0.1</TCPDomain><TCPPort>" + Port +
-                "</TCPPort><ORBUnicode>" + unicode + "</ORBUnicode></Radio>");
+                "</TCPPort><ORBUnicode>" + unicode + "</ORBUnicode><ORBUser>" + user + "</ORBUser><ORBPassword>" + password +
+                "</ORBPassword></Radio>");
             return new RadioConfig(xml);
         }
     }
@@ -97,12 +98,17 @@ namespace IXVALIN.Tests
         {
             using (HostStandIn host = new HostStandIn())
             {
-                Radio radio = new Radio(host.Config());
+                Radio radio = new Radio(host.Config(user: "ann", password: "secret"));
+                string info = "";
+                radio.Info += (s, e) => info += e.Data;
                 using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                 {
                     served.Start();
                     Assert.True(radio.Connect());
                     Assert.True(host.Received("set protocol rcs"));
+                    // the configured user logs in once connected, the password as its MD5
+                    Assert.True(host.Received("login ann 5ebe2294ecd0e0f08eab7690d2a6ee69"));
+                    Assert.True(HrdClient.WaitFor(() => info.Contains("Welcome ann"), 10000));
                     Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetFrequency() == "14074000" && radio.GetButton("NB") == "0", 10000));
                     Assert.Equal("Host Radio", radio.GetRadio());
                     Assert.Equal("LSB,USB,CW,AM,FM,DATA", radio.GetList("Mode"));
@@ -157,13 +163,17 @@ namespace IXVALIN.Tests
         }
 
         [Fact]
-        public void RCForbSpeaksUtf16WhenORBUnicodeIsSet()
+        public void RCForbSpeaksUtf16WhenORBUnicodeIsSetAndShowsARefusedLogin()
         {
             using (HostStandIn host = new HostStandIn())
             {
-                using (Radio radio = new Radio(host.Config(unicode: true)))
+                using (Radio radio = new Radio(host.Config(true, "ann", "wrong")))
                 {
+                    string error = "";
+                    radio.Error += (s, e) => error += e.Data;
                     radio.Connect();
+                    // a wrong password: the host refuses the login and the program shows it
+                    Assert.True(HrdClient.WaitFor(() => error.Contains("Login failed for ann"), 10000));
                     Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetFrequency() == "14074000", 10000));
                     Assert.True(radio.SetMessage("CW", "73 ÄÖ"));
                     Assert.True(host.Received("post::message::CW::73 ÄÖ"));
