@@ -1158,10 +1158,8 @@ namespace IXVALIN.Drivers.RohdeSchwarz
                         mult = "+";
                     }
 
-                    off = mult + off;
-
-                    // The sign and the digits of a string such as "-12" or "+05" are read apart.
-                    int offset = (mult == "-" ? -1 : 1) * Numeric.ToInt(off.Substring(1)) * 100 + 2900;
+                    // The sign follows the two digits: "12-" is -12, "05+" is +5.
+                    int offset = (mult == "-" ? -1 : 1) * Numeric.ToInt(off) * 100 + 2900;
 
                     if (RadioState.slider["BFO"] != offset.ToString())
                     {
