@@ -232,7 +232,7 @@ namespace IXVALIN
                     else if (RadioSetState.IsDirty)
                     {
                         List<string> al = RadioSetState.GetDirty();
-                        for (int i = 0; i < al.Count; i++)
+                        for (int i = 0; com != null && i < al.Count; i++)
                         {
                             if (al[i] == "frequency")
                             {
@@ -579,6 +579,7 @@ namespace IXVALIN
         {
             // Clearing this first ends the PollingThread loop on its next check.
             RadioState.isConnected = false;
+            if (pollRadio != null) pollRadio.Join();
             if (com != null)
             {
                 com.Send("RF\r\n");
@@ -617,9 +618,10 @@ namespace IXVALIN
             // stays true and this waits the full time.
             while (isPolling == true)
             {
-                // This gives up after 11 sleeps of 25 ms, about 275 ms, even if the poller is
-                // still busy. Callers must not assume polling is paused when this returns.
-                if (count > 10)
+                // This gives up after 11 sleeps of 25 ms, about 275 ms, only when no poll thread
+                // is running. While the poller is busy it keeps waiting.
+                Thread poller = pollRadio;
+                if (count > 10 && (poller == null || !poller.IsAlive))
                 {
                     return;
                 }
@@ -1676,17 +1678,16 @@ namespace IXVALIN
             // Dots also split fields, so "144.5" becomes two fields and shifts start, stop,
             // interval and mode.
             string[] ar = data.Split(new[] { ' ', '.' });
-            // At least four fields are needed. With fewer, only the final SG is sent and the text
-            // is logged.
-            if (ar.Length > 3) 
+            // At least four fields, with integer start, stop and interval, are needed. Otherwise
+            // only the final SG is sent and the text is logged.
+            if (ar.Length > 3 && IsInteger(ar[0]) && IsInteger(ar[1]) && IsInteger(ar[2])) 
             {
                 string StartFreq = ar[0];
                 string StopFreq = ar[1];
                 string Interval = ar[2];
                 string Mode = ar[3];
-                // Start, stop and interval must be integers, because Convert.ToInt32 throws
-                // FormatException otherwise and nothing here catches it. A start or stop above
-                // 2147483 wraps when multiplied by 1000.
+                // Start, stop and interval have been checked as integers above. A start or stop
+                // above 2147483 wraps when multiplied by 1000.
                 int sl = Convert.ToInt32(StartFreq);
                 sl = sl * 1000;
                 int su = Convert.ToInt32(StopFreq);
@@ -1716,6 +1717,12 @@ namespace IXVALIN
             RadioState.FlagInfo(data);
             // Polling is resumed here even though this method never stops it.
             StartPolling();
+        }
+
+        private static bool IsInteger(string s)
+        {
+            int n;
+            return int.TryParse(s, out n);
         }
 
 
