@@ -22,6 +22,7 @@ namespace IXVALIN.Drivers.Amp {
 
       if( disposing ) {
         // get rid of managed resources that call Dispose()
+        Disconnect();
       }
 
       _disposed = true;
