@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading;
 using System.IO.Ports;
 using System.IO.Pipes;
+using System.Globalization;
 
 namespace IXVALIN.Drivers.Amp
 {
@@ -17,17 +18,18 @@ namespace IXVALIN.Drivers.Amp
     {
         private bool _disposed = false;
         /// <summary>
-        /// Only clears isRunning. That ends both loops and stops the receive handler from reading.
-        /// The port is closed only by Disconnect.
+        /// Clears isRunning. That ends both loops and stops the receive handler from reading.
+        /// When disposing, Disconnect runs first and closes the port.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (!this._disposed)
             {
-                this.isRunning = false;
                 if (disposing)
                 {
+                    Disconnect();
                 }
+                this.isRunning = false;
                 _disposed = true;
             }
         }
@@ -278,12 +280,15 @@ namespace IXVALIN.Drivers.Amp
             try
             {
                 // Up to three AC probes. A reply containing "AMP", such as "AMPLIFIER IS OFF",
-                // identifies the amp. Without one, Connect returns false before the receive
-                // handler and polling start.
+                // identifies the amp. Without one, the port is closed and Connect returns false
+                // before the receive handler and polling start.
                 if (!this.com.SendAndRead("AC\r\n", 3, 200).Contains("AMP"))
                     if (!this.com.SendAndRead("AC\r\n", 3, 200).Contains("AMP"))
                         if (!this.com.SendAndRead("AC\r\n", 3, 200).Contains("AMP"))
+                        {
+                            this.com.Close();
                             return false;
+                        }
 
                 // These replies are read and dropped here, before the DataReceived handler is
                 // attached, so they never reach ProcessData.
@@ -773,7 +778,7 @@ namespace IXVALIN.Drivers.Amp
                         strVal = data.Split(new char[] { '=' }).Length > 1 ? data.Split(new char[] { '=' })[1].Trim() : "0";
                         strVal = strVal.Replace(" A", "");
                         double dblVal;
-                        if (double.TryParse(strVal, out dblVal))
+                        if (double.TryParse(strVal, NumberStyles.Float, CultureInfo.InvariantCulture, out dblVal))
                         {
                             // "IP = 2.440 A" becomes 2440 for the mA slider.
                             dblVal = dblVal * 1000;
