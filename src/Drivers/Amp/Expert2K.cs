@@ -25,6 +25,7 @@ namespace IXVALIN.Drivers.Amp
                 isRunning = false;
                 if (disposing)
                 {
+                    if (this.com != null && this.com.IsOpen) this.com.Close();
                 }
                 this._disposed = true;
             }
@@ -328,11 +329,13 @@ namespace IXVALIN.Drivers.Amp
             catch (System.TimeoutException)
             {
                 this.RadioState.FlagError("Timeout reading data. Old Firmware in Amplifier?");
+                this.com.Close();
                 return false;
             }
             catch (Exception ex)
             {
                 this.RadioState.FlagError("Exception: " + ex.Message);
+                this.com.Close();
                 return false;
             }
 
@@ -659,17 +662,17 @@ namespace IXVALIN.Drivers.Amp
                     }
 
                     string newWarn = (((parsed[18].Trim() != "N") && (parsed[18].Trim().Length > 0)) ? "WARN CODE: " + parsed[18] : "").Trim();
-                    if (this.RadioState.message["Fault"] != newWarn)
+                    if (this.RadioState.message["Fault"] != newWarn && (parsed[19].Trim() == "N" || parsed[19].Trim().Length == 0))
                     {
                         this.RadioState.message["Fault"] = newWarn;
                         this.RadioState.FlagDirtyMessage("Fault");
                         if (this.RadioState.message["Fault"].Length > 0) this.RadioState.FlagWarning("AMP WARNING: " + this.RadioState.message["Fault"]);
                     }
                     string newErr= (((parsed[19].Trim() != "N") && (parsed[19].Trim().Length > 0)) ? "ERR CODE: " + parsed[19] : "").Trim();
-                    // Fault is written twice per status line, first from field 18 and then from
-                    // field 19. When both carry a code, the error code is the one left in Fault.
+                    // Fault holds the error code from field 19 when there is one, else the warning
+                    // code from field 18. When both carry a code, the error code is the one left in Fault.
                     // "N" or a blank field counts as no code.
-                    if (this.RadioState.message["Fault"] != newErr)
+                    if (newErr.Length > 0 && this.RadioState.message["Fault"] != newErr)
                     {
                         this.RadioState.message["Fault"] = newErr;
                         this.RadioState.FlagDirtyMessage("Fault");
@@ -695,11 +698,11 @@ namespace IXVALIN.Drivers.Amp
         private bool SetFrequency(string data)
         {
             uint freqVal;
-            int freqBand = 0;
+            int freqBand = -1;
             string[] Bands = { "160", "80", "60", "40", "30", "20", "17", "15", "12", "10", "6", "4" };
             if (uint.TryParse(data, out freqVal))
             {
-                if (freqVal > 1800000 && freqVal < 2000000) freqBand = 0;
+                if (freqVal >= 1800000 && freqVal < 2000000) freqBand = 0;
                 else if (freqVal >= 3500000 && freqVal <= 4000000) freqBand = 1;
                 else if (freqVal >= 5300000 && freqVal <= 5450000) freqBand = 2;
                 else if (freqVal >= 7000000 && freqVal <= 7300000) freqBand = 3;
@@ -716,7 +719,8 @@ namespace IXVALIN.Drivers.Amp
                     // frame: 0x02 steps down and 0x03 steps up. Example: the amp reports band 5
                     // and the radio is at 7100000 Hz (index 3), so two 0x02 frames go out. This
                     // assumes status field 6 counts bands in the same order as Bands.
-                    if (freqBand < AmpBand)
+                    if (freqBand < 0) { }
+                    else if (freqBand < AmpBand)
                     {
                         int val = AmpBand - freqBand;
                         RadioState.FlagInfo("Setting Amp to " + Bands[freqBand] + " Meters");
