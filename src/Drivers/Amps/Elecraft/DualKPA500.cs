@@ -221,8 +221,7 @@ namespace IXVALIN.Drivers.Amps.Elecraft
                             }
                         }
                         // Cleared only after every dirty category has been copied; if an exception
-                        // is thrown partway, the flags stay set and the same changes are processed
-                        // again on the next pass.
+                        // is thrown partway, the remaining changes of that pass are dropped.
                         readAmp1.ClearDirty();
                     }
                     else if (readAmp2.IsDirty && readAmp2.isConnected)      // some readAmp2 state has changed, copy to readAg
@@ -311,6 +310,12 @@ namespace IXVALIN.Drivers.Amps.Elecraft
                 }
                 catch (Exception)
                 {
+                    // drop the pass that failed and give up a timeslice before trying again
+                    if (readAmp1.IsDirty && readAmp1.isConnected)
+                        readAmp1.ClearDirty();
+                    else if (readAmp2.IsDirty && readAmp2.isConnected)
+                        readAmp2.ClearDirty();
+                    Thread.Sleep(10);
                 }
             }
         }
