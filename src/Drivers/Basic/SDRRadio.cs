@@ -646,7 +646,7 @@ namespace IXVALIN.Drivers.Basic
                 case "4.5 kHz": UpFilter = "0"; LowFilter = "4500"; break; 
                 case "6.0 kHz": UpFilter = "0"; LowFilter = "6000"; break; 
                 case "7.0 kHz": UpFilter = "0"; LowFilter = "7000"; break; 
-                case "800 Hz": UpFilter = "100"; LowFilter = "600"; break; 
+                case "800 Hz": UpFilter = "100"; LowFilter = "900"; break; 
                 case "8.0 kHz": UpFilter = "0"; LowFilter = "8000"; break; 
                 case "100 kHz": UpFilter = "0"; LowFilter = "50000"; break; 
                 case "150 kHz": UpFilter = "0"; LowFilter = "75000"; break; 
