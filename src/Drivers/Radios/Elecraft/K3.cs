@@ -222,6 +222,7 @@ namespace IXVALIN.Drivers.Radios.Elecraft
             {
                 isRunning = true;
 
+                _com.DataReceived += _com_DataReceived;
                 InitDriverRadioState();
                 StartMonitoringForWriteRequests();
                 StartPolling();
@@ -300,7 +301,10 @@ namespace IXVALIN.Drivers.Radios.Elecraft
             try
             {
                 if (_com != null)
+                {
+                    _com.DataReceived -= _com_DataReceived;
                     _com.Close();
+                }
             }
             catch (Exception)
             {
@@ -393,13 +397,13 @@ namespace IXVALIN.Drivers.Radios.Elecraft
                         _com.Send("KY;");
                         break;
                     case 7:
-                        _com.Send("IF");
+                        _com.Send("IF;");
                         break;
                     case 8:
-                        _com.Send("IC");
+                        _com.Send("IC;");
                         break;
                     case 9:
-                        _com.Send("DS");
+                        _com.Send("DS;");
                         break;
                     case 10:
                         _com.Send("TQ;");
@@ -1235,7 +1239,7 @@ namespace IXVALIN.Drivers.Radios.Elecraft
                     // Clearing dataRecvd makes the polling thread wait for the reply to this
                     // command before sending its next poll.
                     dataRecvd = false;
-                    _com.Send("FA;");
+                    _com.Send("FA" + data.PadLeft(11, '0') + ";");
                 }
                 return true;
             }
@@ -1250,7 +1254,7 @@ namespace IXVALIN.Drivers.Radios.Elecraft
                 lock (_multiThreadLock)
                 {
                     dataRecvd = false;
-                    _com.Send("FB;");
+                    _com.Send("FB" + data.PadLeft(11, '0') + ";");
                 }
                 return true;
             }
