@@ -39,11 +39,11 @@ namespace IXVALIN.Drivers.Switch
 		{ 
 			if (!_disposed)
 			{
-				isRunning = false;  // stop backround threads
-				if (disposing)
+				if (disposing && RadioState.isConnected)
 				{
 					Disconnect();
 				}
+				isRunning = false;  // stop backround threads
 				_disposed = true;
 			}
 		}
@@ -301,6 +301,7 @@ namespace IXVALIN.Drivers.Switch
 			if (Model.Length < 4)
 			{
 			    RadioState.FlagError("Unable to determine model number");
+				Disconnect();
 				return false;
 			}
 
