@@ -36,11 +36,11 @@ namespace IXVALIN.Drivers.Switch
 		{ 
 			if (!_disposed)
 			{
-				isRunning = false;  // stop backround threads
-				if (disposing)
+				if (disposing && RadioState.isConnected)
 				{
 					Disconnect();
 				}
+				isRunning = false;  // stop backround threads
 				_disposed = true;
 			}
 		}
@@ -270,6 +270,7 @@ namespace IXVALIN.Drivers.Switch
 							{
 								com.RtsEnable = IsOn;
 								com.DtrEnable = false;
+								com.BreakState = false;
 								_breakState = false;
 								RadioState.FlagInfo("Set Switch RTS = " + IsOn.ToString());
 								// forcibly set the othe lines off (DTR or Break)
@@ -289,6 +290,7 @@ namespace IXVALIN.Drivers.Switch
 							{
 								com.DtrEnable = IsOn;
 								com.RtsEnable = false;
+								com.BreakState = false;
 								_breakState = false;
 								RadioState.FlagInfo("Set Switch DTR = " + IsOn.ToString());
 								// forcibly set the othe lines off (RTS or Break)
