@@ -40,11 +40,11 @@ namespace IXVALIN.Drivers.Switch
 		{ 
 			if (!_disposed)
 			{
-				isRunning = false;  // stop backround threads
-				if (disposing)
+				if (disposing && RadioState.isConnected)
 				{
 					Disconnect();
 				}
+				isRunning = false;  // stop backround threads
 				_disposed = true;
 			}
 		}
@@ -399,6 +399,7 @@ namespace IXVALIN.Drivers.Switch
 			if (Model.Length < 4 )
 			{
 			    RadioState.FlagError("Unable to connect to EDC USB Shack Controller.");
+				Disconnect();
 				return false;
 			}
 			
