@@ -41,12 +41,12 @@ namespace IXVALIN.Drivers.Switch
         {
             if (!this._disposed)
             {
-                // Clearing this ends the set-request loop, the polling loop and the receive loop.
-                isRunning = false;
-                if (disposing)
+                if (disposing && RadioState.isConnected)
                 {
                     this.Disconnect();
                 }
+                // Clearing this ends the set-request loop, the polling loop and the receive loop.
+                isRunning = false;
                 _disposed = true;
             }
         }
