@@ -61,11 +61,11 @@ namespace IXVALIN.Drivers.TenTec
             // _disposed makes repeated calls do nothing.
             if (!this._disposed)
             {
-                isRunning = false;
                 if (disposing)
                 {
                     Disconnect();
                 }
+                isRunning = false;
                 this._disposed = true;
             }
         }
@@ -755,7 +755,7 @@ namespace IXVALIN.Drivers.TenTec
                         default: db = 12; break;
                     }
                 }
-                if (Numeric.ToBool(RadioState.dropdown["Pre Level"]))
+                if (Numeric.ToBool(RadioState.button["Pre"]))
                 {
                     return (Numeric.ToInt(RadioState.slider["Line Out"]) - db).ToString();
                 }
@@ -1116,7 +1116,7 @@ namespace IXVALIN.Drivers.TenTec
                         // More than three counted timeout rounds replace the shown frequency with
                         // PWROFF and park the real one in tempFrequency. The next pass with a
                         // reply and no pending timeout restores it.
-                        if (powerOffCheck > 3)
+                        if (powerOffCheck > 3 && !powerOffDetected)
                         {
                             powerOffDetected = true;
                             tempFrequency = RadioState.frequency;
