@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace IXVALIN {
     public class Event {
@@ -28,13 +29,12 @@ namespace IXVALIN {
             get {
                 try {
                     if( Date.Length > 0 && Hour > -1 && Minute > -1 ) {
-                        // Parsing uses the current culture, so the mm/dd/yyyy Date may be read in
-                        // a different order on non-US settings. For example, 03/04/2024 may become
-                        // 3 April.
-                        return DateTime.Parse(Date + " " + Hour.ToString() + ":" + Minute.ToString() + ":00" );
+                        // Parsing uses the invariant culture, so the mm/dd/yyyy Date is read the same
+                        // way on every setting. For example, 03/04/2024 is always 4 March.
+                        return DateTime.Parse(Date + " " + Hour.ToString() + ":" + Minute.ToString() + ":00", CultureInfo.InvariantCulture );
                     }
                     else if( Hour > -1 && Minute > -1 ) {
-                        return DateTime.Parse(DateTime.Now.ToString("MM/dd/yyyy") + " " + Hour.ToString() + ":" + Minute.ToString() + ":00" );
+                        return DateTime.Parse(DateTime.Now.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) + " " + Hour.ToString() + ":" + Minute.ToString() + ":00", CultureInfo.InvariantCulture );
                     }
                     return DateTime.Now;
                 } catch(Exception) {
