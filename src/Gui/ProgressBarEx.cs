@@ -137,7 +137,8 @@ namespace IXVALIN.Gui
                             offsetOver = (int)((double)this.Width * (double)minOverload / Maximum);
                             // Once past overload, the warning segment is cut to end where the
                             // overload segment begins, so the two never overlap.
-                            rectWarn.Width = offsetOver - offsetWarn;
+                            if (rectWarn.Width > 0)
+                                rectWarn.Width = offsetOver - offsetWarn;
                             if (fillOnOverload)
                                 rectOver.Width = (int)(this.Width * ((double)this.Value / (double)this.Maximum));
                             else
