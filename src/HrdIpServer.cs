@@ -65,6 +65,7 @@ namespace IXVALIN
 
         private Dictionary<TcpClient, Thread> _clientThreads = new Dictionary<TcpClient, Thread>();
         private List<TcpClient> _clients = new List<TcpClient>();
+        private readonly object _clientsLock = new object();
         private char[] trimNewLines = { '\n', '\r', '\n' };
 
         public HrdIpServer(IRadio radio, EmulateVersion version)
@@ -200,7 +201,7 @@ namespace IXVALIN
                                 {
                                     clientThread = new Thread(new ParameterizedThreadStart(HandleTcpClientThread));
                                     clientThread.IsBackground = true;
-                                    _clientThreads.Add(client, clientThread);
+                                    lock (_clientsLock) _clientThreads.Add(client, clientThread);
                                     clientThread.Start(client);
                                 }
                                 else
@@ -237,28 +238,31 @@ namespace IXVALIN
 
         private void DropAllClients()
         {
-            // The loop runs backwards because DropClient removes the current entry from _clients.
-            for (int i = _clients.Count - 1; i >= 0; i--)
+            lock (_clientsLock)
             {
-                DropClient(_clients[i]);
-            }
+                // The loop runs backwards because DropClient removes the current entry from _clients.
+                for (int i = _clients.Count - 1; i >= 0; i--)
+                {
+                    DropClient(_clients[i]);
+                }
 
-            // Both collections are cleared after the loop so that no entries remain, even for
-            // clients that were missing from _clients.
-            _clientThreads.Clear();
-            _clients.Clear();
+                // Both collections are cleared after the loop so that no entries remain, even for
+                // clients that were missing from _clients.
+                _clientThreads.Clear();
+                _clients.Clear();
+            }
         }
         private void DropClient(TcpClient client)
         {
             try
             {
-                if (_clients.Contains(client)) _clients.Remove(client);
+                lock (_clientsLock) if (_clients.Contains(client)) _clients.Remove(client);
             }
             catch (Exception e) { OnError("Unable to remove TcpClient thread from dictionary. " + e.Message); }
 
             try
             {
-                if (_clientThreads.ContainsKey(client)) _clientThreads.Remove(client);
+                lock (_clientsLock) if (_clientThreads.ContainsKey(client)) _clientThreads.Remove(client);
             }
             catch (Exception e) { OnError("Unable to remove TcpClient thread from dictionary. " + e.Message); }
 
@@ -274,7 +278,7 @@ namespace IXVALIN
 
             // Add to active pool
 
-            _clients.Add(client);
+            lock (_clientsLock) _clients.Add(client);
             OnUserIn(client);
 
             // Create a client instance
@@ -364,10 +368,10 @@ namespace IXVALIN
             // checks make this harmless if DropAllClients has already done it.
             OnUserOut(client);
 
-            try { if (_clients.Contains(client)) _clients.Remove(client); }
+            try { lock (_clientsLock) if (_clients.Contains(client)) _clients.Remove(client); }
             catch (Exception e) { OnError("Unable to remove client thread from dictionary. " + e.Message); }
 
-            try { if (_clientThreads.ContainsKey(client)) _clientThreads.Remove(client); }
+            try { lock (_clientsLock) if (_clientThreads.ContainsKey(client)) _clientThreads.Remove(client); }
             catch (Exception e) { OnError("Unable to remove client thread from dictionary. " + e.Message); }
 
             try { if (client != null) client.Close(); }
