@@ -397,9 +397,10 @@ namespace IXVALIN {
         }
 
         private void SetButnPWR(bool data) {
-            // All power changes are serialized on _powerLock. Every way out must call
-            // Monitor.Exit, including the early return after a failed power-on.
+            // All power changes are serialized on _powerLock. The finally block calls
+            // Monitor.Exit on every way out, including the early return after a failed power-on.
             Monitor.Enter(_powerLock);
+            try {
             if (RadioState.button.ContainsKey("PWR")) {
                 if (data == true && RadioState.button["PWR"] == "0") {              // Turn Radio On
                     // Remove Event thread while turning on or else reads/writes will conflict in Com reader.
@@ -427,7 +428,6 @@ namespace IXVALIN {
                         RadioState.FlagDirtyMessage("Faults");
                         TimerFault.Change(FaultTime, FaultTime);
 
-                        Monitor.Exit(_powerLock);
                         return;
                     }
 
@@ -479,7 +479,9 @@ namespace IXVALIN {
                     TimerFault.Change(FaultTime, FaultTime);
                 }
             }
-            Monitor.Exit(_powerLock);
+            } finally {
+                Monitor.Exit(_powerLock);
+            }
         }
 
         private bool TurnOnRadio(bool SurpressMessage = true) {
