@@ -441,6 +441,11 @@ namespace IXVALIN
                                 RadioState.FlagDirtyButton("Split");
                             }
                         }
+                        else if (RadioState.button["Split"] != "0")
+                        {
+                            RadioState.button["Split"] = "0";
+                            RadioState.FlagDirtyButton("Split");
+                        }
                         // Toggle A/B to show which VFO is receiving.
                         if (RadioState.button.ContainsKey("A / B") && RadioState.button["A / B"] != _currFR)
                         {
@@ -475,6 +480,11 @@ namespace IXVALIN
                                 RadioState.button["Split"] = "1";
                                 RadioState.FlagDirtyButton("Split");
                             }
+                        }
+                        else if (RadioState.button["Split"] != "0")
+                        {
+                            RadioState.button["Split"] = "0";
+                            RadioState.FlagDirtyButton("Split");
                         }
                         // Toggle A/B to show which VFO is receiving.
                         if (RadioState.button.ContainsKey("A / B") && RadioState.button["A / B"] != _currFR)
