@@ -94,9 +94,12 @@ namespace IXVALIN
             else
             {
                 // After the prefix, the first digit is skipped and the next three are kept, so
-                // "AG0120;" gives "120". The length check above keeps Substring(1, 3) in range for
-                // the shortest replies that reach this point.
-                data = data.TrimStart('A').TrimStart('G').TrimEnd(';').Substring(1, 3);
+                // "AG0120;" gives "120". A body shorter than four characters is rejected so that
+                // Substring(1, 3) stays in range.
+                data = data.TrimStart('A').TrimStart('G').TrimEnd(';');
+                if (data.Length < 4)
+                    return false;
+                data = data.Substring(1, 3);
                 if (data.Length == 0) data = "0";
                 if (IsNumeric(data))
                 {
