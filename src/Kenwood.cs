@@ -442,6 +442,8 @@ namespace IXVALIN
                         }
                         break;
                     default:
+                        try { if (com.IsOpen) com.Close(); }
+                        catch (Exception) { }
                         return false;
                 }
             }
