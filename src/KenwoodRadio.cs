@@ -75,8 +75,8 @@ namespace IXVALIN
                 if (_isManualTuning)
                 {
                     // swr keeps its initial 0 when the reading went through the high-SWR branch,
-                    // so only scaled readings can refresh _lastHighSwr.
-                    if (swr > 1.7) _lastHighSwr = DateTime.Now;
+                    // so such readings refresh _lastHighSwr through the raw reading instead.
+                    if (swr > 1.7 || result > txmeterMax * 0.7) _lastHighSwr = DateTime.Now;
                     else if (DateTime.Now - _lastHighSwr > TimeSpan.FromSeconds(3))
                     {
                         // This turns off tune-transmit and clears both the TXt and M-Tune buttons,
@@ -98,9 +98,9 @@ namespace IXVALIN
             }
             else if (data[0] == '2' && RadioState.dropdown["Tx Meter"] == "Comp")
             {
-                // Full scale maps to 20. For example, with txmeterMax 30 the gain is 1.5, so a
-                // reading of 10 shows "Comp : 15dB".
-                double CompGain = txmeterMax / 20.0;
+                // Full scale maps to 20. For example, with txmeterMax 30 the gain is 20/30, so a
+                // reading of 15 shows "Comp : 10dB".
+                double CompGain = 20.0 / txmeterMax;
                 answer = "Comp : " + Math.Round(result * CompGain).ToString() + "dB," + result.ToString() + "," + Math.Round(txmeterMax).ToString();
                 return true;
             }
