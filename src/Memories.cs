@@ -49,7 +49,7 @@ namespace IXVALIN
             db = new Database();
             db.Error += new EventHandler(db_Error);
             if (!db.Load("Database.db"))
-                OnError("Unable to open database.");
+                throw new InvalidOperationException("Unable to open database.");
         }
 
         private void db_Error(object sender, EventArgs e)
