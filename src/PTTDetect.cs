@@ -75,7 +75,10 @@ namespace IXVALIN
                     _port.Open();
             }
             catch (Exception e1)
-            { }
+            {
+                _lastException = e1;
+                return false;
+            }
 
             if (!eventsAttached)
             {
