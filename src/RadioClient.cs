@@ -987,6 +987,7 @@ namespace IXVALIN
         /// </summary>
         private void RecvDataThread()
         {
+            TcpClient ownClient = _client;
             IPEndPoint ipEndPoint = GetIPEndPointFromTcpClient(_client);
             MemoryStream msAppBuilder = new MemoryStream();
             Boolean bLoop = true;
@@ -1094,8 +1095,11 @@ namespace IXVALIN
                     }// end of bloop
                 }// end of running loop
             }
-            OnFatalError("Connection Lost...");
-            Disconnect();
+            if (isRunning && _client != null && ReferenceEquals(_client, ownClient))
+            {
+                OnFatalError("Connection Lost...");
+                Disconnect();
+            }
         }// end of thread
 
         /// <summary>
@@ -1345,7 +1349,8 @@ namespace IXVALIN
                 }
                 else if (data.StartsWith("post::user_in::"))
                 {
-                    if (_username != null && data.Substring("post::user_in::".Length).EndsWith(_username))
+                    String userIn = data.Substring("post::user_in::".Length);
+                    if (_username != null && userIn.EndsWith(_username) && (userIn.Length == _username.Length || userIn[userIn.Length - _username.Length - 1] == ')'))
                     {
                         if (data.Substring("post::user_in::".Length).StartsWith("(A)"))
                         {
