@@ -142,9 +142,8 @@ namespace IXVALIN
 
 
         /// <summary>
-        /// True only when CW or PTT is enabled, one of them targets the radio's own port (or the
-        /// port named "CAT"), and either pin is "RTS". The pin test ignores which feature owns the
-        /// matching port, so CW on the CAT port with PTT on RTS elsewhere still gives true.
+        /// True only when CW or PTT is enabled and a feature that targets the radio's own port (or
+        /// the port named "CAT") uses the "RTS" pin. A feature on another port is not counted.
         /// </summary>
         public bool IsRTSpinUsedForCWorPTTonRadioComPort
         {
@@ -154,10 +153,10 @@ namespace IXVALIN
                 {
                     // When both ports are unset, GetValue returns "" for each. With an unset
                     // SerialPort this comparison is then true.
-                    if ((SerialPort == SerialCWPort) || (SerialPort == SerialPTTPort))
-                        return (SerialCWPin == "RTS" || SerialPTTPin == "RTS");
-                    if ((SerialCWPort == "CAT") || (SerialPTTPort == "CAT"))
-                        return (SerialCWPin == "RTS" || SerialPTTPin == "RTS");
+                    if (((SerialPort == SerialCWPort) || (SerialCWPort == "CAT")) && (SerialCWPin == "RTS"))
+                        return true;
+                    if (((SerialPort == SerialPTTPort) || (SerialPTTPort == "CAT")) && (SerialPTTPin == "RTS"))
+                        return true;
                 }
                 return false;
             }
@@ -172,10 +171,10 @@ namespace IXVALIN
             {
                 if (SerialCW || SerialPTT)
                 {
-                    if ((SerialPort == SerialCWPort) || (SerialPort == SerialPTTPort))
-                        return (SerialCWPin == "DTR" || SerialPTTPin == "DTR");
-                    if ((SerialCWPort == "CAT") || (SerialPTTPort == "CAT"))
-                        return (SerialCWPin == "DTR" || SerialPTTPin == "DTR");
+                    if (((SerialPort == SerialCWPort) || (SerialCWPort == "CAT")) && (SerialCWPin == "DTR"))
+                        return true;
+                    if (((SerialPort == SerialPTTPort) || (SerialPTTPort == "CAT")) && (SerialPTTPin == "DTR"))
+                        return true;
                 }
                 return false;
             }
