@@ -412,12 +412,11 @@ namespace IXVALIN
         public bool HasDropdown(string Name) { return dropdown.ContainsKey(Name); }
         public bool HasDropdownList(string Name) { return list.ContainsKey(Name); }
         /// <summary>
-        /// The presence test uses dropdown but reads list, so indexing throws KeyNotFoundException
-        /// when a dropdown has no list entry.
+        /// Returns false when the dropdown or its list entry is missing.
         /// </summary>
         public bool HasDropdownItem(string Dropdown, string Name)
         {
-            if (HasDropdown(Dropdown))
+            if (HasDropdown(Dropdown) && HasDropdownList(Dropdown))
                 return CommaSeparatedValues.Contains(list[Dropdown], Name);
             return false;
         }
@@ -461,7 +460,7 @@ namespace IXVALIN
                 if (Value.Split(' ').Length <= 1) return Numeric.ToInt(Value);
 
                 // Not a number with label return as is
-                if (!Value.ToLower().Contains(label.ToLower())) return Numeric.ToInt(Value);
+                if (label.Length == 0 || !Value.ToLower().Contains(label.ToLower())) return Numeric.ToInt(Value);
 
                 // Convert.ToInt32 on a double rounds to the nearest even integer at .5, so 2.5
                 // becomes 2.
