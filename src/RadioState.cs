@@ -355,13 +355,13 @@ namespace IXVALIN
             }
 
             if (this.bugs.Length > 0)
-                this.FlagDirtyBug(this.bugs);
+                this.FlagDirty("bug");
 
             if (this.faults.Length > 0)
-                this.FlagDirtyFault(this.faults);
+                this.FlagDirty("fault");
 
             if (this.info.Length > 0)
-                this.FlagDirtyInfo(this.info);
+                this.FlagDirty("info");
 
             if (extendedData) {
                 if (this.buttons.Length > 0)
