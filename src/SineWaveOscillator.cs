@@ -26,13 +26,16 @@ namespace IXVALIN
             // DirectSound gets full scale and WaveOut half scale, 32767 versus 16384.
             short amplitude = UseDirectSound ? System.Convert.ToInt16(32767) : System.Convert.ToInt16(16384);
 
-            // Only the first call creates the thread; later calls while it is alive just retune
-            // the running oscillator.
+            // Only the first call creates the thread; later calls while it runs just retune
+            // the running oscillator. A thread that is stopping is waited for first.
+            Thread previousThread = _playbackThread;
+            if (previousThread != null && !isRunning)
+                previousThread.Join();
             if (_playbackThread == null)
             {
+                isRunning = true;
                 _playbackThread = new Thread(() =>
                 {
-                    isRunning = true;
                     // Creating and disposing the device can throw where there is no Windows audio;
                     // that ends this thread, not the process.
                     try
@@ -206,7 +209,11 @@ namespace IXVALIN
                         // 1 so the next start is not left muted.
                         System.Threading.Thread.Sleep(LowLatencySideTone?80:120);
                         
-                        waveOut.Volume = 1.0f;
+                        lock (waveOutLock)
+                        {
+                            if (waveOut != null)
+                                waveOut.Volume = 1.0f;
+                        }
                     }
                 }
             }
