@@ -377,7 +377,7 @@ namespace IXVALIN
 					#region Detect radio without Handshaking but with RTS on
 					case 2:
 						// Also try with the RTS set on even though handshaking is turned off.
-						com.RtsEnable = true;
+						if (!this.RadioConfig.IsRTSpinUsedForCWorPTTonRadioComPort) com.RtsEnable = true;
 						com.Handshake = Handshake.None;
 						System.Threading.Thread.Sleep(100);
 						if (!AttemptConnectionToRadio())
@@ -397,15 +397,16 @@ namespace IXVALIN
 						}
 						break;
 					#endregion
-					// Attempt 3 means all three setups failed. The port is left open.
+					// Attempt 3 means all three setups failed. The port is closed.
 					default:
 						//All 3 options failed, cancel.
+						com.Close();
 						return false;
 				}
 			}
 			RadioState.FlagInfo("Connected " + (com.Handshake == Handshake.RequestToSend ? "using handshaking" : "without handshaking") + ".");
 			// Now detect what type of radio this actually is.
-			if (!DetectRadioModel()) return false;
+			if (!DetectRadioModel()) { com.Close(); return false; }
 
 			InitDriverFeatures();
 			System.Threading.Thread.Sleep(100);
@@ -2681,7 +2682,7 @@ namespace IXVALIN
 				else
 				{
 					result = "0";
-					return false;
+					return true;
 				}
 			}
 			catch
@@ -3015,6 +3016,13 @@ namespace IXVALIN
 					{
 						TxError = true;
 						myComSend("RX;");
+						RadioState.button["TX"] = "0";
+						RadioState.FlagDirtyButton("TX");
+						if (RadioState.button.ContainsKey("TXd") && RadioState.button["TXd"] != "0")
+						{
+							RadioState.button["TXd"] = "0";
+							RadioState.FlagDirtyButton("TXd");
+						}
 						FreqDisplayError = "HIGHSWR";
 						RadioState.FlagDirty("frequency");
 						RadioState.message["Faults"] = "HIGH SWR";
@@ -4556,6 +4564,7 @@ namespace IXVALIN
 								RadioState.message["Elements"] = CWKeying.TranslateCW(toSend.TrimEnd(' ')) + " " + (str.EndsWith(" ")?" ":"");
 								RadioState.FlagDirtyMessage("Elements");
 
+								_kyEmpty = false;
 								myComSend("KY " + toSend + ";");
 							}
 							else
