@@ -252,6 +252,8 @@ namespace IXVALIN
             // the caller still copies it into RadioState.
             if (System.Threading.Monitor.TryEnter(_sendPollLock, 2000))
             {
+                try
+                {
                 switch (Name)
                 {
                     case "TX":
@@ -399,10 +401,12 @@ namespace IXVALIN
                         RadioState.FlagWarning("Invalid button (" + Name + ") ignored by radio driver.");
                         break;
                 } //select Name
-                // Exit only runs when nothing in the switch throws. The loop's catch swallows the
-                // exception, so this path depends on the button setters not throwing while the
-                // lock is held.
-                System.Threading.Monitor.Exit(_sendPollLock);
+                } //try
+                finally
+                {
+                    // Exit runs even when a button setter throws, so the lock is always released.
+                    System.Threading.Monitor.Exit(_sendPollLock);
+                } //finally
             } //if lock
         } //SetButton
 
