@@ -944,7 +944,7 @@ namespace IXVALIN
                 meter = "SWR " + swr + " to 1," + raw + ",255";
                 // While M-Tune is on, each reading above 1.7 restarts a 3 s window. Once SWR has
                 // stayed at or below 1.7 for 3 s, tuning stops and the display shows "TUNED".
-                if (RadioState.button["M-Tune"] == "1")
+                if (RadioState.button.ContainsKey("M-Tune") && RadioState.button["M-Tune"] == "1")
                 {
                     if (swr > 1.7)
                     {
