@@ -133,10 +133,9 @@ namespace IXVALIN
                                 com.Send("EX0103121;");
                                 break;
 
-                            // Only "AM" is listed here, while the restore side also accepts
-                            // "AM-N". In AM-N a mute goes through the default entry and the
-                            // restore goes through the AM entry.
+                            // "AM" and "AM-N" share this entry, matching the restore side.
                             case "AM":
+                            case "AM-N":
                                 com.Send("EX0102131;");
                                 com.Send("EX0102121;");
                                 break;
