@@ -755,6 +755,7 @@ namespace IXVALIN
                     RadioState.range["Notch"] = "1,4000,D1000 kHz";
                     RadioState.range["Notch(s)"] = "1,4000,D1000 kHz";
                     RadioState.range["NB Level"] = "0,255,0";
+                    RadioState.range["NB(s) Level"] = "0,255,0";
                     RadioState.range["DNR Level"] = "1,15,0";
                     RadioState.range["DNR(s) Level"] = "1,15,0";
                     RadioState.range["AF Gain"] = "0,255,0";
@@ -1017,10 +1018,10 @@ namespace IXVALIN
                 SidebandFilterIndexToFreq.Add("07", "1500"); // LSB/USB
                 SidebandFilterIndexToFreq.Add("08", "1650"); // LSB/USB
                 SidebandFilterIndexToFreq.Add("09", "1800"); // LSB/USB
-                SidebandFilterIndexToFreq.Add("10", "1900"); // LSB/USB
-                SidebandFilterIndexToFreq.Add("11", "1950"); // LSB/USB
-                SidebandFilterIndexToFreq.Add("12", "2100"); // LSB/USB
-                SidebandFilterIndexToFreq.Add("13", "2200"); // LSB/USB
+                SidebandFilterIndexToFreq.Add("10", "1950"); // LSB/USB
+                SidebandFilterIndexToFreq.Add("11", "2100"); // LSB/USB
+                SidebandFilterIndexToFreq.Add("12", "2200"); // LSB/USB
+                SidebandFilterIndexToFreq.Add("13", "2300"); // LSB/USB
                 SidebandFilterIndexToFreq.Add("14", "2400"); // LSB/USB
                 SidebandFilterIndexToFreq.Add("15", "2500"); // LSB/USB
                 SidebandFilterIndexToFreq.Add("16", "2600"); // LSB/USB
