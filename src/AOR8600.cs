@@ -128,7 +128,7 @@ namespace IXVALIN
                     else if (RadioSetState.IsDirty)
                     {
                         List<string> dirty = RadioSetState.GetDirty();
-                        for (int i = 0; i < dirty.Count; i++)
+                        for (int i = 0; com != null && i < dirty.Count; i++)
                         {
                             if (dirty[i] == "frequency")
                             {
