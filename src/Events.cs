@@ -53,7 +53,7 @@ namespace IXVALIN
 			// The notifier starts only when the database opened, because it queries the events
 			// table at once.
 			if (!db.Load("Database.db"))
-				OnError("Unable to open database.");
+				throw new InvalidOperationException("Unable to open database.");
 			else if (StartEventNotifier)
 				StartEventThread();
 		}
