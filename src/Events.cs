@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Data;
 using System.Collections.Generic;
+using System.Globalization;
 namespace IXVALIN
 {
 	public class Events
@@ -202,7 +203,7 @@ namespace IXVALIN
 								_lg.MemID = Convert.ToInt32(_val);
 								break;
 							case 2://_date 
-								_lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
+								_lg.Date = DateTime.Parse(_val, CultureInfo.InvariantCulture).ToString("MM/dd/yyyy");
 								break;
 							case 3://_hour 
 								_lg.Hour = Convert.ToInt32(_val);
@@ -305,7 +306,7 @@ namespace IXVALIN
 							_lg.MemID = Convert.ToInt32(_val);
 							break;
 						case 2://_date 
-							if (_val.Length > 0) _lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
+							if (_val.Length > 0) _lg.Date = DateTime.Parse(_val, CultureInfo.InvariantCulture).ToString("MM/dd/yyyy");
 							break;
 						case 3://_hour 
 							_lg.Hour = Convert.ToInt32(_val);
@@ -375,7 +376,7 @@ namespace IXVALIN
 							_lg.MemID = Convert.ToInt32(_val);
 							break;
 						case 2://_date 
-							if (_val.Length > 0) _lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
+							if (_val.Length > 0) _lg.Date = DateTime.Parse(_val, CultureInfo.InvariantCulture).ToString("MM/dd/yyyy");
 							break;
 						case 3://_hour 
 							_lg.Hour = Convert.ToInt32(_val);
@@ -441,7 +442,7 @@ namespace IXVALIN
 							_lg.MemID = Convert.ToInt32(_val);
 							break;
 						case 2://_date 
-							if (_val.Length > 0) _lg.Date = DateTime.Parse(_val).ToString("MM/dd/yyyy");
+							if (_val.Length > 0) _lg.Date = DateTime.Parse(_val, CultureInfo.InvariantCulture).ToString("MM/dd/yyyy");
 							break;
 						case 3://_hour 
 							_lg.Hour = Convert.ToInt32(_val);
