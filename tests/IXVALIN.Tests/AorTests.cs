@@ -60,6 +60,11 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetButton("Scan", "0"));
                     Assert.True(device.Received("CMD vfo"));
                     Assert.True(device.Received("CMD frequency 468800000"));
+                    // a search range whose step is no whole number is not sent, and the next one is
+                    Assert.True(radio.SetMessage("Freq Scan", "144 146 12,5 1"));
+                    Assert.True(HrdClient.WaitFor(() => !radio.RadioSetState.IsDirty));
+                    Assert.True(radio.SetMessage("Freq Scan", "144 146 25 1"));
+                    Assert.True(device.Received("CMD search range 144000000-146000000 step 25000"));
                 }
             }
         }
