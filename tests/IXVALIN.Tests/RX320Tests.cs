@@ -53,6 +53,10 @@ namespace IXVALIN.Tests
                         Assert.True(HrdClient.WaitFor(() => !radio.RadioSetState.IsDirty));
                         Assert.True(radio.SetSlider("Speaker", "50"));
                         Assert.True(device.Received("CMD speaker 32"));
+                        Assert.True(HrdClient.WaitFor(() => !radio.RadioSetState.IsDirty));
+                        // Pre lifts the line out by 12 %, which is not saved
+                        Assert.True(radio.SetButton("Pre", "1"));
+                        Assert.True(device.Received("CMD line-out 8"));
                         // the S-meter is polled with "X"
                         Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S8,108,255", 10000));
                         device.Control("signal 1100");
@@ -61,6 +65,7 @@ namespace IXVALIN.Tests
                 }
                 // and saves it for the next start
                 Assert.StartsWith("3650000,LSB,Medium,1800,", File.ReadAllText("rx320_state.data"));
+                Assert.EndsWith(",100,50", File.ReadAllText("rx320_state.data"));
             }
             finally
             {
