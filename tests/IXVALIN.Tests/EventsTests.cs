@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -119,6 +120,21 @@ namespace IXVALIN.Tests
             Assert.Empty(events.GetEventsArray());
             Assert.Empty(events.GetEventsTable(day).Rows);
             Assert.False(events.Clear());
+        }
+
+        [Fact]
+        public void EventDatesAreReadMonthFirstUnderADayFirstCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                int mem = StoreMemory(7074000, "USB");
+                Assert.True(new Event { Name = "once", MemID = mem, Type = EventType.Single, Date = "03/14/2024", Hour = 8, Minute = 0 }.ToDB(db));
+                Event once = new Events(db, false).GetEventsArrayByDay(new DateTime(2024, 3, 14)).Single();
+                Assert.Equal(new DateTime(2024, 3, 14, 8, 0, 0), once.DateTime);
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]
