@@ -22,11 +22,11 @@ namespace IXVALIN.Drivers.Switch
         {
             if (!this._disposed)
             {
-                isRunning = false;
-                if (disposing)
+                if (disposing && RadioState.isConnected)
                 {
                     this.Disconnect();
                 }
+                isRunning = false;
                 _disposed = true;
             }
         }

@@ -31,11 +31,11 @@ namespace IXVALIN.Drivers.Switch
         {
             if (!this._disposed)
             {
-                isRunning = false;
-                if (disposing)
+                if (disposing && RadioState.isConnected)
                 {
                     this.Disconnect();
                 }
+                isRunning = false;
 
                 this._disposed = true;
             }

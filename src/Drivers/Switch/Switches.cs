@@ -31,13 +31,12 @@ namespace IXVALIN.Drivers.Switch
         {
             if (!_disposed)
             {
-                isRunning = false;
-
-                if (disposing)
+                if (disposing && RadioState.isConnected)
                 {
                     // Dispose of the serial port
                     Disconnect();
                 }
+                isRunning = false;
 
                 _disposed = true;
             }
@@ -443,13 +442,12 @@ namespace IXVALIN.Drivers.Switch
         {
             if (!_disposed)
             {
-                isRunning = false;
-
-                if (disposing)
+                if (disposing && RadioState.isConnected)
                 {
                     // Dispose of the serial port
                     Disconnect();
                 }
+                isRunning = false;
 
                 _disposed = true;
             }
@@ -885,13 +883,12 @@ namespace IXVALIN.Drivers.Switch
         {
             if (!_disposed)
             {
-                isRunning = false;
-
-                if (disposing)
+                if (disposing && RadioState.isConnected)
                 {
                     // Dispose of the serial port
                     Disconnect();
                 }
+                isRunning = false;
 
                 _disposed = true;
             }
