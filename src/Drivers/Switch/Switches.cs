@@ -704,6 +704,7 @@ namespace IXVALIN.Drivers.Switch
             if (attempt >= 10) // never got the two bytes able to read so abort
             {
                 RadioState.FlagError("Unable to read Denkovi switch. Not Connected.");
+                Disconnect();
                 return false;
             }
             
