@@ -65,6 +65,21 @@ namespace IXVALIN.Tests
         }
 
         [Fact]
+        public void Adr2200DisposedWhileConnectedClosesItsPort()
+        {
+            using (StandIn standIn = new StandIn("switches.py", "adr2200"))
+            {
+                XmlDocument xml = new XmlDocument();
+                xml.LoadXml("<Radio><SerialPort>" + standIn.Port + "</SerialPort><SerialRate>9600</SerialRate></Radio>");
+                RadioData state = new RadioData(), set = new RadioData { connect = true };
+                Drivers.Switch.ADR2200 driver = new Drivers.Switch.ADR2200(new RadioConfig(xml), state, set, false);
+                Assert.True(HrdClient.WaitFor(() => state.isConnected, 10000));
+                driver.Dispose();
+                Assert.False(state.isConnected);
+            }
+        }
+
+        [Fact]
         public void ComSwitchSelectsOneLineOfThreeUnderItsNames()
         {
             Run(Radio.Type.COMSWITCH3, "comswitch", "Yagi,Dipole,Loop", (device, client) =>
