@@ -121,6 +121,8 @@ namespace IXVALIN.Tests
                 Assert.True(HrdClient.WaitFor(() => off == 1));
                 Assert.Equal(1, on);
                 detect.Stop();
+                // a port that can't be opened is reported
+                Assert.False(new PTTDetect(new ComPort(device.Port + "x"), PTTDetect.PTTPin.DSR).Start());
             }
         }
 
