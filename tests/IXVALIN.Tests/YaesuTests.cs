@@ -298,6 +298,23 @@ namespace IXVALIN.Tests
         }
 
         [Fact]
+        public void Ft101MutesAndRestoresTheAmMenuInAmN()
+        {
+            using (StandIn device = new StandIn("yaesu.py", "0681"))
+            {
+                using (Radio radio = Connect(device))
+                {
+                    Assert.True(radio.SetDropdown("Mode", "AM-N"));
+                    Assert.True(Wait(() => radio.GetDropdown("Mode") == "AM-N"));
+                    Assert.True(radio.SetButton("TXd", "1"));
+                    Assert.True(device.Received("RX EX0102131;"));
+                    Assert.True(radio.SetButton("TXd", "0"));
+                    Assert.True(device.Received("RX EX0102130;"));
+                }
+            }
+        }
+
+        [Fact]
         public void DisposeClosesThePort()
         {
             using (StandIn device = new StandIn("yaesu.py", "0570"))
