@@ -230,6 +230,7 @@ namespace IXVALIN.Tests
         [Theory]
         [InlineData("0570", "", "IF-Shift=1250,Contr Lvl=35,Contr Freq=800,BK-IN Dly=15,Fltr Width=2800")]
         [InlineData("0681", "CW-U", "IF-Shift=900,Contr Lvl=45,BK-IN Dly=100,Fltr Width=500,APF Freq=250")]
+        [InlineData("0681", "", "Fltr Width=2300")]
         [InlineData("0650", "", "IF-Shift=1500,Fltr Width=2800")]
         [InlineData("0241", "", "Contr Lvl=18")]
         [InlineData("0251", "", "Contr Lvl=35,Fltr Width=16")]
