@@ -314,6 +314,7 @@ namespace IXVALIN.Drivers.Amps.Elecraft
                 //set connecting state
                 this.readState.connecting = false;
                 this.readState.isConnected = false;
+                this._com.Close();
                 return false;
             }
         }
