@@ -517,7 +517,10 @@ namespace IXVALIN.Drivers.Amps.Elecraft
             }
 
             else
+            {
+                _com.Close();
                 return false;
+            }
         }
 
 
