@@ -279,7 +279,7 @@ namespace IXVALIN.Drivers.Tuners.Elecraft
                 return false;
             }
 
-            // The port is left open even when the tuner does not identify itself.
+            // The port is closed again when the tuner does not identify itself.
             if (CheckCommunication())
             {
                 ParseFirmwareVer(_com.SendAndReadTo("RV;", ";", responseWaitTimeout));
@@ -314,6 +314,7 @@ namespace IXVALIN.Drivers.Tuners.Elecraft
             else
             {
                 readState.connecting = false;
+                _com.Close();
             }
 
             return false;
