@@ -82,6 +82,9 @@ namespace IXVALIN.Tests
                 Assert.True(HrdClient.WaitFor(() => radio.GetMessage("Fault") == "ERR CODE: 5"));
                 device.Control("error N");
                 Assert.True(HrdClient.WaitFor(() => radio.GetMessage("Fault") == ""));
+                // a warning with no error code stays in Fault from one poll to the next
+                device.Control("warn 3");
+                Assert.True(HrdClient.WaitFor(() => radio.GetMessage("Fault") == "WARN CODE: 3"));
             });
         }
 
@@ -92,6 +95,10 @@ namespace IXVALIN.Tests
             {
                 // the stand-in starts on 20 m (band 5): 40 m is two band-down frames away
                 Assert.True(HrdClient.WaitFor(() => radio.GetSlider("Voltage") == "490"));
+                // 12 MHz is in no band of the amplifier: it stays where it is
+                Assert.True(radio.SetFrequency("12000000"));
+                Assert.True(HrdClient.WaitFor(() => !radio.RadioSetState.IsDirty));
+                Assert.False(device.Received("SET band", 500));
                 Assert.True(radio.SetFrequency("7100000"));
                 Assert.True(device.Received("SET band 3"));
                 Assert.Equal(2, device.Lines.FindAll(l => l == "RX 55 55 55 01 02 02").Count);
