@@ -419,8 +419,9 @@ namespace IXVALIN
                         }
                         break;
                     case 2:
-                        // This step drives RTS high regardless of the configured SerialRTS value.
-                        com.RtsEnable = true;
+                        // This step drives RTS high regardless of the configured SerialRTS value,
+                        // unless RTS keys CW/PTT.
+                        if (!RadioConfig.IsRTSpinUsedForCWorPTTonRadioComPort) com.RtsEnable = true;
                         com.Handshake = Handshake.None;
                         Thread.Sleep(100);
                         if (!AttemptConnectionToRadio())
