@@ -2478,7 +2478,9 @@ namespace IXVALIN
 				return false;
 			}
 			// "AG0128" gives "128"; the receiver digit is skipped.
-			data = data.TrimStart('A').TrimStart('G').TrimEnd(';').Substring(1, 3);
+			data = data.TrimStart('A').TrimStart('G').TrimEnd(';');
+			if (data.Length < 4) return false;
+			data = data.Substring(1, 3);
 			if (data.Length == 0)
 				data = "0";
 			if (Numeric.IsNumeric(data))
