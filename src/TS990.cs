@@ -3042,9 +3042,9 @@ namespace IXVALIN
 			}
 			else if (data[2] == '3' && RadioState.dropdown["Tx Meter"] == "Comp")
 			{
-				// Compression uses txmeterMax / 20 per raw step: 3.5 with the default 70, so raw 4
-				// reads "Comp : 14dB".
-				double step = txmeterMax / 20;
+				// Full scale maps to 20 dB: 20 / txmeterMax per raw step, so with the default 70
+				// raw 35 reads "Comp : 10dB".
+				double step = 20 / txmeterMax;
 				answer = "Comp : " + Math.Round(val * step) + "dB," + val + "," + Math.Round(txmeterMax);
 				return true;
 			}
