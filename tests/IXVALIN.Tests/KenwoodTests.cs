@@ -203,6 +203,9 @@ namespace IXVALIN.Tests
             {
                 device.Control("set FT 1 AC 111");
                 Assert.True(Eventually(() => radio.GetButton("Split") == "1" && radio.GetButton("Tune") == "1"));
+                // FT back on FR's VFO ends split
+                device.Control("set FT 0");
+                Assert.True(Eventually(() => radio.GetButton("Split") == "0"));
                 Assert.True(radio.SetButton("TX", "1"));
                 Assert.True(Eventually(() => radio.GetSmeter().StartsWith("PWR ")));
                 radio.SetButton("TX", "0");
