@@ -99,6 +99,22 @@ namespace IXVALIN.Tests
         }
 
         [Fact]
+        public void FollowsTheLockSwitchedOffAtTheRadio()
+        {
+            using (StandIn device = new StandIn("kenwood.py", "022"))
+            using (Radio radio = Connect(device, Radio.Type.TS990, Polled))
+            {
+                device.Control("set LK 10");
+                Assert.True(Eventually(() => radio.GetButton("Lock") == "1"));
+                device.Control("set LK 00");
+                Assert.True(Eventually(() => radio.GetButton("Lock") == "0"));
+                // no longer refused as locked
+                Assert.True(radio.SetFrequency("7100000"));
+                Assert.True(device.Received("RX FA00007100000;"));
+            }
+        }
+
+        [Fact]
         public void AcceptsOnlyATS990()
         {
             using (StandIn device = new StandIn("kenwood.py", "019"))
