@@ -22,6 +22,8 @@ namespace IXVALIN.Tests
                         Assert.True(device.Received("RX FA00014074000;"));
                         client.Send("set dropdown Mode CW(u) 3");
                         Assert.True(device.Received("RX MD3;"));
+                        Assert.True(radio.SetDropdown("Filter", "800 Hz"));
+                        Assert.True(device.Received("RX SH900;"));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "14074000"));
                     }
                 }
