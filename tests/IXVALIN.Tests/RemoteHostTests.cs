@@ -230,6 +230,8 @@ namespace IXVALIN.Tests
                 string frequency = null;
                 client.ValidLogin += (s, e) => valid = true;
                 client.Frequency += (s, e) => frequency = e.Data;
+                List<string> fatal = new List<string>();
+                client.FatalError += (s, e) => { lock (fatal) fatal.Add((string)s); };
                 Assert.True(client.Connect("127.0.0.1", host.Port));
                 Assert.True(HrdClient.WaitFor(() => client.GetFrequency() == "14074000" && client.GetStatus("Busy") != "", 10000));
                 Assert.Equal("Host Radio", client.GetRadio());
@@ -259,6 +261,8 @@ namespace IXVALIN.Tests
                 client.Disconnect();
                 Assert.False(client.IsConnected);
                 Assert.False(client.SetFrequency("7074000"));
+                // a disconnect asked for is no lost connection
+                Assert.False(HrdClient.WaitFor(() => { lock (fatal) return fatal.Contains("Connection Lost..."); }, 1000));
             }
         }
 
