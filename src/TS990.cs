@@ -377,7 +377,7 @@ namespace IXVALIN
 					#region Detect radio without Handshaking but with RTS on
 					case 2:
 						// Also try with the RTS set on even though handshaking is turned off.
-						com.RtsEnable = true;
+						if (!this.RadioConfig.IsRTSpinUsedForCWorPTTonRadioComPort) com.RtsEnable = true;
 						com.Handshake = Handshake.None;
 						System.Threading.Thread.Sleep(100);
 						if (!AttemptConnectionToRadio())
@@ -397,15 +397,16 @@ namespace IXVALIN
 						}
 						break;
 					#endregion
-					// Attempt 3 means all three setups failed. The port is left open.
+					// Attempt 3 means all three setups failed. The port is closed.
 					default:
 						//All 3 options failed, cancel.
+						com.Close();
 						return false;
 				}
 			}
 			RadioState.FlagInfo("Connected " + (com.Handshake == Handshake.RequestToSend ? "using handshaking" : "without handshaking") + ".");
 			// Now detect what type of radio this actually is.
-			if (!DetectRadioModel()) return false;
+			if (!DetectRadioModel()) { com.Close(); return false; }
 
 			InitDriverFeatures();
 			System.Threading.Thread.Sleep(100);
@@ -2477,7 +2478,9 @@ namespace IXVALIN
 				return false;
 			}
 			// "AG0128" gives "128"; the receiver digit is skipped.
-			data = data.TrimStart('A').TrimStart('G').TrimEnd(';').Substring(1, 3);
+			data = data.TrimStart('A').TrimStart('G').TrimEnd(';');
+			if (data.Length < 4) return false;
+			data = data.Substring(1, 3);
 			if (data.Length == 0)
 				data = "0";
 			if (Numeric.IsNumeric(data))
@@ -2681,7 +2684,7 @@ namespace IXVALIN
 				else
 				{
 					result = "0";
-					return false;
+					return true;
 				}
 			}
 			catch
@@ -3015,6 +3018,13 @@ namespace IXVALIN
 					{
 						TxError = true;
 						myComSend("RX;");
+						RadioState.button["TX"] = "0";
+						RadioState.FlagDirtyButton("TX");
+						if (RadioState.button.ContainsKey("TXd") && RadioState.button["TXd"] != "0")
+						{
+							RadioState.button["TXd"] = "0";
+							RadioState.FlagDirtyButton("TXd");
+						}
 						FreqDisplayError = "HIGHSWR";
 						RadioState.FlagDirty("frequency");
 						RadioState.message["Faults"] = "HIGH SWR";
@@ -3032,9 +3042,9 @@ namespace IXVALIN
 			}
 			else if (data[2] == '3' && RadioState.dropdown["Tx Meter"] == "Comp")
 			{
-				// Compression uses txmeterMax / 20 per raw step: 3.5 with the default 70, so raw 4
-				// reads "Comp : 14dB".
-				double step = txmeterMax / 20;
+				// Full scale maps to 20 dB: 20 / txmeterMax per raw step, so with the default 70
+				// raw 35 reads "Comp : 10dB".
+				double step = 20 / txmeterMax;
 				answer = "Comp : " + Math.Round(val * step) + "dB," + val + "," + Math.Round(txmeterMax);
 				return true;
 			}
@@ -4556,6 +4566,7 @@ namespace IXVALIN
 								RadioState.message["Elements"] = CWKeying.TranslateCW(toSend.TrimEnd(' ')) + " " + (str.EndsWith(" ")?" ":"");
 								RadioState.FlagDirtyMessage("Elements");
 
+								_kyEmpty = false;
 								myComSend("KY " + toSend + ";");
 							}
 							else

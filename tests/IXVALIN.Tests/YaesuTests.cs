@@ -230,6 +230,7 @@ namespace IXVALIN.Tests
         [Theory]
         [InlineData("0570", "", "IF-Shift=1250,Contr Lvl=35,Contr Freq=800,BK-IN Dly=15,Fltr Width=2800")]
         [InlineData("0681", "CW-U", "IF-Shift=900,Contr Lvl=45,BK-IN Dly=100,Fltr Width=500,APF Freq=250")]
+        [InlineData("0681", "", "Fltr Width=2300")]
         [InlineData("0650", "", "IF-Shift=1500,Fltr Width=2800")]
         [InlineData("0241", "", "Contr Lvl=18")]
         [InlineData("0251", "", "Contr Lvl=35,Fltr Width=16")]
@@ -293,6 +294,23 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("RX EX0201111;"));
                     // the read-back follows as its own command, not glued to the next one
                     Assert.True(Wait(() => device.Lines.SkipWhile(l => l != "RX EX0201111;").Skip(1).FirstOrDefault() == "RX EX020111;"));
+                }
+            }
+        }
+
+        [Fact]
+        public void Ft101MutesAndRestoresTheAmMenuInAmN()
+        {
+            using (StandIn device = new StandIn("yaesu.py", "0681"))
+            {
+                using (Radio radio = Connect(device))
+                {
+                    Assert.True(radio.SetDropdown("Mode", "AM-N"));
+                    Assert.True(Wait(() => radio.GetDropdown("Mode") == "AM-N"));
+                    Assert.True(radio.SetButton("TXd", "1"));
+                    Assert.True(device.Received("RX EX0102131;"));
+                    Assert.True(radio.SetButton("TXd", "0"));
+                    Assert.True(device.Received("RX EX0102130;"));
                 }
             }
         }

@@ -31,13 +31,12 @@ namespace IXVALIN.Drivers.Switch
         {
             if (!_disposed)
             {
-                isRunning = false;
-
-                if (disposing)
+                if (disposing && RadioState.isConnected)
                 {
                     // Dispose of the serial port
                     Disconnect();
                 }
+                isRunning = false;
 
                 _disposed = true;
             }
@@ -443,13 +442,12 @@ namespace IXVALIN.Drivers.Switch
         {
             if (!_disposed)
             {
-                isRunning = false;
-
-                if (disposing)
+                if (disposing && RadioState.isConnected)
                 {
                     // Dispose of the serial port
                     Disconnect();
                 }
+                isRunning = false;
 
                 _disposed = true;
             }
@@ -706,6 +704,7 @@ namespace IXVALIN.Drivers.Switch
             if (attempt >= 10) // never got the two bytes able to read so abort
             {
                 RadioState.FlagError("Unable to read Denkovi switch. Not Connected.");
+                Disconnect();
                 return false;
             }
             
@@ -885,13 +884,12 @@ namespace IXVALIN.Drivers.Switch
         {
             if (!_disposed)
             {
-                isRunning = false;
-
-                if (disposing)
+                if (disposing && RadioState.isConnected)
                 {
                     // Dispose of the serial port
                     Disconnect();
                 }
+                isRunning = false;
 
                 _disposed = true;
             }
