@@ -118,20 +118,20 @@ namespace IXVALIN
             RadioState.version = "3.00";
             switch (RadioModel)
             {
-                case 0x50:
-                case 0x5C:
-                case 0x64:
-                case 0x6A:
-                case 0x6E:
-                case 0x7A:
-                case 0x8E:
-                case 0x98:
+                case Model.Icom756:
+                case Model.Icom756Pro:
+                case Model.Icom756ProII:
+                case Model.Icom7800:
+                case Model.Icom756ProIII:
+                case Model.Icom7600:
+                case Model.Icom7850:
+                case Model.Icom7610:
                     // Models in this group use Main/Sub naming for the VFO buttons and statuses.
                     // All other models use VFO A/VFO B. SetButton accepts both sets of names.
                     RadioState.buttons = "TX,TXd,Tune,ATU,NB,NR,ANF,MNF,Mon,PB Clr,DW,Split,Main,Sub,M/S,M=S,Scan,Comp,Tone,TSQL,Lock,Test,M-Tune,Stop,XFC";
-                    if ((RadioModel == 0x7A) || (RadioModel == 0x8E) || (RadioModel == 0x98))
+                    if ((RadioModel == Model.Icom7600) || (RadioModel == Model.Icom7850) || (RadioModel == Model.Icom7610))
                         RadioState.buttons += ",PWR";
-                    if (RadioModel != 0x70)
+                    if (RadioModel != Model.Icom7000)
                         RadioState.buttons += ",Data";
                     AddItemsToList(RadioState.buttons, RadioState.button);
                     RadioState.button["Main"] = "0";
@@ -150,9 +150,9 @@ namespace IXVALIN
                     break;
                 default:
                     RadioState.buttons = "TX,TXd,Tune,ATU,NB,NR,ANF,MNF,Mon,PB Clr,Split,VFO A,VFO B,A=B,A/B,Scan,Comp,Tone,TSQL,Lock,Test,M-Tune,Stop,XFC";
-                    if ((RadioModel == 0x88) || (RadioModel == 0x94) || (RadioModel == 0xa2) || (RadioModel == 0x74))
+                    if ((RadioModel == Model.Icom7100) || (RadioModel == Model.Icom7300) || (RadioModel == Model.Icom9700) || (RadioModel == Model.Icom7700))
                         RadioState.buttons += ",PWR";
-                    if (RadioModel != 0x70)
+                    if (RadioModel != Model.Icom7000)
                         RadioState.buttons += ",Data";
                     AddItemsToList(RadioState.buttons, RadioState.button);
                     RadioState.button["VFO A"] = "0";
@@ -200,42 +200,42 @@ namespace IXVALIN
             RadioState.list["Break In"] = "Off,Semi,QSK";
             switch (RadioModel)
             {
-                case 0x50:
-                case 0x5C:
-                case 0x64:
-                case 0x6E:
-                case 0x74:
-                case 0x7A:
+                case Model.Icom756:
+                case Model.Icom756Pro:
+                case Model.Icom756ProII:
+                case Model.Icom756ProIII:
+                case Model.Icom7700:
+                case Model.Icom7600:
                     RadioState.list["ATT"] = "Off,6 dB,12 dB,18 dB";
                     break;
-                case 0x98:
+                case Model.Icom7610:
                     RadioState.list["ATT"] = "Off,3 dB,6 dB,9 dB,12 dB,15 dB,18 dB,21 dB,24 dB,27 dB,30 dB,33 dB,36 dB,39 dB,42 dB,45 dB";
                     break;
-                case 0x70:
-                case 0x88:
+                case Model.Icom7000:
+                case Model.Icom7100:
                     RadioState.list["ATT"] = "Off,12 dB"; 
                     break;
-                case 0x6A:
-                case 0x8E:
+                case Model.Icom7800:
+                case Model.Icom7850:
                     RadioState.list["ATT"] = "Off,3 dB,6 dB,9 dB,12 dB,15 dB,18 dB,21 dB";  
                     break;
-                case 0x60:
+                case Model.Icom910:
                     RadioState.list["ATT"] = "Off,10 dB,20 dB,30 dB";
                     break;
-                case 0x56:
-                case 0x58:
-                case 0x5A:
-                case 0x5E:
-                case 0x62:
-                case 0x66:
-                case 0x68:
-                case 0x76:
-                case 0x7C:
-                case 0x80:
-                case 0x94:
+                case Model.Icom746:
+                case Model.Icom706MkIIG:
+                case Model.IcomR75:
+                case Model.Icom718:
+                case Model.Icom78:
+                case Model.Icom746Pro:
+                case Model.Icom703:
+                case Model.Icom7200:
+                case Model.Icom9100:
+                case Model.Icom7410:
+                case Model.Icom7300:
                     RadioState.list["ATT"] = "Off,20 dB";    
                     break;
-                case 0xa2:
+                case Model.Icom9700:
                     RadioState.list["ATT"] = "Off,10 dB"; 
                     break;
                 default:
@@ -244,14 +244,14 @@ namespace IXVALIN
             }
             switch (RadioModel)
             {
-                case 0x58:
-                case 0x5E:
-                case 0x60:
-                case 0x62:
-                case 0x68:
-                case 0x70:
-                case 0x76:
-                case 0xA2:
+                case Model.Icom706MkIIG:
+                case Model.Icom718:
+                case Model.Icom910:
+                case Model.Icom78:
+                case Model.Icom703:
+                case Model.Icom7000:
+                case Model.Icom7200:
+                case Model.Icom9700:
                     RadioState.list["Pre Amp"] = "Off,On";
                     break;
                 default:
@@ -260,16 +260,16 @@ namespace IXVALIN
             }
             switch (RadioModel)
             {
-                case 0x5C:
-                case 0x64:
-                case 0x6E:
-                case 0x7A:
-                case 0x98:
+                case Model.Icom756Pro:
+                case Model.Icom756ProII:
+                case Model.Icom756ProIII:
+                case Model.Icom7600:
+                case Model.Icom7610:
                     RadioState.list["Antenna"] = "One,One/RX,Two,Two/RX";
                     break;
-                case 0x6A:
-                case 0x74:
-                case 0x8E:
+                case Model.Icom7800:
+                case Model.Icom7700:
+                case Model.Icom7850:
                     RadioState.list["Antenna"] = "One,One/RX,Two,Two/RX,Three,Three/RX,Four,Four/RX";
                     break;
                 default:
@@ -278,14 +278,14 @@ namespace IXVALIN
             }
             switch (RadioModel)
             {
-                case 0x56:
-                case 0x58:
-                case 0x60:
-                case 0x68:
-                case 0x76:
+                case Model.Icom746:
+                case Model.Icom706MkIIG:
+                case Model.Icom910:
+                case Model.Icom703:
+                case Model.Icom7200:
                     RadioState.list["AGC"] = "Fast,Slow";
                     break;
-                case 0x5A:
+                case Model.IcomR75:
                     RadioState.list["AGC"] = "Off,S-Fast,Fast,Slow";
                     break;
                 default:
@@ -294,29 +294,29 @@ namespace IXVALIN
             }
             switch (RadioModel)
             {
-                case 0x5C:
-                case 0x64:
-                case 0x66:
-                case 0x6A:
-                case 0x6E:
-                case 0x70:
-                case 0x74:
-                case 0x76:
-                case 0x7A:
-                case 0x7C:
-                case 0x80:
-                case 0x88:
-                case 0x8E:
-                case 0x94:
-                case 0x98:
-                case 0xa2:
+                case Model.Icom756Pro:
+                case Model.Icom756ProII:
+                case Model.Icom746Pro:
+                case Model.Icom7800:
+                case Model.Icom756ProIII:
+                case Model.Icom7000:
+                case Model.Icom7700:
+                case Model.Icom7200:
+                case Model.Icom7600:
+                case Model.Icom9100:
+                case Model.Icom7410:
+                case Model.Icom7100:
+                case Model.Icom7850:
+                case Model.Icom7300:
+                case Model.Icom7610:
+                case Model.Icom9700:
                     RadioState.list["Filter"] = "Wide,Medium,Narrow";
                     break;
                 default:
                     RadioState.list["Filter"] = "Wide,Narrow";
                     break;
             }
-            if (RadioModel == 0x70 || RadioModel == 0x88)
+            if (RadioModel == Model.Icom7000 || RadioModel == Model.Icom7100)
             {
                 // Memory Bank functionality
                 RadioState.dropdowns += ",Memory Bank";
@@ -324,23 +324,23 @@ namespace IXVALIN
             }
             switch (RadioModel)
             {
-                case 0x6A:
-                case 0x74:
-                case 0x7A:
+                case Model.Icom7800:
+                case Model.Icom7700:
+                case Model.Icom7600:
                     RadioState.dropdowns += ",Roof Fltr";
                     RadioState.list["Roof Fltr"] = "15 kHz,6 kHz,3 kHz";
                     break;
-                case 0x8E:
+                case Model.Icom7850:
                     RadioState.dropdowns += ",Roof Fltr";
                     RadioState.list["Roof Fltr"] = "15 kHz,6 kHz,3 kHz,1.2 kHz";
                     break;
             }
-            if (RadioModel == 0x7A || RadioModel == 0x88)
+            if (RadioModel == Model.Icom7600 || RadioModel == Model.Icom7100)
             {
                 RadioState.dropdowns += ",Memory Bank";
                 RadioState.list["Memory Bank"] = "Bank A,Bank B,Bank C,Bank D,Bank E";
             }
-            if ((RadioModel == 0x7A) || (RadioModel == 0x8E) || (RadioModel == 0x98))
+            if ((RadioModel == Model.Icom7600) || (RadioModel == Model.Icom7850) || (RadioModel == Model.Icom7610))
             {
                 RadioState.dropdowns += ",APF";
                 RadioState.list["APF"] = "Off,Wide,Med,Nar";
