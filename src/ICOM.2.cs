@@ -172,7 +172,7 @@ namespace IXVALIN {
             // every other address goes straight to the frequency limits. The expression is a
             // negated chain of "not equal" tests, so it is true exactly when the address is one of
             // those values.
-            if (!(CiVAddress != 0x88 && CiVAddress != 0x7A && CiVAddress != 0x98 && CiVAddress != 0x8E && CiVAddress != 0x94) || CiVAddress == 0xA2) {
+            if (!(CiVAddress != Model.Icom7100 && CiVAddress != Model.Icom7600 && CiVAddress != Model.Icom7610 && CiVAddress != Model.Icom7850 && CiVAddress != Model.Icom7300) || CiVAddress == Model.Icom9700) {
                 com.ReadAllBytes();
                 var resultBytes = com.SendAndRead(SetAddress(Commands.getModel), 15, 800);
                 // SendAndRead is asked for 15 bytes, and this test reads indexes 13 and 14. If
@@ -258,7 +258,7 @@ namespace IXVALIN {
             }
 
             switch (RadioModel) {
-                case 0x56:
+                case Model.Icom746:
                     // Models that are not given explicit limits here keep the minFreq and maxFreq
                     // values already set by GetFrequencyLimits. Only the models listed with
                     // limits, plus the generic default, overwrite them. For example, 0x7530 is
@@ -266,93 +266,93 @@ namespace IXVALIN {
                     minFreq = 0x7530;
                     maxFreq = 0xA5F0780;
                     return "Ic-746";
-                case 0x66:
+                case Model.Icom746Pro:
                     minFreq = 0x7530;
                     maxFreq = 0xA5F0780;
                     return "Ic-746 Pro";
-                case 0x50:
+                case Model.Icom756:
                     return "Ic-756";
-                case 0x5C:
+                case Model.Icom756Pro:
                     return "Ic-756 Pro";
-                case 0x64:
+                case Model.Icom756ProII:
                     return "Ic-756 Pro II";
-                case 0x6E:
+                case Model.Icom756ProIII:
                     return "Ic-756 Pro III";
-                case 0x70:
+                case Model.Icom7000:
                     minFreq = 0x7530;
                     maxFreq = 0x1C03A180;
                     return "Ic-7000";
-                case 0x74:
+                case Model.Icom7700:
                     return "Ic-7700";
-                case 0x6A:
+                case Model.Icom7800:
                     return "Ic-7800";
-                case 0x5E:
+                case Model.Icom718:
                     return "Ic-718";
-                case 0x8E:
+                case Model.Icom7850:
                     return "Ic-7850";
-                case 0x62:
+                case Model.Icom78:
                     return "Ic-78";
-                case 0x88:
+                case Model.Icom7100:
                     minFreq = 0x7530;
                     maxFreq = 0x1C03A180;
                     return "Ic-7100";
-                case 0x94:
+                case Model.Icom7300:
                     return "Ic-7300";
-                case 0x60:
+                case Model.Icom910:
                     minFreq = 0x8954400;
                     maxFreq = 0x4D7C6D00;
                     return "Ic-910";
-                case 0x76:
+                case Model.Icom7200:
                     return "Ic-7200";
-                case 0x7A:
+                case Model.Icom7600:
                     return "Ic-7600";
-                case 0x98:
+                case Model.Icom7610:
                     return "Ic-7610";
-                case 0x80:
+                case Model.Icom7410:
                     return "Ic-7410";
-                case 0x7C:
+                case Model.Icom9100:
                     minFreq = 0x7530;
                     maxFreq = 0x4D7C6D00;
                     return "Ic-9100";
-                case 0xA2:
+                case Model.Icom9700:
                     minFreq = 0x7530;
                     maxFreq = 0x4D7C6D00;
                     return "Ic-9700";
-                case 0x5A:
+                case Model.IcomR75:
                     return "Ic-R75";
-                case 0x68:
+                case Model.Icom703:
                     return "Ic-703";
-                case 0x46:
+                case Model.Icom775:
                     return "Ic-775";
-                case 0x2C:
+                case Model.Icom765:
                     return "Ic-765";
-                case 0x26:
+                case Model.Icom781:
                     return "Ic-781";
-                case 0x1C:
+                case Model.Icom751A:
                     return "Ic-751A";
                 case 0x1E:
                     return "Ic-761";
-                case 0x3C:
+                case Model.Icom737:
                     return "Ic-737";
-                case 0x44:
+                case Model.Icom738:
                     return "Ic-738";
-                case 0x04:
+                case Model.Icom735:
                     return "Ic-735";
-                case 0x58:
+                case Model.Icom706MkIIG:
                     // The 706 family all map onto RadioModel 0x58, so later code checking the
                     // model only has to test one value. The cases for 0x48 and 0x4E overwrite the
                     // ID the radio reported.
-                    RadioModel = 0x58;
+                    RadioModel = Model.Icom706MkIIG;
                     minFreq = 0x7530;
                     maxFreq = 0x1C03A180;
                     return "Ic-706MkIIG";
                 case 0x48:
-                    RadioModel = 0x58;
+                    RadioModel = Model.Icom706MkIIG;
                     minFreq = 0x7530;
                     maxFreq = 0x1C03A180;
                     return "Ic-706/MkII";
                 case 0x4E:
-                    RadioModel = 0x58;
+                    RadioModel = Model.Icom706MkIIG;
                     minFreq = 0x7530;
                     maxFreq = 0x1C03A180;
                     return "Ic-706MkII";
@@ -389,14 +389,14 @@ namespace IXVALIN {
             // Check for radio model without separate VFO A and VFO B
             switch (RadioModel) {
                 // These models use Main/Sub instead of VFO A/B, so a different button is lit.
-                case 0x50:
-                case 0x5C:
-                case 0x64:
-                case 0x6A:
-                case 0x7A:
-                case 0x98:
-                case 0x6E:
-                case 0x8E:
+                case Model.Icom756:
+                case Model.Icom756Pro:
+                case Model.Icom756ProII:
+                case Model.Icom7800:
+                case Model.Icom7600:
+                case Model.Icom7610:
+                case Model.Icom756ProIII:
+                case Model.Icom7850:
                     RadioState.button["Main"] = "1";
                     RadioState.FlagDirtyButton("Main");
                     break;
@@ -495,7 +495,7 @@ namespace IXVALIN {
                 // turn radio back on if powered off in software
                 if (RadioState.button.ContainsKey("PWR") && RadioState.button["PWR"] == "0" && _ignorePoll && isRunning && com != null && com.IsOpen && RadioState != null) {
                     Thread.Sleep(200);
-                    if (RadioModel == 0x88 || RadioModel == 0x94 || RadioModel == 0x98) {
+                    if (RadioModel == Model.Icom7100 || RadioModel == Model.Icom7300 || RadioModel == Model.Icom7610) {
                         lock (_powerLock) {
                             com.ReadAllBytes();
                             {
