@@ -179,9 +179,9 @@ namespace IXVALIN
 							mySend(Commands.getRFPwrsldr, "");
                             // Model 142 answers a different roof-filter command. Radios without a
                             // Roof Fltr or APF dropdown are never queried for it.
-                            if (RadioState.dropdown.ContainsKey("Roof Fltr") && RadioModel != 142)
+                            if (RadioState.dropdown.ContainsKey("Roof Fltr") && RadioModel != Model.Icom7850)
                                 mySend(Commands.getDpdwRoofFltr, "");
-                            else if (RadioState.dropdown.ContainsKey("Roof Fltr") && RadioModel == 142)
+                            else if (RadioState.dropdown.ContainsKey("Roof Fltr") && RadioModel == Model.Icom7850)
                                 mySend(Commands.getDpdwRoofFltr7850, "");
                             if(RadioState.dropdown.ContainsKey("APF"))
                                 mySend(Commands.getDpdwAPF, "");
@@ -224,14 +224,14 @@ namespace IXVALIN
                             // The TX width query has three variants: one for model 112, one for
                             // the listed group, and a default for the rest. Model 112 also skips
                             // the Data button query.
-                            if (this.RadioModel == 112) // 7000
+                            if (this.RadioModel == Model.Icom7000) // 7000
                                 mySend(Commands.getDpdwTxWidth7000, "");
-                            else if (this.RadioModel == 136 || this.RadioModel == 148 || this.RadioModel == 124 || this.RadioModel == 162
-                                || this.RadioModel == 152 || this.RadioModel == 122)
+                            else if (this.RadioModel == Model.Icom7100 || this.RadioModel == Model.Icom7300 || this.RadioModel == Model.Icom9100 || this.RadioModel == Model.Icom9700
+                                || this.RadioModel == Model.Icom7610 || this.RadioModel == Model.Icom7600)
                                 mySend(Commands.getDpdwTxWidth7100, "");
                             else
                                 mySend(Commands.getDpdwTxWidth, "");
-                            if (this.RadioModel != 112)
+                            if (this.RadioModel != Model.Icom7000)
                                 mySend(Commands.getButnData, "");
                             mySend(Commands.getDpdwAnt, "");
                             mySend(Commands.getDpdwCTCSSTone, "");
@@ -241,45 +241,45 @@ namespace IXVALIN
                             // here sends no sidetone query at all.
                             switch (RadioModel)
                             {
-                                case 102:
+                                case Model.Icom746Pro:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x54 ,0xFD}, "");
                                     break;
-                                case 100:
-                                case 110:
+                                case Model.Icom756ProII:
+                                case Model.Icom756ProIII:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x04 ,0xFD}, "");
                                     break;
-                                case 112:
+                                case Model.Icom7000:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,21 ,0xFD}, "");
                                     break;
-                                case 136:
+                                case Model.Icom7100:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x01 ,51 ,0xFD}, "");
                                     break;
-                                case 118:
+                                case Model.Icom7200:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x03 ,0x05 ,0xFD}, "");
                                     break;
-                                case 148:
+                                case Model.Icom7300:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x01 ,88 ,0xFD}, "");
                                     break;
-                                case 128:
+                                case Model.Icom7410:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,104 ,0xFD}, "");
                                     break;
-                                case 122:
+                                case Model.Icom7600:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,36 ,0xFD}, "");
                                     break;
-                                case 152:
+                                case Model.Icom7610:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x02 ,37 ,0xFD}, "");
                                     break;
-                                case 116:
-                                case 142:
+                                case Model.Icom7700:
+                                case Model.Icom7850:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,35 ,0xFD }, "");
                                     break;
-                                case 106:
+                                case Model.Icom7800:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,23 ,0xFD}, "");
                                     break;
-                                case 124:
+                                case Model.Icom9100:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,149 ,0xFD}, "");
                                     break;
-                                case 162:
+                                case Model.Icom9700:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x02 ,33 ,0xFD}, "");
                                     break;
                             }
@@ -402,9 +402,9 @@ namespace IXVALIN
 							mySend(Commands.getPBTInsidesldr, "PBT Inside");
 							mySend(Commands.getPBTOutsidesldr, "PBT Outside");
 							mySend(Commands.getRFPwrsldr, "RF Power");
-                            if (RadioState.dropdown.ContainsKey("Roof Fltr") && RadioModel != 142)
+                            if (RadioState.dropdown.ContainsKey("Roof Fltr") && RadioModel != Model.Icom7850)
                                 mySend(Commands.getDpdwRoofFltr, "rooffltr");
-                            else if (RadioState.dropdown.ContainsKey("Roof Fltr") && RadioModel == 142)
+                            else if (RadioState.dropdown.ContainsKey("Roof Fltr") && RadioModel == Model.Icom7850)
                                 mySend(Commands.getDpdwRoofFltr7850, "rooffltr");
                             if (RadioState.dropdown.ContainsKey("APF"))
                                 mySend(Commands.getDpdwAPF, "apf");
@@ -444,14 +444,14 @@ namespace IXVALIN
                             PollMeters();
 							mySend(Commands.getFreq, "");
 							mySend(Commands.getButnTX, "txbutn");
-                            if (this.RadioModel == 112) // 7000
+                            if (this.RadioModel == Model.Icom7000) // 7000
                                 mySend(Commands.getDpdwTxWidth7000, "txwidthdrpdwn");
-                            else if (this.RadioModel == 136 || this.RadioModel == 148 || this.RadioModel == 124 || this.RadioModel == 162
-                                || this.RadioModel == 152 || this.RadioModel == 122)
+                            else if (this.RadioModel == Model.Icom7100 || this.RadioModel == Model.Icom7300 || this.RadioModel == Model.Icom9100 || this.RadioModel == Model.Icom9700
+                                || this.RadioModel == Model.Icom7610 || this.RadioModel == Model.Icom7600)
                                 mySend(Commands.getDpdwTxWidth7100, "txwidthdrpdwn");
                             else
                                 mySend(Commands.getDpdwTxWidth, "txwidthdrpdwn");
-                            if (this.RadioModel != 112)
+                            if (this.RadioModel != Model.Icom7000)
                                 mySend(Commands.getButnData, "databutton");
                             mySend(Commands.getDpdwAnt, "antdrpdwn");
                             mySend(Commands.getDpdwCTCSSTone, "ctssdrpdwn");
@@ -459,45 +459,45 @@ namespace IXVALIN
 
                             switch (RadioModel)
                             {
-                                case 102:
+                                case Model.Icom746Pro:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x54 ,0xFD}, "sidetone");
                                     break;
-                                case 100:
-                                case 110:
+                                case Model.Icom756ProII:
+                                case Model.Icom756ProIII:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x04 ,0xFD}, "sidetone");
                                     break;
-                                case 112:
+                                case Model.Icom7000:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,21 ,0xFD}, "sidetone");
                                     break;
-                                case 136:
+                                case Model.Icom7100:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x01 ,51 ,0xFD}, "sidetone");
                                     break;
-                                case 118:
+                                case Model.Icom7200:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x03 ,0x05 ,0xFD}, "sidetone");
                                     break;
-                                case 148:
+                                case Model.Icom7300:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x01 ,88 ,0xFD}, "sidetone");
                                     break;
-                                case 128:
+                                case Model.Icom7410:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,104 ,0xFD}, "sidetone");
                                     break;
-                                case 122:
+                                case Model.Icom7600:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,36 ,0xFD}, "sidetone");
                                     break;
-                                case 152:
+                                case Model.Icom7610:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x02 ,37 ,0xFD}, "sidetone");
                                     break;
-                                case 116:
-                                case 142:
+                                case Model.Icom7700:
+                                case Model.Icom7850:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,35 ,0xFD }, "sidetone");
                                     break;
-                                case 106:
+                                case Model.Icom7800:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,23 ,0xFD}, "sidetone");
                                     break;
-                                case 124:
+                                case Model.Icom9100:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x00 ,149 ,0xFD}, "sidetone");
                                     break;
-                                case 162:
+                                case Model.Icom9700:
                                     mySend(new byte[] {0xFE ,0xFE ,this.CiVAddress ,0xE0 ,0x1A ,0x05 ,0x02 ,33 ,0xFD}, "sidetone");
                                     break;
                             }
@@ -590,8 +590,8 @@ namespace IXVALIN
 						// other model and mode.
 						switch (RadioModel)
 						{
-							case 110: 
-							case 122: 
+							case Model.Icom756ProIII: 
+							case Model.Icom7600: 
 								pbtCenter = "0189";
 								break;
 							default:
@@ -682,7 +682,7 @@ namespace IXVALIN
 					RadioState.FlagDirtyStatus("Split");
 					// When split turns off, the repeater shift is reset to Simplex, except on
 					// models 112 and 88.
-					if (RadioModel != 112 && RadioModel != 88)
+					if (RadioModel != Model.Icom7000 && RadioModel != Model.Icom706MkIIG)
 					{
 						if (RadioState.dropdown["Repeater Shift"] != "Simplex")
 						{
@@ -696,14 +696,14 @@ namespace IXVALIN
 				{
                     // These models use the Main/Sub button and status set. All other models use
                     // the VFO A/B set in the default branch.
-                    case 80:
-                    case 92:
-                    case 100:
-                    case 106:
-                    case 110:
-                    case 122:
-                    case 142:
-                    case 152:
+                    case Model.Icom756:
+                    case Model.Icom756Pro:
+                    case Model.Icom756ProII:
+                    case Model.Icom7800:
+                    case Model.Icom756ProIII:
+                    case Model.Icom7600:
+                    case Model.Icom7850:
+                    case Model.Icom7610:
 						#region Main/Sub VFO
 						// M=S and M/S act as momentary buttons here: any "1" is cleared back to
 						// "0".
