@@ -39,13 +39,13 @@ namespace IXVALIN
 							// for the current VFO, so the receive-time swap-back will not undo it.
 							switch (RadioModel)
 							{
-								case 0x58:
-								case 0x60:
-								case 0x66:
-								case 0x70:
-								case 0x7C:
-								case 0x88:
-								case 0xA2:
+								case Model.Icom706MkIIG:
+								case Model.Icom910:
+								case Model.Icom746Pro:
+								case Model.Icom7000:
+								case Model.Icom9100:
+								case Model.Icom7100:
+								case Model.Icom9700:
 									// Under Simplex these models fall through to the return below
 									// without any update, so the TX-time reply is ignored.
 									if (RadioState.dropdown["Repeater Shift"] != "Simplex")
@@ -354,7 +354,7 @@ namespace IXVALIN
 						case 0x58:
 							// Only these models have Tx BW on this sub-command. Other models get
 							// no control token and no update here.
-							if (RadioModel == 0x88 || RadioModel == 0x94 || RadioModel == 0x7C || RadioModel == 0xA2 || RadioModel == 0x98 || RadioModel == 0x7A)
+							if (RadioModel == Model.Icom7100 || RadioModel == Model.Icom7300 || RadioModel == Model.Icom9100 || RadioModel == Model.Icom9700 || RadioModel == Model.Icom7610 || RadioModel == Model.Icom7600)
 							{
 								if (Controls.Contains("txwidthdrpdwn") == false) Controls = Controls + "txwidthdrpdwn ";
 								if (ParseTxWidth(data_in, out answer))
@@ -449,7 +449,7 @@ namespace IXVALIN
 						case 0x06:
 							// Model 0x70 uses this sub-command for Tx BW. Every other model reads
 							// it as the Data button.
-							if (RadioModel == 0x70)
+							if (RadioModel == Model.Icom7000)
 							{
 								if (Controls.Contains("txwidthdrpdwn") == false) Controls = Controls + "txwidthdrpdwn ";
 								if (ParseTxWidth(data_in, out answer))
@@ -509,7 +509,7 @@ namespace IXVALIN
 
 			try
 			{
-				if (RadioModel == 0x04)
+				if (RadioModel == Model.Icom735)
 				{
 					for (int i = 8; i >= 5; i--) freq += data[i].ToString("X2");
 				}
@@ -684,22 +684,22 @@ namespace IXVALIN
 				// false.
 				switch (RadioModel)
 				{
-					case 0x5C:
-					case 0x64:
-					case 0x66:
-					case 0x6A:
-					case 0x6E:
-					case 0x70:
-					case 0x74:
-					case 0x76:
-					case 0x7A:
-					case 0x7C:
-					case 0x80:
-					case 0x88:
-					case 0x8E:
-					case 0x94:
-					case 0x98:
-					case 0xA2:
+					case Model.Icom756Pro:
+					case Model.Icom756ProII:
+					case Model.Icom746Pro:
+					case Model.Icom7800:
+					case Model.Icom756ProIII:
+					case Model.Icom7000:
+					case Model.Icom7700:
+					case Model.Icom7200:
+					case Model.Icom7600:
+					case Model.Icom9100:
+					case Model.Icom7410:
+					case Model.Icom7100:
+					case Model.Icom7850:
+					case Model.Icom7300:
+					case Model.Icom7610:
+					case Model.Icom9700:
 						switch (data[6])
 						{
 							case 0x01: filter = "Wide"; break;
@@ -732,10 +732,10 @@ namespace IXVALIN
 				// leaves the dropdown unchanged.
 				switch (RadioModel)
 				{
-					case 0x56:
-					case 0x58:
-					case 0x68:
-					case 0x76:
+					case Model.Icom746:
+					case Model.Icom706MkIIG:
+					case Model.Icom703:
+					case Model.Icom7200:
 						// now work out the agc
 						switch (data[6])
 						{
@@ -744,7 +744,7 @@ namespace IXVALIN
 							default: agc = "Slow"; return false;
 						} break;
 
-					case 0x60:
+					case Model.Icom910:
 						switch (data[6])
 						{
 							case 0x00: agc = "Slow"; break;
@@ -753,7 +753,7 @@ namespace IXVALIN
 						}
 						break;
 
-					case 0x5A:
+					case Model.IcomR75:
 						switch (data[6])
 						{
 							case 0x00: agc = "Off"; break;
@@ -851,13 +851,13 @@ namespace IXVALIN
 				// These models have a single preamp (On/Off); the rest offer #1 and #2.
 				switch (RadioModel)
 				{
-					case 0x58:
-					case 0x5E:
-					case 0x62:
-					case 0x68:
-					case 0x70:
-					case 0x76:
-					case 0xA2:
+					case Model.Icom706MkIIG:
+					case Model.Icom718:
+					case Model.Icom78:
+					case Model.Icom703:
+					case Model.Icom7000:
+					case Model.Icom7200:
+					case Model.Icom9700:
 						switch (data[6])
 						{
 							case 0x00: preamp = "Off"; return true;
@@ -890,14 +890,14 @@ namespace IXVALIN
 				switch (RadioModel)
 				{
 					//radios with several antennas and a separate RX antenna input
-					case 0x5C:
-					case 0x64:
-					case 0x6A:
-					case 0x6E:
-					case 0x74:
-					case 0x7A:
-					case 0x8E:
-					case 0x98:
+					case Model.Icom756Pro:
+					case Model.Icom756ProII:
+					case Model.Icom7800:
+					case Model.Icom756ProIII:
+					case Model.Icom7700:
+					case Model.Icom7600:
+					case Model.Icom7850:
+					case Model.Icom7610:
 						// Byte 5 selects the antenna, and byte 6 = 1 adds the separate RX input.
 						if (data[5] == 0x00 && data[6] == 0x00) antenna = "One";
 						else if (data[5] == 0x00 && data[6] == 0x01) antenna = "One/RX";
@@ -975,7 +975,7 @@ namespace IXVALIN
 				// through to the "15 kHz" default, returning false.
 				switch (RadioModel)
 				{
-					case 0x8E:
+					case Model.Icom7850:
 						// work out the roof filter settings
 						switch (data[6])
 						{
