@@ -69,24 +69,24 @@ namespace IXVALIN {
                 // The value sits at bytes 7 and 8 for the first group of models and at bytes 8 and
                 // 9 for the second. A model in neither group returns "" and false, not "0".
                 switch (RadioModel) {
-                    case 100: // 7000
-                    case 102: // 910H
-                    case 110:
+                    case Model.Icom756ProII: // 7000
+                    case Model.Icom746Pro: // 910H
+                    case Model.Icom756ProIII:
                         answer = data[7].ToString("X2");
                         answer += data[8].ToString("X2");
                         break;
-                    case 106: // 746
-                    case 112: // 2000
-                    case 116: // 9800
-                    case 118: // 7200
-                    case 122: // 7600
-                    case 124: // 9100
-                    case 128: // 7410
-                    case 136: // 7100
-                    case 142: // 7850
-                    case 148: // 7300
-                    case 152: // 7610
-                    case 162: // 9700
+                    case Model.Icom7800: // 746
+                    case Model.Icom7000: // 2000
+                    case Model.Icom7700: // 9800
+                    case Model.Icom7200: // 7200
+                    case Model.Icom7600: // 7600
+                    case Model.Icom9100: // 9100
+                    case Model.Icom7410: // 7410
+                    case Model.Icom7100: // 7100
+                    case Model.Icom7850: // 7850
+                    case Model.Icom7300: // 7300
+                    case Model.Icom7610: // 7610
+                    case Model.Icom9700: // 9700
                         answer = data[8].ToString("X2");
                         answer += data[9].ToString("X2");
                         break;
@@ -211,7 +211,7 @@ namespace IXVALIN {
             // IC 471 Mhz (0xA600B1204700) will crash IC7000 but is fine on other models.
             // We can be conservative and just ignore grossly out of band frequencies.
             if (IsSafeFrequency(data) == true) {
-                if (RadioModel == 4) {     // 4 bytes for freq
+                if (RadioModel == Model.Icom735) {     // 4 bytes for freq
                     // Model 4 takes only eight digits in four bytes, with the least significant
                     // pair first in the same way.
                     var val = StringToBCD(data.PadLeft(8, '0'));
@@ -249,7 +249,7 @@ namespace IXVALIN {
 
                 // For these models, a frequency below 29 MHz forces Simplex, and only when the
                 // cache says otherwise.
-                if (RadioModel == 88 || RadioModel == 112 || RadioModel == 102 || RadioModel == 136 || RadioModel == 96) {
+                if (RadioModel == Model.Icom706MkIIG || RadioModel == Model.Icom7000 || RadioModel == Model.Icom746Pro || RadioModel == Model.Icom7100 || RadioModel == Model.Icom910) {
                     // Leading zeros are stripped before the 29 MHz comparison.
                     data = data.TrimStart('0');
                     if (Numeric.ToInt(data) < 29000000 && RadioState.dropdown["Repeater Shift"] != "Simplex") {
@@ -310,31 +310,31 @@ namespace IXVALIN {
             if (data == true && RadioState.button["Test"] == "0") {
                 var DataMode = RadioState.button.ContainsKey("Data") && Controls.Contains("databutton") && RadioState.button["Data"] == "1";
                 switch (RadioModel) {
-                    case 136: // 7100
+                    case Model.Icom7100: // 7100
                         com.SendAndRead(SetAddress(Commands.Set7100UsbOn), 16, myWait);
                         break;
-                    case 118: // 7200
+                    case Model.Icom7200: // 7200
                         com.SendAndRead(SetAddress(Commands.Set7200UsbOn), 15, myWait);
                         break;
-                    case 148: // 7300
+                    case Model.Icom7300: // 7300
                         com.SendAndRead(SetAddress(Commands.Set7300UsbOn), 16, myWait);
                         break;
-                    case 122: // 7600
+                    case Model.Icom7600: // 7600
                         com.SendAndRead(SetAddress(Commands.Set7600UsbOn), 16, myWait);
                         break;
-                    case 152: // 7610
+                    case Model.Icom7610: // 7610
                         com.SendAndRead(SetAddress(Commands.Set7610UsbOn), 16, myWait);
                         break;
-                    case 128: // 7410
+                    case Model.Icom7410: // 7410
                         com.SendAndRead(SetAddress(Commands.Set7410UsbOn), 16, myWait);
                         break;
-                    case 142: // 7850
+                    case Model.Icom7850: // 7850
                         com.SendAndRead(SetAddress(Commands.Set7850UsbOn), 16, myWait);
                         break;
-                    case 124: // 9100
+                    case Model.Icom9100: // 9100
                         com.SendAndRead(SetAddress(Commands.Set9100UsbOn), 16, myWait);
                         break;
-                    case 162: // 9700
+                    case Model.Icom9700: // 9700
                         com.SendAndRead(SetAddress(Commands.Set9700UsbOn), 16, myWait);
                         break;
                     default:
@@ -359,31 +359,31 @@ namespace IXVALIN {
 
         private void SetFrontMicrophone() {
             switch (RadioModel) {
-                case 136: // 7100
+                case Model.Icom7100: // 7100
                     com.SendAndRead(SetAddress(Commands.Set7100UsbOff), 16, myWait);
                     break;
-                case 118: // 7200
+                case Model.Icom7200: // 7200
                     com.SendAndRead(SetAddress(Commands.Set7200UsbOff), 15, myWait);
                     break;
-                case 148: // 7300
+                case Model.Icom7300: // 7300
                     com.SendAndRead(SetAddress(Commands.Set7300UsbOff), 16, myWait);
                     break;
-                case 122: // 7600
+                case Model.Icom7600: // 7600
                     com.SendAndRead(SetAddress(Commands.Set7600UsbOff), 16, myWait);
                     break;
-                case 152: // 7610
+                case Model.Icom7610: // 7610
                     com.SendAndRead(SetAddress(Commands.Set7610UsbOff), 16, myWait);
                     break;
-                case 128: // 7410
+                case Model.Icom7410: // 7410
                     com.SendAndRead(SetAddress(Commands.Set7410UsbOff), 16, myWait);
                     break;
-                case 142: // 7850
+                case Model.Icom7850: // 7850
                     com.SendAndRead(SetAddress(Commands.Set7850UsbOff), 16, myWait);
                     break;
-                case 124: // 9100
+                case Model.Icom9100: // 9100
                     com.SendAndRead(SetAddress(Commands.Set9100UsbOff), 16, myWait);
                     break;
-                case 162: // 9700
+                case Model.Icom9700: // 9700
                     com.SendAndRead(SetAddress(Commands.Set9700UsbOff), 16, myWait);
                     break;
                 default:
@@ -462,8 +462,8 @@ namespace IXVALIN {
 
                     // The power-off command differs by model and is sent without waiting for a
                     // reply.
-                    if (RadioModel == 122) com.Send(SetAddress(Commands.SetPWROff7600));
-                    else if (RadioModel == 142 || RadioModel == 116) com.Send(SetAddress(Commands.SetPWROff7850));
+                    if (RadioModel == Model.Icom7600) com.Send(SetAddress(Commands.SetPWROff7600));
+                    else if (RadioModel == Model.Icom7850 || RadioModel == Model.Icom7700) com.Send(SetAddress(Commands.SetPWROff7850));
                     else com.Send(SetAddress(Commands.SetPWROff7100));
 
                     RadioState.button["PWR"] = "0";
@@ -486,7 +486,7 @@ namespace IXVALIN {
 
         private bool TurnOnRadio(bool SurpressMessage = true) {
             var count = 0;
-            if (CiVAddress == 136 || CiVAddress == 148 || CiVAddress == 152 || CiVAddress == 162) {
+            if (CiVAddress == Model.Icom7100 || CiVAddress == Model.Icom7300 || CiVAddress == Model.Icom7610 || CiVAddress == Model.Icom9700) {
                 // We don't have DTR so we send 254,254,254,254... and pray that one transmits after radio detects the baud rate.
                 switch (com.BaudRate) {
                     case 300:
@@ -527,8 +527,8 @@ namespace IXVALIN {
                 // The expected reply length is the command length plus 6, so it follows the
                 // command if the command's size changes.
                 com.SendAndRead(SetAddress(Commands.SetPWROn7100), (Commands.SetPWROn7100.Length + 6), 1000);
-            } else if (CiVAddress == 122) com.SendAndRead(SetAddress(Commands.SetPWROn7600), (Commands.SetPWROn7600.Length + 6), 1000);
-            else if (CiVAddress == 142 || CiVAddress == 116) com.SendAndRead(SetAddress(Commands.SetPWROn7850), (Commands.SetPWROn7850.Length + 6), 1000);
+            } else if (CiVAddress == Model.Icom7600) com.SendAndRead(SetAddress(Commands.SetPWROn7600), (Commands.SetPWROn7600.Length + 6), 1000);
+            else if (CiVAddress == Model.Icom7850 || CiVAddress == Model.Icom7700) com.SendAndRead(SetAddress(Commands.SetPWROn7850), (Commands.SetPWROn7850.Length + 6), 1000);
 
             // Some radios start sending CI-V immediate while others wait (7000)
             // Alternatively we can press the RADIO START and send 7 x 0xFE's.
@@ -553,15 +553,15 @@ namespace IXVALIN {
         private void SetButnTest() {
             // Our Test button turns off all radio transmissions including TUNE button
             switch (RadioModel) {
-                case 118: // 7200
-                case 122: // 7600
-                case 124: // 9100
-                case 128: // 7410
-                case 136: // 7100
-                case 142: // 7850
-                case 148: // 7300
-                case 152: // 7610
-                case 162: // 9700
+                case Model.Icom7200: // 7200
+                case Model.Icom7600: // 7600
+                case Model.Icom9100: // 9100
+                case Model.Icom7410: // 7410
+                case Model.Icom7100: // 7100
+                case Model.Icom7850: // 7850
+                case Model.Icom7300: // 7300
+                case Model.Icom7610: // 7610
+                case Model.Icom9700: // 9700
                     // With USB audio active, unkeying goes through SetButnTXd so the microphone is
                     // restored along with it. SetButnTX(false) sends TX off whatever the Test
                     // state.
@@ -707,14 +707,14 @@ namespace IXVALIN {
             if (RadioState.button["Lock"] == "0") {
                 // These models use main/sub select commands; all others use the VFO A/B commands.
                 switch (RadioModel) {
-                    case 80:  // 756PR
-                    case 92:  // 756PROII
-                    case 100: // 7000
-                    case 106: // 746
-                    case 110:
-                    case 122: // IC-7600:
-                    case 142: // 7850/9.850:
-                    case 152: // 7610
+                    case Model.Icom756:  // 756PR
+                    case Model.Icom756Pro:  // 756PROII
+                    case Model.Icom756ProII: // 7000
+                    case Model.Icom7800: // 746
+                    case Model.Icom756ProIII:
+                    case Model.Icom7600: // IC-7600:
+                    case Model.Icom7850: // 7850/9.850:
+                    case Model.Icom7610: // 7610
                         // Copying to the other VFO follows a fixed order: select the other VFO,
                         // write the frequency and mode there, then reselect the original. SetFreq
                         // and SetDropdown act on whichever VFO is selected.
@@ -807,14 +807,14 @@ namespace IXVALIN {
                         LookForNoGood(reply, "Set VFO A");
                         CurrentVFO = "A";
                         break;
-                    case 80:  // 756PR
-                    case 92:  // 756PROII
-                    case 100: // 7000
-                    case 106: // 746
-                    case 110:
-                    case 122: // IC-7600:
-                    case 142: // 7850/9.850:
-                    case 152: // 7610
+                    case Model.Icom756:  // 756PR
+                    case Model.Icom756Pro:  // 756PROII
+                    case Model.Icom756ProII: // 7000
+                    case Model.Icom7800: // 746
+                    case Model.Icom756ProIII:
+                    case Model.Icom7600: // IC-7600:
+                    case Model.Icom7850: // 7850/9.850:
+                    case Model.Icom7610: // 7610
                         byte[] reply1 = com.SendAndRead(SetAddress(Commands.setSelectMain), 13, myWait);
                         CurrentVFO = "A";
                         LookForNoGood(reply1, "Set Main VFO");
@@ -845,14 +845,14 @@ namespace IXVALIN {
                             SetVfoBOkay = false;
                         }
                         break;
-                    case 80:  // 756PR
-                    case 92:  // 756PROII
-                    case 100: // 7000
-                    case 106: // 746
-                    case 110:
-                    case 122: // IC-7600:
-                    case 142: // 7850/9.850:
-                    case 152: // 7610
+                    case Model.Icom756:  // 756PR
+                    case Model.Icom756Pro:  // 756PROII
+                    case Model.Icom756ProII: // 7000
+                    case Model.Icom7800: // 746
+                    case Model.Icom756ProIII:
+                    case Model.Icom7600: // IC-7600:
+                    case Model.Icom7850: // 7850/9.850:
+                    case Model.Icom7610: // 7610
                         byte[] reply1 = com.SendAndRead(SetAddress(Commands.setSelectSub), 13, myWait);
                         if (LookForNoGood(reply1, "Set Sub VFO") == false) {
                             CurrentVFO = "B";
@@ -889,8 +889,8 @@ namespace IXVALIN {
             var answer = "0128";
             if (RadioState.dropdown["Mode"].Contains("CW") && RadioState.dropdown["Filter"].Contains("Wide")) {
                 switch (RadioModel) {
-                    case 110:
-                    case 122: // IC-7600
+                    case Model.Icom756ProIII:
+                    case Model.Icom7600: // IC-7600
                         // CW with a Wide filter on models 110 and 122 uses 0x89 instead, and the
                         // cached value changes with it.
                         command[7] = 0x89;
@@ -991,14 +991,14 @@ namespace IXVALIN {
 
             // Some radios only have 1 PreAmp.
             switch (RadioModel) {
-                case 88:
-                case 94:
-                case 96:
-                case 98:
-                case 104:
-                case 112:
-                case 118: // 7200
-                case 162: // 9700
+                case Model.Icom706MkIIG:
+                case Model.Icom718:
+                case Model.Icom910:
+                case Model.Icom78:
+                case Model.Icom703:
+                case Model.Icom7000:
+                case Model.Icom7200: // 7200
+                case Model.Icom9700: // 9700
                     // Single-preamp models accept only "On"; any other value, "#1" included, sends
                     // 0.
                     if (data == "Off") { preamp[6] = 0x00; }
@@ -1015,7 +1015,7 @@ namespace IXVALIN {
             }
 
             // We cannot have PreAmp #2 on the 7100 when frequency is > 60 MHz
-            if (RadioModel == 136 && GetCurrentFrequency() > 60000000 && data == "#2") {
+            if (RadioModel == Model.Icom7100 && GetCurrentFrequency() > 60000000 && data == "#2") {
                 RadioState.FlagInfo("PreAmp #2 not applicable above 60 Mhz");
                 RadioState.message["Faults"] = "N/A > 60 Mhz";
                 RadioState.FlagDirtyMessage("Faults");
