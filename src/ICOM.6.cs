@@ -95,10 +95,10 @@ namespace IXVALIN
                 // to 0x00 (off), and 0x5A has four settings starting at off.
                 switch (RadioModel)
                 {
-                    case 0x56:
-                    case 0x58:
-                    case 0x68:
-                    case 0x76:
+                    case Model.Icom746:
+                    case Model.Icom706MkIIG:
+                    case Model.Icom703:
+                    case Model.Icom7200:
                         if (data == "Fast")
                             serialCommand[6] = 0x01; // Fast
                         else if (data == "Slow")
@@ -106,7 +106,7 @@ namespace IXVALIN
                         else
                             serialCommand[6] = 0x02; // Slow
                         break;
-                    case 0x60:
+                    case Model.Icom910:
                         if (data == "Fast")
                             serialCommand[6] = 0x01; // Fast
                         else if (data == "Slow")
@@ -115,7 +115,7 @@ namespace IXVALIN
                         else
                             serialCommand[6] = 0x00; // Off
                         break;
-                    case 0x5A:
+                    case Model.IcomR75:
                         if (data == "Off")
                             serialCommand[6] = 0x00; // Off
                         else if (data == "S-Fast")
@@ -168,15 +168,15 @@ namespace IXVALIN
             // goes in byte 6.
             switch (RadioModel)
             {
-                case 0x7A:
-                case 0x7C:
-                case 0x88:
-                case 0x94:
-                case 0x98:
-                case 0xA2:
+                case Model.Icom7600:
+                case Model.Icom9100:
+                case Model.Icom7100:
+                case Model.Icom7300:
+                case Model.Icom7610:
+                case Model.Icom9700:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x16, 0x58, 0xFF, 0xFD };
                     break;
-                case 0x70:
+                case Model.Icom7000:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x06, 0xFF, 0xFD };
                     break;
                 default:
@@ -208,7 +208,7 @@ namespace IXVALIN
             {
                 // On 0x8E the roof filter codes run in the opposite order (narrowest = 0x03) from
                 // other models, and there is an extra 1.2 kHz choice.
-                case 0x8E:
+                case Model.Icom7850:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x16, 0x55, 0xFF, 0xFD };
                     switch (data)
                     {
@@ -315,13 +315,13 @@ namespace IXVALIN
             int iTXFreq;
             switch (RadioModel)
             {
-                case 0x58:
-                case 0x60:
-                case 0x66:
-                case 0x70:
-                case 0x7C:
-                case 0x88:
-                case 0xA2:
+                case Model.Icom706MkIIG:
+                case Model.Icom910:
+                case Model.Icom746Pro:
+                case Model.Icom7000:
+                case Model.Icom9100:
+                case Model.Icom7100:
+                case Model.Icom9700:
                     // These models have a native duplex command: 0x12 is plus, 0x11 is minus, and
                     // anything else is simplex (0x10).
                     byte[] serialCommand = serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x0F, 0xFF, 0xFD };
@@ -484,7 +484,7 @@ namespace IXVALIN
             }
             // Model 0x04 takes mode with no filter byte. 0xFA at reply index 11 is the radio's
             // rejection, which is reported as a fault.
-            if (RadioModel == 0x04)
+            if (RadioModel == Model.Icom735)
             {
                 byte[] serialCommand2 = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x06, serialCommand[5], 0xFD };
                 byte[] result2 = com.SendAndRead(serialCommand2, 13, myWait);
@@ -509,21 +509,21 @@ namespace IXVALIN
                 }
                 switch (RadioModel)
                 {
-                    case 0x56:
-                    case 0x5C:
-                    case 0x64:
-                    case 0x66:
-                    case 0x6A:
-                    case 0x6E:
-                    case 0x70:
-                    case 0x74:
-                    case 0x76:
-                    case 0x7A:
-                    case 0x80:
-                    case 0x88:
-                    case 0x8E:
-                    case 0x94:
-                    case 0x98:
+                    case Model.Icom746:
+                    case Model.Icom756Pro:
+                    case Model.Icom756ProII:
+                    case Model.Icom746Pro:
+                    case Model.Icom7800:
+                    case Model.Icom756ProIII:
+                    case Model.Icom7000:
+                    case Model.Icom7700:
+                    case Model.Icom7200:
+                    case Model.Icom7600:
+                    case Model.Icom7410:
+                    case Model.Icom7100:
+                    case Model.Icom7850:
+                    case Model.Icom7300:
+                    case Model.Icom7610:
                         if (tempMode == "Wide") serialCommand[6] = 0x01;
                         else if (tempMode == "Medium") serialCommand[6] = 0x02;
                         else if (tempMode == "Narrow") serialCommand[6] = 0x03;
@@ -585,21 +585,21 @@ namespace IXVALIN
             }
             switch (RadioModel)
             {
-                case 0x5C:
-                case 0x64:
-                case 0x66:
-                case 0x6A:
-                case 0x6E:
-                case 0x70:
-                case 0x74:
-                case 0x76:
-                case 0x7A:
-                case 0x80:
-                case 0x88:
-                case 0x8E:
-                case 0x94:
-                case 0x98:
-                case 0xA2:
+                case Model.Icom756Pro:
+                case Model.Icom756ProII:
+                case Model.Icom746Pro:
+                case Model.Icom7800:
+                case Model.Icom756ProIII:
+                case Model.Icom7000:
+                case Model.Icom7700:
+                case Model.Icom7200:
+                case Model.Icom7600:
+                case Model.Icom7410:
+                case Model.Icom7100:
+                case Model.Icom7850:
+                case Model.Icom7300:
+                case Model.Icom7610:
+                case Model.Icom9700:
                     if (data == "Narrow") serialCommand[6] = 0x03;
                     else if (data == "Medium") serialCommand[6] = 0x02;
                     else if (data == "Wide") serialCommand[6] = 0x01;
@@ -637,14 +637,14 @@ namespace IXVALIN
             byte[] serialCommand, result;
             switch (RadioModel)
             {
-                case 0x5C:
-                case 0x64:
-                case 0x6A:
-                case 0x6E:
-                case 0x74:
-                case 0x7A:
-                case 0x8E:
-                case 0x98:
+                case Model.Icom756Pro:
+                case Model.Icom756ProII:
+                case Model.Icom7800:
+                case Model.Icom756ProIII:
+                case Model.Icom7700:
+                case Model.Icom7600:
+                case Model.Icom7850:
+                case Model.Icom7610:
                     // Byte 5 selects the antenna port and byte 6 turns on the separate RX antenna.
                     // Unknown names are rejected before anything is sent.
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x12, 0x00, 0x00, 0xFD };
@@ -764,45 +764,45 @@ namespace IXVALIN
             // long, so the frame length varies.
             switch (RadioModel) // sidetone settings for standard ICOM SSB rigs
             {
-                case 0x66:
+                case Model.Icom746Pro:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x54, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x64:
-                case 0x6E:
+                case Model.Icom756ProII:
+                case Model.Icom756ProIII:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x04, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x70:
+                case Model.Icom7000:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x00, 0x15, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x88:
+                case Model.Icom7100:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x01, 0x33, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x76:
+                case Model.Icom7200:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x03, 0x05, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x94:
+                case Model.Icom7300:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x01, 0x58, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x80:
+                case Model.Icom7410:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x00, 0x68, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x7A:
+                case Model.Icom7600:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x00, 0x24, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x98:
+                case Model.Icom7610:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x00, 0x24, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x74:
-                case 0x8E:
+                case Model.Icom7700:
+                case Model.Icom7850:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x02, 0x25, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x6A:
+                case Model.Icom7800:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x00, 0x17, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0x7C:
+                case Model.Icom9100:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x00, 0x95, bcd[0], bcd[1], 0xFD };
                     break;
-                case 0xA2:
+                case Model.Icom9700:
                     serialCommand = new byte[] { 0xFE, 0xFE, CiVAddress, 0xE0, 0x1A, 0x05, 0x00, 0x02, 0x21, bcd[0], bcd[1], 0xFD };
                     break;
                 default:
@@ -975,16 +975,16 @@ namespace IXVALIN
                 int iMaxPwr = 0;
                 switch (RadioModel)
                 {
-                    case 0x6A:
-                    case 0x74:
-                    case 0x8E:
+                    case Model.Icom7800:
+                    case Model.Icom7700:
+                    case Model.Icom7850:
                         iMaxPwr = 200;
                         break;
-                    case 0x68:
+                    case Model.Icom703:
                         iMaxPwr = 10;
                         break;
-                    case 0x70:
-                    case 0x88:
+                    case Model.Icom7000:
+                    case Model.Icom7100:
                         if (iFreq <= 56000000)
                             iMaxPwr = 100;
                         else if (iFreq >= 144000000 && iFreq <= 148000000)  //PEP : Output power during SSB transmission will be equal to the transmit power setting of the transceiver minus 1.5-7 dB.
@@ -992,8 +992,8 @@ namespace IXVALIN
                         else
                             iMaxPwr = 35;
                         break;
-                    case 0x7C:
-                    case 0xA2:
+                    case Model.Icom9100:
+                    case Model.Icom9700:
                         if (iFreq <= 148000000)
                             iMaxPwr = 100;
                         else if (iFreq >= 430000000 && iFreq <= 450000000)
