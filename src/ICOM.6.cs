@@ -1030,7 +1030,7 @@ namespace IXVALIN
                 temp += data[7].ToString("X2");
                 // The parsed reading is divided by 10 to give whole dB. Example: raw 0x00 0x45
                 // parses as 45 and shows as Comp 4 dB.
-                int iCnt = Convert.ToInt32(Numeric.ToInt(temp) / 10);
+                int iCnt = Numeric.ToInt(temp) / 10;
 
                 answer = "Comp " + iCnt.ToString() + " dB," + temp.TrimStart(new char[] { '0' }) + ",255";
                 return true;

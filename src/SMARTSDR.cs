@@ -3357,7 +3357,7 @@ namespace IXVALIN
                     count++;
                 }
 
-                PanA = (Panadapter)NewPanObject;
+                PanA = NewPanObject;
             }
         }
 
@@ -3375,7 +3375,7 @@ namespace IXVALIN
                     count++;
                 }
 
-                PanB = (Panadapter)NewPanObject;
+                PanB = NewPanObject;
             }
         }
 

@@ -829,7 +829,7 @@ namespace IXVALIN.Drivers.RohdeSchwarz
                         // 1200 / 100 = 12, which gives "*B12-". Integer division truncates toward
                         // zero, so -50 sends "*B00+".
                         int b = Numeric.ToInt(value) - 2900;
-                        int bfo = Convert.ToInt32((b / 100));
+                        int bfo = b / 100;
                         if (bfo < 0)
                             command = CreateCommand("*B" + Math.Abs(bfo).ToString().PadLeft(2, '0') + "-");
                         else

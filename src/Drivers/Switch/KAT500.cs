@@ -532,18 +532,18 @@ namespace IXVALIN.Drivers.Switch
                 {
                     if (i != index)
                     {
-                        if (RadioState.button[GetCustomNameFromKey(defaultNames, (int)i)] != "0")
+                        if (RadioState.button[GetCustomNameFromKey(defaultNames, i)] != "0")
                         {
-                            RadioState.button[GetCustomNameFromKey(defaultNames, (int)i)] = "0";
-                            RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, (int)i));
+                            RadioState.button[GetCustomNameFromKey(defaultNames, i)] = "0";
+                            RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, i));
                         }
                     }
                 }
 
-                if (RadioState.button[GetCustomNameFromKey(defaultNames, (int)index)] != "1")
+                if (RadioState.button[GetCustomNameFromKey(defaultNames, index)] != "1")
                 {
-                    RadioState.button[GetCustomNameFromKey(defaultNames, (int)index)] = "1";
-                    RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, (int)index));
+                    RadioState.button[GetCustomNameFromKey(defaultNames, index)] = "1";
+                    RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, index));
                 }
             }
             else if (data.StartsWith("MD"))
@@ -562,10 +562,10 @@ namespace IXVALIN.Drivers.Switch
                 {
                     if (i != imode)
                     {
-                        if (RadioState.button[GetCustomNameFromKey(defaultNames, (int)i)] != "0")
+                        if (RadioState.button[GetCustomNameFromKey(defaultNames, i)] != "0")
                         {
-                            RadioState.button[GetCustomNameFromKey(defaultNames, (int)i)] = "0";
-                            RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, (int)i));
+                            RadioState.button[GetCustomNameFromKey(defaultNames, i)] = "0";
+                            RadioState.FlagDirtyButton(GetCustomNameFromKey(defaultNames, i));
                         }
                     }
                 }
