@@ -1068,9 +1068,7 @@ namespace IXVALIN
             // dirty even when it is unchanged.
             if (st[0] == "SS")
             {
-                string _freq = st[1];
-                string r = _freq.TrimStart('R').TrimStart('F').TrimStart('0');
-                RadioState.frequency = r;
+                RadioState.frequency = st[1].TrimStart('R').TrimStart('F').TrimStart('0');
                 RadioState.FlagDirty("frequency");
             }
 

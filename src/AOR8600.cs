@@ -402,9 +402,6 @@ namespace IXVALIN
             items[3] = "AU";
             items[4] = "MD";
             items[5] = "AT";
-
-            string sFreq = items[1].TrimStart('R').TrimStart('F').TrimStart('0');
-            string sp1mode = sFreq;
         }
 
         private void SetFrequency(string data)

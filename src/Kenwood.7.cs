@@ -871,8 +871,7 @@ namespace IXVALIN
     private void SetSldrNRLevel(int data) 
     {
       // The noise reduction level is padded to two digits, so 5 becomes "RL05;".
-      string kyData = data.ToString().PadLeft(2, '0');
-      myComSend("RL" + kyData + ";", false);
+      myComSend("RL" + data.ToString().PadLeft(2, '0') + ";", false);
     }
 
     private void SetSldrSubSquelch(int data)

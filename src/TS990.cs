@@ -4402,8 +4402,7 @@ namespace IXVALIN
 			}
 			if (expected != -1)
 			{
-				string send = expected.ToString();
-				myComSend("SH" + vfo + send.PadLeft(2, '0') + ";", false);
+				myComSend("SH" + vfo + expected.ToString().PadLeft(2, '0') + ";", false);
 			}
 			else
 				RadioState.FlagInfo("Error setting High Cut filter setting.");
@@ -4471,8 +4470,7 @@ namespace IXVALIN
 		{
 			if (data >= 0 && data <= 255)
 			{
-				string tmp = data.ToString();
-				myComSend("PL" + RadioState.slider["Proc In"].PadLeft(3, '0') + tmp.PadLeft(3, '0') + ";", false);
+				myComSend("PL" + RadioState.slider["Proc In"].PadLeft(3, '0') + data.ToString().PadLeft(3, '0') + ";", false);
 			}
 		}
 		private void SetSldrNR1(int data, string vfo)
