@@ -18,7 +18,7 @@ namespace IXVALIN
 
         private void ProcessKYCommandThread()
         {
-            string _toSend = "", _near;
+            string _toSend = "", _packet;
             DateTime start = DateTime.Now;
             bool _running = _kyRunThread && isRunning;
 
@@ -53,16 +53,16 @@ namespace IXVALIN
                             // Chunks are padded to exactly 24 characters, so the last, shorter
                             // chunk is sent at full width too; e.g. "CQ" goes out as "KY CQ"
                             // followed by 22 spaces and ";".
-                            _near = _toSendSt.PadRight(24, ' ');
-                            if (_near.Trim().Length > 0)
+                            _packet = _toSendSt.PadRight(24, ' ');
+                            if (_packet.Trim().Length > 0)
                             {
                                 // A single trailing space is kept in the display text so word gaps
                                 // between chunks stay visible after the padding is trimmed.
-                                RadioState.message["CW"] = _near.TrimEnd(' ') + (_toSendSt.EndsWith(" ") ? " " : "");
+                                RadioState.message["CW"] = _packet.TrimEnd(' ') + (_toSendSt.EndsWith(" ") ? " " : "");
                                 RadioState.FlagDirtyMessage("CW");
-                                RadioState.message["Elements"] = CWKeying.TranslateCW(_near.TrimEnd(' ')) + " " + (_toSendSt.EndsWith(" ") ? " " : "");
+                                RadioState.message["Elements"] = CWKeying.TranslateCW(_packet.TrimEnd(' ')) + " " + (_toSendSt.EndsWith(" ") ? " " : "");
                                 RadioState.FlagDirtyMessage("Elements");
-                                myComSend("KY " + _near + ";");
+                                myComSend("KY " + _packet + ";");
                                 // Marked busy right after sending so the next chunk waits for a
                                 // fresh buffer-empty reply instead of reusing the old one.
                                 _kyEmpty = false;

@@ -569,7 +569,7 @@ namespace IXVALIN.Drivers.Amps.Elecraft
         {
             int dataRecieveWaitIndex = 0;
             bool threadRunning = true;
-            bool myflag = false;
+            bool powerOffHandled = false;
 
             while (threadRunning) {
 
@@ -597,19 +597,19 @@ namespace IXVALIN.Drivers.Amps.Elecraft
                     this.isPolling = false;
                 }
 
-                // myflag makes the powered-off reset happen once per change to off instead of on
+                // powerOffHandled makes the powered-off reset happen once per change to off instead of on
                 // every loop.
                 if (!Numeric.ToBool(this.readState.button["PWR"])) {
-                    if (!myflag) {
+                    if (!powerOffHandled) {
                         lock (this.readState.multiThreadLock) {
-                            myflag = true;
+                            powerOffHandled = true;
                             this.ClearAmpState();
                             this.AmpState.FlagAllDirty(false);
                             this.ParseFaults("PWR OFF");
                         }
                     }
                 } else {
-                    myflag = false;
+                    powerOffHandled = false;
                 }
 
                 if (!this.isRunning)
