@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """
-Stand-in for an ICOM CI-V transceiver behind the ICOM driver (src/ICOM*.cs, src/icom.7.cs), on a
+Stand-in for an ICOM CI-V transceiver behind the ICOM driver (src/ICOM*.cs), on a
 pseudo-terminal. Frames are FE FE <to> <from> <command> [<sub>] [<data>] FD. Like a CI-V bus it
 echoes every frame it receives; frames to its address are answered from the state it keeps:
 read ID (19 00), band edges (02), frequency (03, set with 00 or 05, five BCD bytes, least
