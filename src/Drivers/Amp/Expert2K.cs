@@ -662,13 +662,13 @@ namespace IXVALIN.Drivers.Amp
                     }
 
                     string newWarn = (((parsed[18].Trim() != "N") && (parsed[18].Trim().Length > 0)) ? "WARN CODE: " + parsed[18] : "").Trim();
-                    if (this.RadioState.message["Fault"] != newWarn && (parsed[19].Trim() == "N" || parsed[19].Trim().Length == 0))
+                    string newErr= (((parsed[19].Trim() != "N") && (parsed[19].Trim().Length > 0)) ? "ERR CODE: " + parsed[19] : "").Trim();
+                    if (newErr.Length == 0 && this.RadioState.message["Fault"] != newWarn)
                     {
                         this.RadioState.message["Fault"] = newWarn;
                         this.RadioState.FlagDirtyMessage("Fault");
                         if (this.RadioState.message["Fault"].Length > 0) this.RadioState.FlagWarning("AMP WARNING: " + this.RadioState.message["Fault"]);
                     }
-                    string newErr= (((parsed[19].Trim() != "N") && (parsed[19].Trim().Length > 0)) ? "ERR CODE: " + parsed[19] : "").Trim();
                     // Fault holds the error code from field 19 when there is one, else the warning
                     // code from field 18. When both carry a code, the error code is the one left in Fault.
                     // "N" or a blank field counts as no code.
