@@ -1352,18 +1352,18 @@ namespace IXVALIN
                     String userIn = data.Substring("post::user_in::".Length);
                     if (_username != null && userIn.EndsWith(_username) && (userIn.Length == _username.Length || userIn[userIn.Length - _username.Length - 1] == ')'))
                     {
-                        if (data.Substring("post::user_in::".Length).StartsWith("(A)"))
+                        if (userIn.StartsWith("(A)"))
                         {
                             IsAdmin = true;
                             IsTxUser = true;
                         }
-                        if (data.Substring("post::user_in::".Length).StartsWith("(X)"))
+                        if (userIn.StartsWith("(X)"))
                             IsTxUser = true;
                         if (ValidLogin != null)
                             ValidLogin(this, EventArgs.Empty);
                     }
                     if (UserIn != null)
-                        UserIn(this, new ItemDataEventArgs(data.Substring("post::user_in::".Length), data.Substring("post::user_in::".Length)));
+                        UserIn(this, new ItemDataEventArgs(userIn, userIn));
                     return true;
                 }
                 else if (data.StartsWith("post::user_out::"))
