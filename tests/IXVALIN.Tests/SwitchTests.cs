@@ -69,10 +69,8 @@ namespace IXVALIN.Tests
         {
             using (StandIn standIn = new StandIn("switches.py", "adr2200"))
             {
-                XmlDocument xml = new XmlDocument();
-                xml.LoadXml("<Radio><SerialPort>" + standIn.Port + "</SerialPort><SerialRate>9600</SerialRate></Radio>");
                 RadioData state = new RadioData(), set = new RadioData { connect = true };
-                Drivers.Switch.ADR2200 driver = new Drivers.Switch.ADR2200(new RadioConfig(xml), state, set, false);
+                Drivers.Switch.ADR2200 driver = new Drivers.Switch.ADR2200(RadioConfig.NewRadio((int)Radio.Type.ADR2200, standIn.Port, 9600, false, false), state, set, false);
                 Assert.True(HrdClient.WaitFor(() => state.isConnected, 10000));
                 driver.Dispose();
                 Assert.False(state.isConnected);
