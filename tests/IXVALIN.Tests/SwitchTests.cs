@@ -163,6 +163,7 @@ namespace IXVALIN.Tests
                 Press(client, "SW 2", "0");
                 Assert.True(HrdClient.WaitFor(() => device.Lines.Count(l => l.StartsWith("RX relay on 1")) == 2, 10000));
                 Assert.True(HrdClient.WaitFor(() => device.Lines.Last(l => l.StartsWith("RELAYS")) == "RELAYS 01000000"));
+                Assert.True(Reads(client, "SW 2", "1"));
             }, "set 3 1");
         }
 

@@ -202,7 +202,10 @@ namespace IXVALIN.Drivers.Switch
                                                 if (RadioState.button[dirtyButtons[b]] != RadioSetState.button[dirtyButtons[b]])
                                                 {
                                                     SetButton(dirtyButtons[b], RadioSetState.button[dirtyButtons[b]]);
-                                                    RadioState.button[dirtyButtons[b]] = RadioSetState.button[dirtyButtons[b]];
+                                                    // In 4-switch mode SetButton has already set the
+                                                    // state to the relays it left on.
+                                                    if (NumberOfSwitches == 2)
+                                                        RadioState.button[dirtyButtons[b]] = RadioSetState.button[dirtyButtons[b]];
                                                     RadioState.FlagDirtyButton(dirtyButtons[b]);
                                                 }
                                             }
