@@ -14,7 +14,8 @@ XK852: "*F<7 digits, 10 Hz>", "*I<mode>", "*S<1..4 power>", "*B<2 digits><+|->" 
 "*F<7> S<power> I<mode> B<nn><sign> H<tuner ready> X<keyed> Y<tuning> A0", "*O4" the short line
 "*X<keyed> Y<tuning>".
 Start: python3 stubs/ek890.py MODEL  (prints "PORT /dev/pts/N", then "RX <command>" and
-"CMD <what it did>"). Control lines on stdin: "level N" sets the receive level, "quit".
+"CMD <what it did>"). Control lines on stdin: "level N" sets the receive level, "power N" the
+power (as the XK852's own idle timeout drops it to 1), "quit".
 """
 import sys
 import time
@@ -159,6 +160,9 @@ class Ek890(CommandStandIn):
         if words[0] == "level":
             self.level = int(words[1])
             self.report("OK level")
+        elif words[0] == "power":
+            self.power = int(words[1])
+            self.report("OK power")
         else:
             super().on_control(words)
 

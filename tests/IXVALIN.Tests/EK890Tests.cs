@@ -101,6 +101,9 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("RX *Y"));
                     // the BFO is polled back with its sign
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Power") == "500 W" && radio.GetSlider("BFO") == "1700"));
+                    // the radio drops to RX Only by itself (its idle timeout), and that is read back
+                    device.Control("power 1");
+                    Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Power") == "RX Only", 10000));
                 }
             }
         }

@@ -1112,9 +1112,9 @@ namespace IXVALIN.Drivers.RohdeSchwarz
 
                     // Power
                     string response = data.Substring(data.IndexOf('S') + 1, 1);
-                    // A power digit of 0 or 1 leaves the dropdown unchanged. Only 2..4 update it,
-                    // and anything else above 1 falls back to "RX Only".
-                    if (Numeric.ToInt(response) > 1)
+                    // A power digit of 0 leaves the dropdown unchanged. 1..4 update it (1 is
+                    // "RX Only", as *S1 sets it), and anything else above 4 falls back to "RX Only".
+                    if (Numeric.ToInt(response) > 0)
                     {
                         string power = "RX Only";
                         if (response == "2") power = "100 W";
