@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 namespace IXVALIN.Tests
@@ -7,38 +8,45 @@ namespace IXVALIN.Tests
         [Fact]
         public void EK890IsReadAndSetThroughTheHrdPort()
         {
-            using (StandIn device = new StandIn("ek890.py", "EK890"))
+            // the driver's threads run under a comma-decimal culture: "6.0kHz" is still 60 and reads back as "6.0kHz"
+            CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
             {
-                Radio radio = ServedRadio.Connect(device, Radio.Type.EK890);
-                using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
+                using (StandIn device = new StandIn("ek890.py", "EK890"))
                 {
-                    served.Start();
-                    using (HrdClient client = served.Client())
+                    Radio radio = ServedRadio.Connect(device, Radio.Type.EK890);
+                    using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v5))
                     {
-                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7050000"
-                            && client.Send("get dropdown-text {Mode}") == "Mode: USB", 10000));
-                        client.Send("set frequency-hz 9580000");
-                        Assert.True(device.Received("CMD frequency 9580000"));
-                        client.Send("set dropdown Mode AM 0");
-                        Assert.True(device.Received("CMD mode AM"));
-                        Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "9580000"
-                            && client.Send("get dropdown-text {Mode}") == "Mode: AM"));
+                        served.Start();
+                        using (HrdClient client = served.Client())
+                        {
+                            Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "7050000"
+                                && client.Send("get dropdown-text {Mode}") == "Mode: USB", 10000));
+                            client.Send("set frequency-hz 9580000");
+                            Assert.True(device.Received("CMD frequency 9580000"));
+                            client.Send("set dropdown Mode AM 0");
+                            Assert.True(device.Received("CMD mode AM"));
+                            Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "9580000"
+                                && client.Send("get dropdown-text {Mode}") == "Mode: AM"));
+                        }
+                        Assert.True(radio.SetDropdown("Filter", "6.0kHz"));
+                        Assert.True(device.Received("CMD bandwidth 60"));
+                        Assert.True(radio.SetDropdown("Gain", "MGC"));
+                        Assert.True(device.Received("CMD gain 5"));
+                        Assert.True(radio.SetSlider("BFO", "-1200"));
+                        Assert.True(device.Received("CMD bfo -1200"));
+                        Assert.True(radio.SetSlider("PBT", "-300"));
+                        Assert.True(device.Received("CMD passband -300"));
+                        device.Control("level 45");
+                        // all of them are polled back from the receiver
+                        Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9+10,45,120" && radio.GetDropdown("Filter") == "6.0kHz"
+                            && radio.GetDropdown("Gain") == "MGC" && radio.GetSlider("BFO") == "-1200" && radio.GetSlider("PBT") == "-300", 10000));
                     }
-                    Assert.True(radio.SetDropdown("Filter", "6.0kHz"));
-                    Assert.True(device.Received("CMD bandwidth 60"));
-                    Assert.True(radio.SetDropdown("Gain", "MGC"));
-                    Assert.True(device.Received("CMD gain 5"));
-                    Assert.True(radio.SetSlider("BFO", "-1200"));
-                    Assert.True(device.Received("CMD bfo -1200"));
-                    Assert.True(radio.SetSlider("PBT", "-300"));
-                    Assert.True(device.Received("CMD passband -300"));
-                    device.Control("level 45");
-                    // all of them are polled back from the receiver
-                    Assert.True(HrdClient.WaitFor(() => radio.GetSmeter() == "S9+10,45,120" && radio.GetDropdown("Filter") == "6.0kHz"
-                        && radio.GetDropdown("Gain") == "MGC" && radio.GetSlider("BFO") == "-1200" && radio.GetSlider("PBT") == "-300", 10000));
+                    Assert.False(radio.IsConnected);
                 }
-                Assert.False(radio.IsConnected);
             }
+            finally { CultureInfo.DefaultThreadCurrentCulture = culture; }
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using IXVALIN.Drivers;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Text;
@@ -1961,7 +1962,7 @@ namespace IXVALIN.Drivers.RohdeSchwarz
                 value = value.Replace("kHz", string.Empty).Trim();
 
                 double hz;
-                if (!double.TryParse(value, out hz))
+                if (!double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out hz))
                     return false;
 
                 switch (radioType)
@@ -2008,7 +2009,7 @@ namespace IXVALIN.Drivers.RohdeSchwarz
                 }
 
                 khz = (float)Math.Round(khz, 1);
-                componentValue = string.Format("{0}kHz", khz.ToString("F1"));
+                componentValue = string.Format("{0}kHz", khz.ToString("F1", CultureInfo.InvariantCulture));
                 return true;
             }
 
