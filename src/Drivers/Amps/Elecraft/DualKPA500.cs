@@ -356,6 +356,7 @@ namespace IXVALIN.Drivers.Amps.Elecraft
                 {
                     if (writeState.IsDirty)                // some other write request queued, so pass to amp
                     {
+                        writeState.Lock();
                         items = writeState.GetDirty();    // [frequency, button]
 
                         for (int i = 0; i < items.Count; i++)   // for each changed category
@@ -404,9 +405,10 @@ namespace IXVALIN.Drivers.Amps.Elecraft
                                     break;
                             }
                         }
-                        // All dirty categories are cleared together after the pass, so a change
-                        // the application flags while this pass runs may be lost.
+                        // writeState stays locked for the pass, so a change the application
+                        // flags meanwhile waits for the next pass instead of being cleared here.
                         writeState.ClearDirty();
+                        writeState.Unlock();
                     }
 
                     Thread.Sleep(10);   
