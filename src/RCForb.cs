@@ -325,6 +325,7 @@ namespace IXVALIN
                         {  
                             if (!client.Connected) return;         
                             intFromStream = clientStream.ReadByte();
+                            if (intFromStream == -1) return; //server closed the stream
                             count++;
                             bytesForChar[0] = (byte)intFromStream;
                                                       

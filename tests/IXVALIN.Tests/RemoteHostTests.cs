@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using IXVALIN.Gui;
@@ -93,6 +97,38 @@ namespace IXVALIN.Tests
 
     public class RemoteHostTests
     {
+        /// <summary>
+        /// A host on a free loopback port that sends text to the first client in pieces (cut at
+        /// the given byte offsets) half a second apart, then reads what the client sent and drops
+        /// the link.
+        /// </summary>
+        private static RadioConfig PiecesHost(bool unicode, string text, params int[] cuts)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            byte[] bytes = (unicode ? Encoding.Unicode : Encoding.UTF8).GetBytes(text);
+            new Thread(() =>
+            {
+                using (TcpClient link = listener.AcceptTcpClient())
+                {
+                    listener.Stop();
+                    NetworkStream stream = link.GetStream();
+                    int from = 0;
+                    foreach (int cut in cuts.Concat(new[] { bytes.Length }))
+                    {
+                        stream.Write(bytes, from, cut - from);
+                        from = cut;
+                        Thread.Sleep(500);
+                    }
+                    while (stream.DataAvailable) stream.ReadByte();
+                }
+            }) { IsBackground = true }.Start();
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml("<Radio><Type>" + (int)Radio.Type.RCForb + "</Type><TCPDomain>127.0.0.1</TCPDomain><TCPPort>" +
+                ((IPEndPoint)listener.LocalEndpoint).Port + "</TCPPort><ORBUnicode>" + unicode + "</ORBUnicode></Radio>");
+            return new RadioConfig(xml);
+        }
+
         [Fact]
         public void RCForbServesTheHostsRadioOnTheHrdPort()
         {
@@ -212,6 +248,17 @@ namespace IXVALIN.Tests
                 // the link's end is seen when a write to it fails
                 Assert.True(HrdClient.WaitFor(() => { radio.SetFrequency("7100000"); return !radio.IsConnected; }, 10000));
                 Assert.True(HrdClient.WaitFor(() => disconnected, 5000));
+                radio.Close();
+                // a link that drops in the middle of a line
+                radio = new Radio(PiecesHost(false, "post::heartbeat::0\npost::radio::Host Radio\npost::frequency::140"));
+                radio.Connect();
+                Assert.True(HrdClient.WaitFor(() => radio.IsConnected && radio.GetRadio() == "Host Radio", 10000));
+                // once the link is gone the rest of the line never comes: reading waits without spinning
+                Thread.Sleep(1000);
+                TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime;
+                Thread.Sleep(1000);
+                Assert.True((Process.GetCurrentProcess().TotalProcessorTime - cpu).TotalMilliseconds < 500);
+                Assert.True(HrdClient.WaitFor(() => { radio.SetFrequency("7100000"); return !radio.IsConnected; }, 10000));
             }
             finally
             {
