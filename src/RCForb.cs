@@ -331,13 +331,9 @@ namespace IXVALIN
                                                       
                             if (_unicode)
                             {
-                                if (clientStream.DataAvailable)
-                                {
-                                    secondIntFromStream = clientStream.ReadByte();
-                                    count++;
-                                    bytesForChar[1] = (byte)secondIntFromStream;
-                                }
-                                else { bytesForChar[1] = (byte)0; }
+                                secondIntFromStream = clientStream.ReadByte();
+                                count++;
+                                bytesForChar[1] = (byte)secondIntFromStream;
                             }
 
                             if (_unicode)

@@ -215,6 +215,13 @@ namespace IXVALIN.Tests
                     Assert.True(host.Received("post::message::CW::73 ÄÖ"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetMessage("CW") == "73 ÄÖ", 10000));
                 }
+                // a character whose two bytes come in different pieces
+                string text = "post::heartbeat::0\npost::radio::Host Radio\npost::frequency::14074000\n";
+                using (Radio radio = new Radio(PiecesHost(true, text, text.IndexOf("Radio") * 2 + 1)))
+                {
+                    radio.Connect();
+                    Assert.True(HrdClient.WaitFor(() => radio.GetRadio() == "Host Radio" && radio.GetFrequency() == "14074000", 10000));
+                }
             }
         }
 
