@@ -243,6 +243,7 @@ namespace IXVALIN
             this.StopRecvThread();
             if (client != null)  client.Close();
             client = null;
+            this.Connected = false;
             radioState.isConnected = false;
         }
 

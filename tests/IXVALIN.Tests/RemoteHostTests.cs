@@ -193,6 +193,10 @@ namespace IXVALIN.Tests
                     Assert.True(HrdClient.WaitFor(() => auth == "ok" && info == "Welcome ann" && user == "(X)ann", 10000));
                     driver.Send("post::chat::hello");
                     Assert.True(HrdClient.WaitFor(() => chat == "ann::hello" && time != null, 10000));
+                    Assert.True(driver.isConnected);
+                    set.close = true;
+                    Assert.True(HrdClient.WaitFor(() => !state.isConnected, 10000));
+                    Assert.False(driver.isConnected);
                 }
                 finally { driver.Dispose(); }
             }
