@@ -317,6 +317,8 @@ namespace IXVALIN
                         StringBuilder toParse = new StringBuilder();
                         byte[] bytesForChar;
                         if (_unicode) bytesForChar = new byte[2];  else bytesForChar = new byte[1]; 
+                        Decoder utf8 = Encoding.UTF8.GetDecoder();
+                        char[] chars = new char[2];
                         int count = 0;
                         int intFromStream = 0;
                         int secondIntFromStream = 0;
@@ -343,7 +345,7 @@ namespace IXVALIN
                             }
                             else
                             { 
-                                toParse.Append(Encoding.UTF8.GetString(bytesForChar));
+                                toParse.Append(chars, 0, utf8.GetChars(bytesForChar, 0, 1, chars, 0));
                             }                                                       
                         }
                         

@@ -163,6 +163,9 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetDropdown("Mode", "CW"));
                     Assert.True(radio.SetMessage("CW", "CQ"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetSlider("AF Gain") == "75" && radio.GetDropdown("Mode") == "CW" && radio.GetMessage("CW") == "CQ", 10000));
+                    // the host's UTF-8 comes back whole, characters of more than one byte too
+                    Assert.True(radio.SetMessage("DATA", "73 ÄÖ"));
+                    Assert.True(HrdClient.WaitFor(() => radio.GetMessage("DATA") == "73 ÄÖ", 10000));
                 }
                 Assert.False(radio.IsConnected);
             }
