@@ -279,8 +279,10 @@ namespace IXVALIN
                 return false;
             }
 
-            com.DtrEnable = RadioConfig.GetBool("SerialDTR");
-            com.RtsEnable = RadioConfig.GetBool("SerialRTS");
+            if (!RadioConfig.IsDTRpinUsedForCWorPTTonRadioComPort)
+                com.DtrEnable = RadioConfig.GetBool("SerialDTR");
+            if (!RadioConfig.IsDTRpinUsedForCWorPTTonRadioComPort)
+                com.RtsEnable = RadioConfig.GetBool("SerialRTS");
 
             // Flags the descriptive fields so the panel re-reads them after a connect.
             RadioState.FlagDirty("id");

@@ -8,7 +8,8 @@ line "VA RF<10 digits> ST<step> AU0 MD<n> AT<n>" ("MS MG0 MX<ch> RF…" while sc
 "SS RF…" while searching). The AR-8000 driver also sends Kenwood-style commands ending ';': the
 stand-in keeps AF gain (AG0nnn;), RF gain (RGnnn;) and squelch (SQ0nnn;), answers AG0;, RG;, SQ0;
 and SM0; (S-meter 0..20) in that form and "?;" to the rest. The AR-8600's 5-byte
-"external control off" block is reported. Unknown CR commands get "?".
+"external control off" block is reported, and each change of RTS/DTR as "LINES rts=1 dtr=0". Unknown
+CR commands get "?".
 Start: python3 stubs/aor.py AR8000|AR8600  (prints "PORT /dev/pts/N", then "RX <command>" and
 "CMD <what it did>"). Control lines on stdin: "signal N" sets the S-meter (0..20), "quit".
 """
@@ -126,6 +127,8 @@ class Aor(SerialStandIn):
             self.write("?;")
 
     def tick(self):
+        for lines in self.new_host_lines():
+            self.report("LINES rts=%d dtr=%d" % (lines["rts"], lines["dtr"]))
         # while scanning or searching, the receiver moves on twice a second
         if self.state == "VFO" or time.time() < self.next_step:
             return

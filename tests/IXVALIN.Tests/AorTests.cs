@@ -1,3 +1,5 @@
+using System.Threading;
+using System.Xml;
 using Xunit;
 
 namespace IXVALIN.Tests
@@ -95,6 +97,23 @@ namespace IXVALIN.Tests
                     Assert.DoesNotContain(device.Lines, l => l == "RX RX");
                 }
                 Assert.True(device.Received("CMD external control off"));
+            }
+        }
+
+        [Fact]
+        public void AR8600LeavesDTRAndRTSAloneWhileDTRKeysCW()
+        {
+            using (StandIn device = new StandIn("aor.py", "AR8600"))
+            {
+                XmlDocument xml = new XmlDocument();
+                xml.LoadXml("<Radio><Type>" + (int)Radio.Type.AOR8600 + "</Type><SerialPort>" + device.Port + "</SerialPort><SerialRate>9600</SerialRate>"
+                    + "<SerialDTR>True</SerialDTR><SerialRTS>True</SerialRTS><SerialCW>True</SerialCW><SerialCWPort>CAT</SerialCWPort><SerialCWPin>DTR</SerialCWPin></Radio>");
+                using (Radio radio = ServedRadio.Connect(new Radio(new RadioConfig(xml))))
+                {
+                    Assert.True(device.Received("CMD mode NFM"));
+                    Thread.Sleep(300);
+                    Assert.DoesNotContain(device.Lines, l => l.StartsWith("LINES") && l != "LINES rts=0 dtr=0");
+                }
             }
         }
     }
