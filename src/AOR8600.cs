@@ -606,7 +606,7 @@ namespace IXVALIN
 
             if (String.Compare(sMode, "AM") == 0)
             {
-                byFmMode = 2;
+                byFmMode = (byte)(IsNarrowFilter() ? 8 : 2);
             }
             else if (String.Compare(sMode, "CW") == 0)
             {

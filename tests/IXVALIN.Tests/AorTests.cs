@@ -93,6 +93,10 @@ namespace IXVALIN.Tests
                         Assert.True(device.Received("CMD mode AM"));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get frequency") == "118700000"
                             && client.Send("get dropdown-text {Mode}") == "Mode: AM"));
+                        // the narrow filter in AM is sent as narrow AM
+                        client.Send("set dropdown Filter Narrow 0");
+                        Assert.True(device.Received("CMD mode NAM"));
+                        Assert.True(HrdClient.WaitFor(() => client.Send("get dropdown-text {Filter}") == "Filter: Narrow"));
                     }
                     Assert.DoesNotContain(device.Lines, l => l == "RX RX");
                 }
