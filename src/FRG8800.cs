@@ -509,16 +509,16 @@ namespace IXVALIN
             else if (String.Compare(sMode, "LSB") == 0)
             {
                 Command = 0x01;
-                // LSB and USB always report Narrow. The filter in use before the switch is kept as
-                // pending, so the next AM, CW or FM command restores it through IsNarrowFilter.
-                _prevFilter = RadioState.dropdown["Filter"];
+                // LSB and USB always report Narrow. The filter in use before the first switch is kept
+                // as pending, so the next AM, CW or FM command restores it through IsNarrowFilter.
+                if (_prevFilter.Length == 0) _prevFilter = RadioState.dropdown["Filter"];
                 RadioState.dropdown["Filter"] = "Narrow";
                 RadioState.FlagDirtyDropdown("Filter");
             }
             else if (String.Compare(sMode, "USB") == 0)
             {
                 Command = 0x02;
-                _prevFilter = RadioState.dropdown["Filter"];
+                if (_prevFilter.Length == 0) _prevFilter = RadioState.dropdown["Filter"];
                 RadioState.dropdown["Filter"] = "Narrow";
                 RadioState.FlagDirtyDropdown("Filter");
             }

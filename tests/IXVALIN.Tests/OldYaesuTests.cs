@@ -90,6 +90,19 @@ namespace IXVALIN.Tests
                     Assert.True(radio.SetDropdown("Mode", "USB"));
                     Assert.True(device.Received("CMD mode USB"));
                     Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Filter") == "Narrow" && radio.GetFrequency() == "9580000"));
+                    // a Wide filter in AM comes back after LSB and then USB
+                    Assert.True(radio.SetDropdown("Mode", "AM"));
+                    Assert.True(HrdClient.WaitFor(() => device.Lines[device.Lines.Count - 1] == "CMD mode AM-N"));
+                    Assert.True(radio.SetDropdown("Filter", "Wide"));
+                    Assert.True(HrdClient.WaitFor(() => device.Lines[device.Lines.Count - 1] == "CMD mode AM"));
+                    Assert.True(radio.SetDropdown("Mode", "LSB"));
+                    Assert.True(HrdClient.WaitFor(() => device.Lines[device.Lines.Count - 1] == "CMD mode LSB"));
+                    Assert.True(radio.SetDropdown("Mode", "USB"));
+                    Assert.True(HrdClient.WaitFor(() => device.Lines[device.Lines.Count - 1] == "CMD mode USB"));
+                    Assert.True(radio.SetDropdown("Mode", "AM"));
+                    Assert.True(HrdClient.WaitFor(() => device.Lines[device.Lines.Count - 1].StartsWith("CMD mode AM")));
+                    Assert.Equal("CMD mode AM", device.Lines[device.Lines.Count - 1]);
+                    Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Filter") == "Wide"));
                     Assert.True(radio.SetButton("Power", "0"));
                     Assert.True(device.Received("CMD power off"));
                 }
