@@ -1,5 +1,4 @@
 using System.Threading;
-using System.Xml;
 using Xunit;
 
 namespace IXVALIN.Tests
@@ -109,10 +108,9 @@ namespace IXVALIN.Tests
         {
             using (StandIn device = new StandIn("aor.py", "AR8600"))
             {
-                XmlDocument xml = new XmlDocument();
-                xml.LoadXml("<Radio><Type>" + (int)Radio.Type.AOR8600 + "</Type><SerialPort>" + device.Port + "</SerialPort><SerialRate>9600</SerialRate>"
-                    + "<SerialDTR>True</SerialDTR><SerialRTS>True</SerialRTS><SerialCW>True</SerialCW><SerialCWPort>CAT</SerialCWPort><SerialCWPin>DTR</SerialCWPin></Radio>");
-                using (Radio radio = ServedRadio.Connect(new Radio(new RadioConfig(xml))))
+                RadioConfig config = PttTests.Config(Radio.Type.AOR8600, device.Port,
+                    "<SerialDTR>True</SerialDTR><SerialRTS>True</SerialRTS><SerialCW>True</SerialCW><SerialCWPort>CAT</SerialCWPort><SerialCWPin>DTR</SerialCWPin>");
+                using (Radio radio = ServedRadio.Connect(new Radio(config)))
                 {
                     Assert.True(device.Received("CMD mode NFM"));
                     Thread.Sleep(300);

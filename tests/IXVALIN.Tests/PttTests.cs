@@ -8,7 +8,7 @@ namespace IXVALIN.Tests
 {
     public class PttTests
     {
-        private static RadioConfig Config(Radio.Type type, string port, string extra = "")
+        internal static RadioConfig Config(Radio.Type type, string port, string extra = "")
         {
             XmlDocument xml = new XmlDocument();
             xml.LoadXml("<Radio><Type>" + (int)type + "</Type><SerialPort>" + port + "</SerialPort><SerialRate>9600</SerialRate>" + extra + "</Radio>");

@@ -65,8 +65,13 @@ namespace IXVALIN.Tests
 
         public RadioConfig Config(bool unicode = false, string user = "", string password = "")
         {
+            return Config(Port, unicode, user, password);
+        }
+
+        public static RadioConfig Config(int port, bool unicode = false, string user = "", string password = "")
+        {
             XmlDocument xml = new XmlDocument();
-            xml.LoadXml("<Radio><Type>" + (int)Radio.Type.RCForb + "</Type><TCPDomain>127.0.0.1</TCPDomain><TCPPort>" + Port +
+            xml.LoadXml("<Radio><Type>" + (int)Radio.Type.RCForb + "</Type><TCPDomain>127.0.0.1</TCPDomain><TCPPort>" + port +
                 "</TCPPort><ORBUnicode>" + unicode + "</ORBUnicode><ORBUser>" + user + "</ORBUser><ORBPassword>" + password +
                 "</ORBPassword></Radio>");
             return new RadioConfig(xml);
@@ -123,10 +128,7 @@ namespace IXVALIN.Tests
                     while (stream.DataAvailable) stream.ReadByte();
                 }
             }) { IsBackground = true }.Start();
-            XmlDocument xml = new XmlDocument();
-            xml.LoadXml("<Radio><Type>" + (int)Radio.Type.RCForb + "</Type><TCPDomain>127.0.0.1</TCPDomain><TCPPort>" +
-                ((IPEndPoint)listener.LocalEndpoint).Port + "</TCPPort><ORBUnicode>" + unicode + "</ORBUnicode></Radio>");
-            return new RadioConfig(xml);
+            return HostStandIn.Config(((IPEndPoint)listener.LocalEndpoint).Port, unicode);
         }
 
         [Fact]
