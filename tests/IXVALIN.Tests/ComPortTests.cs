@@ -87,5 +87,16 @@ namespace IXVALIN.Tests
             Assert.True(HrdClient.WaitFor(() => pins == (SerialPinChange.CtsChanged | SerialPinChange.DsrChanged)));
             Assert.True(com.CtsHolding);
         }
+
+        [Fact]
+        public void K3ClosesThePortWhenTheRadioDoesNotAnswerSoConnectCanRetry()
+        {
+            com.Close();
+            var k3 = new Drivers.Radios.Elecraft.K3(com, new RadioState(), new RadioState());
+            Assert.False(k3.Connect());
+            Assert.False(com.IsOpen);
+            Assert.False(k3.Connect());
+            Assert.True(HrdClient.WaitFor(() => device.Lines.FindAll(l => l.StartsWith("RX 52 52 4E 3B")).Count == 2));
+        }
     }
 }

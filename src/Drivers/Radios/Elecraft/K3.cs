@@ -217,7 +217,7 @@ namespace IXVALIN.Drivers.Radios.Elecraft
             }
 
             // State setup and both threads start only once the radio has answered; otherwise the
-            // port is left open.
+            // port is closed again, so a later Connect retries the handshake.
             if (CheckCommunication())
             {
                 isRunning = true;
@@ -231,6 +231,7 @@ namespace IXVALIN.Drivers.Radios.Elecraft
             }
             else
             {
+                _com.Close();
                 return false;
             }
         }
