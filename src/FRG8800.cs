@@ -405,11 +405,11 @@ namespace IXVALIN
         {
             if (_value)
             {
-                com.Write(Commands.ExtControlOn, 0, 5);
+                com.Send(Commands.ExtControlOn, 0, 5);
             }
             else
             {
-                com.Write(Commands.ExtControlOff, 0, 5);
+                com.Send(Commands.ExtControlOff, 0, 5);
             }
         }
 
@@ -417,11 +417,11 @@ namespace IXVALIN
         {
             if (_value)
             {
-                com.Write(Commands.butnPowerOn, 0, 5);
+                com.Send(Commands.butnPowerOn, 0, 5);
             }
             else
             {
-                com.Write(Commands.butnPowerOff, 0, 5);
+                com.Send(Commands.butnPowerOff, 0, 5);
             }
         }
 
@@ -529,7 +529,7 @@ namespace IXVALIN
             }
 
             byte[] buffer = new byte[] { 0x00, 0x00, 0x00, Command, 0x80 };
-            com.Write(buffer, 0, 5);
+            com.Send(buffer, 0, 5);
             return true;
         }
     }

@@ -109,5 +109,21 @@ namespace IXVALIN.Tests
                 Assert.True(device.Received("CMD cat off"));
             }
         }
+
+        [Fact]
+        public void FRG8800KeepsRunningWhenItsPortFails()
+        {
+            using (StandIn device = new StandIn("oldyaesu.py", "FRG-8800"))
+            using (Radio radio = ServedRadio.Connect(device, Radio.Type.FRG8800, 4800))
+            {
+                Assert.True(device.Received("CMD mode AM"));
+                // the adapter is pulled: every write to the port fails from now on
+                device.Dispose();
+                Assert.True(radio.SetButton("Power", "0"));
+                Assert.True(HrdClient.WaitFor(() => radio.GetButton("Power") == "0"));
+                Assert.True(radio.SetDropdown("Mode", "USB"));
+                Assert.True(HrdClient.WaitFor(() => radio.GetDropdown("Mode") == "USB"));
+            }
+        }
     }
 }
