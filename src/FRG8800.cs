@@ -128,6 +128,7 @@ namespace IXVALIN
                         // Dirty keys are acted on only while the port is open. Each setting is
                         // sent first and then copied into RadioState, so the host sees the
                         // requested value whether or not the radio accepted it.
+                        RadioSetState.Lock();
                         List<string> DirtyKeys = RadioSetState.GetDirty();
                         for (int x = 0; x < DirtyKeys.Count; x++)
                         {
@@ -205,8 +206,11 @@ namespace IXVALIN
                             }
                         }
                         // Clears every request, including any skipped because the port closed
-                        // partway through the loop.
+                        // partway through the loop. RadioSetState stays locked for the pass, so a
+                        // change the host flags meanwhile waits for the next pass instead of being
+                        // cleared here.
                         RadioSetState.ClearDirty();
+                        RadioSetState.Unlock();
                     }
                     Thread.Sleep(100);
                 }
