@@ -90,7 +90,7 @@ namespace IXVALIN
             RadioState.dropdowns = "Mode,Filter";
             RadioState.AddItemsToList(RadioState.dropdowns, RadioState.list);
             RadioState.AddItemsToList(RadioState.dropdowns, RadioState.dropdown);
-            RadioState.list["Mode"] = "AM,CW,LSB,USB,NFM,WFM,SFM,SAM,NAM";
+            RadioState.list["Mode"] = "AM,CW,LSB,USB,NFM,WFM,SFM,WAM,NAM";
             RadioState.dropdown["Mode"] = "AM";
 
             RadioState.list["Filter"] = "Narrow,Wide";

@@ -96,6 +96,12 @@ namespace IXVALIN.Tests
                         client.Send("set dropdown Filter Narrow 0");
                         Assert.True(device.Received("CMD mode NAM"));
                         Assert.True(HrdClient.WaitFor(() => client.Send("get dropdown-text {Filter}") == "Filter: Narrow"));
+                        // every mode the list offers reaches the radio
+                        foreach (string mode in client.Send("get dropdown-list {Mode}").Split(','))
+                        {
+                            client.Send("set dropdown Mode " + mode + " 0");
+                            Assert.True(device.Received("CMD mode " + mode), mode);
+                        }
                     }
                     Assert.DoesNotContain(device.Lines, l => l == "RX RX");
                 }
