@@ -293,22 +293,22 @@ namespace IXVALIN
             RadioState.FlagDirty("dropdowns");
             RadioState.FlagDirtyList("Mode");
 
-            // Pushes a fixed start-up state. Frequency and mode are set last, so the reported
-            // frequency ends as 468800000 rather than "Scanning", and the mode ends as NFM.
+            // Pushes a fixed start-up state: attenuator, scan and squelch off, then the VFO at
+            // 468800000 in NFM. The reported state matches what is sent.
             SetTX(true);
             RadioState.button["TX"] = "0"; RadioState.FlagDirtyButton("TX");
 
-            SetCat(true);
+            SetCat(false);
             RadioState.button["ATT"] = "0"; RadioState.FlagDirtyButton("ATT");
 
-            SetScan(true);
+            SetScan(false);
             RadioState.button["Scan"] = "0"; RadioState.FlagDirtyButton("Scan");
             RadioState.FlagDirtyStatus("MSCAN On");
             RadioState.FlagDirtyStatus("MSCAN Off");
             RadioState.status["MSCAN On"] = "False";
-            RadioState.status["MSCAN Off"] = "False";
+            RadioState.status["MSCAN Off"] = "True";
 
-            SetSql(true);
+            SetSql(false);
             RadioState.button["Sql"] = "0"; RadioState.FlagDirtyButton("Sql");
 
             SetFrequency("468800000");

@@ -78,10 +78,15 @@ namespace IXVALIN.Tests
                 Radio radio = ServedRadio.Connect(device, Radio.Type.AOR8600);
                 using (ServedRadio served = new ServedRadio(radio, HrdIpServer.EmulateVersion.v4))
                 {
-                    // its start-up state, each command on its own line after the frequency read
-                    Assert.True(device.Received("CMD att 1"));
+                    // its start-up state, each command on its own line after the frequency read:
+                    // attenuator, scan and squelch off, as reported
+                    Assert.True(device.Received("CMD att 0"));
+                    Assert.True(device.Received("CMD vfo"));
+                    Assert.True(device.Received("CMD squelch-mode 1"));
                     Assert.True(device.Received("CMD frequency 468800000"));
                     Assert.True(device.Received("CMD mode NFM"));
+                    Assert.Equal("0", radio.GetButton("ATT"));
+                    Assert.Equal("True", radio.GetStatus("MSCAN Off"));
                     served.Start();
                     using (HrdClient client = served.Client())
                     {
