@@ -231,6 +231,7 @@ namespace IXVALIN
                     }
                     else if (RadioSetState.IsDirty)
                     {
+                        RadioSetState.Lock();
                         List<string> al = RadioSetState.GetDirty();
                         for (int i = 0; com != null && i < al.Count; i++)
                         {
@@ -288,8 +289,11 @@ namespace IXVALIN
                                 }
                             }
                         }
-                        // This runs once after every dirty group has been handled.
+                        // This runs once after every dirty group has been handled. RadioSetState
+                        // stays locked for the pass, so a change made meanwhile waits for the
+                        // next pass instead of being cleared here.
                         RadioSetState.ClearDirty();
+                        RadioSetState.Unlock();
                     }
                     else
                     {

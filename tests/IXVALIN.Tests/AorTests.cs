@@ -45,6 +45,9 @@ namespace IXVALIN.Tests
                     Assert.True(device.Received("CMD att 1"));
                     Assert.True(radio.SetButton("SQL", "1"));
                     Assert.True(device.Received("CMD squelch-mode 2"));
+                    // a change made while an earlier one is being sent still arrives
+                    Assert.True(radio.SetDropdown("Auto Tune", "TX Only"));
+                    Assert.True(device.Received("RX EX02600000;"));
                     Assert.True(radio.SetSlider("Squelch", "45"));
                     Assert.True(device.Received("RX SQ0045;"));
                     Assert.True(radio.SetSlider("AF Gain", "7"));
