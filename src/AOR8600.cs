@@ -127,6 +127,7 @@ namespace IXVALIN
                     }
                     else if (RadioSetState.IsDirty)
                     {
+                        RadioSetState.Lock();
                         List<string> dirty = RadioSetState.GetDirty();
                         for (int i = 0; com != null && i < dirty.Count; i++)
                         {
@@ -202,8 +203,10 @@ namespace IXVALIN
                             }
                         }
                         // Dirty flags are cleared only after every dirty category in this pass has
-                        // been handled.
+                        // been handled. RadioSetState stays locked for the pass, so a change made
+                        // meanwhile waits for the next pass instead of being cleared here.
                         RadioSetState.ClearDirty();
+                        RadioSetState.Unlock();
                     }
                     // A request can wait up to 100 ms before it is acted on.
                     System.Threading.Thread.Sleep(100);
