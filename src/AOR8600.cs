@@ -220,9 +220,8 @@ namespace IXVALIN
 
         private bool Connect()
         {
-            // Returns false when the port is missing or already open. Disconnect sets com to null
-            // and only the constructor assigns it, so after a close this instance cannot connect
-            // again.
+            // Returns false when the port is missing or already open. A close keeps the port, so
+            // this instance can connect again; only once the driver stops is it released.
             if (com == null || com.IsOpen)
             {
                 return false;
@@ -370,14 +369,17 @@ namespace IXVALIN
                     if (com.IsOpen)
                     {
                         // Sends the 5-byte external-control-off block before closing. Exceptions
-                        // are swallowed, so the port is still disposed and nulled.
+                        // are swallowed, so the port is still released once the driver stops.
                         com.Write(Commands.ExtControlOff, 0, 5);
                         com.Close();    // Don't fail if port is not open
                     }
                 }
                 catch (Exception) {     /* Don't Whine */ }
-                com.Dispose();
-                com = null;
+                if (!isRunning)
+                {
+                    com.Dispose();
+                    com = null;
+                }
             }
             // The connection is reported as closed even when there was no port.
             RadioState.isConnected = false;

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using Xunit;
 
@@ -114,6 +115,27 @@ namespace IXVALIN.Tests
                     Assert.DoesNotContain(device.Lines, l => l == "RX RX");
                 }
                 Assert.True(device.Received("CMD external control off"));
+            }
+        }
+
+        [Theory]
+        [InlineData(Radio.Type.AOR8600)]
+        public void ConnectsAgainAfterAClose(Radio.Type type)
+        {
+            using (StandIn device = new StandIn("aor.py", type == Radio.Type.AOR8000 ? "AR8000" : "AR8600"))
+            {
+                RadioConfig config = PttTests.Config(type, device.Port);
+                RadioData state = new RadioData(), setState = new RadioData();
+                using (IDisposable driver = type == Radio.Type.AOR8000 ? (IDisposable)new AOR8000(new ComPort(), config, state, setState)
+                    : new AOR8600(new ComPort(), config, state, setState))
+                {
+                    setState.connect = true;
+                    Assert.True(HrdClient.WaitFor(() => state.isConnected, 10000));
+                    setState.close = true;
+                    Assert.True(HrdClient.WaitFor(() => !state.isConnected, 10000));
+                    setState.connect = true;
+                    Assert.True(HrdClient.WaitFor(() => state.isConnected, 10000));
+                }
             }
         }
 
