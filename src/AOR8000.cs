@@ -491,8 +491,8 @@ namespace IXVALIN
         /// <returns></returns>
         private bool Connect()
         {
-            // Disconnect sets com to null, so every later Connect on this instance returns false
-            // here.
+            // Only a Dispose sets com to null; a close keeps it, so this instance can connect
+            // again.
             if (com == null) return false;
             // An already open port returns false, so a repeated connect request does not start a
             // second poll thread.
@@ -588,16 +588,19 @@ namespace IXVALIN
             {
                 com.Send("RF\r\n");
                 com.Send("EX\r\n");
-                // Close and Dispose errors are ignored so that com is still set to null.
+                // Close and Dispose errors are ignored. The port is disposed and set to null only
+                // once the driver stops, so a close can be followed by a connect.
                 try
                 {
                     com.Close();
-                    com.Dispose();
+                    if (!isRunning)
+                        com.Dispose();
                 }
                 catch (Exception)
                 {
                 }
-                com = null;
+                if (!isRunning)
+                    com = null;
             }
         }
 

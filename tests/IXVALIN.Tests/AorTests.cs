@@ -119,6 +119,7 @@ namespace IXVALIN.Tests
         }
 
         [Theory]
+        [InlineData(Radio.Type.AOR8000)]
         [InlineData(Radio.Type.AOR8600)]
         public void ConnectsAgainAfterAClose(Radio.Type type)
         {
