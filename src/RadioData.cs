@@ -262,11 +262,11 @@ namespace IXVALIN
         //------------------------
         public void FlagDirty(string data)
         {
-            IsDirty = true;
             lock (dirtyLock)
             {
                 if (!Dirty.Contains(data))
                     Dirty.Add(data);
+                IsDirty = true;
             }
         }
 

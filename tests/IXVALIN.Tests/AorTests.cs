@@ -49,6 +49,8 @@ namespace IXVALIN.Tests
                     // a change made while an earlier one is being sent still arrives
                     Assert.True(radio.SetDropdown("Auto Tune", "TX Only"));
                     Assert.True(device.Received("RX EX02600000;"));
+                    Assert.True(radio.SetFrequency("433925000"));
+                    Assert.True(device.Received("RX RF0433925000"));
                     Assert.True(radio.SetSlider("Squelch", "45"));
                     Assert.True(device.Received("RX SQ0045;"));
                     Assert.True(radio.SetSlider("AF Gain", "7"));
