@@ -683,6 +683,7 @@ namespace IXVALIN
                         SliceA.Freq = SliceB.Freq;
                         SliceA.DemodMode = SliceB.DemodMode;
                         SliceA.RXAnt = SliceB.RXAnt;
+                        SliceA.TXAnt = SliceB.TXAnt;
 
                         SliceB.Freq = tempFreq;
                         SliceB.DemodMode = tempMode;

@@ -151,6 +151,20 @@ namespace IXVALIN.Tests
         }
 
         [Fact]
+        public void SwapExchangesFrequenciesModesAndAntennas()
+        {
+            using (Radio radio = Connect())
+            {
+                Slice(1).TXAnt = "ANT2";
+                Assert.True(radio.SetButton("A><B", "1"));
+                Assert.True(Reported("SET slice B TXAnt ANT1"));
+                Assert.Equal("ANT2", Slice(0).TXAnt);
+                Assert.Equal(7.074, Slice(0).Freq);
+                Assert.Equal(14.074, Slice(1).Freq);
+            }
+        }
+
+        [Fact]
         public void ModeIsSetAndFollowsTheRadio()
         {
             using (Radio radio = Connect())
