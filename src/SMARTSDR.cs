@@ -3389,6 +3389,9 @@ namespace IXVALIN
         {
             if (isRunning && System.Threading.Monitor.TryEnter(_sliceLock, 1000))
             {
+                // The removed slice is let go, so the wait below lasts until OnSliceAdded brings
+                // the new one.
+                SliceA = null;
                 try
                 {
                     FlexRadio.RequestSlice(PanA, RadioState.dropdown["Mode"], (Numeric.ToDouble(RadioState.frequency) / 1000000), "", false);
@@ -3450,6 +3453,7 @@ namespace IXVALIN
         {
             if (isRunning && Monitor.TryEnter(_sliceLock, 1000))
             {
+                SliceB = null;
                 try
                 {
                     FlexRadio.RequestSlice(PanB, RadioState.dropdown["Mode"], (Numeric.ToDouble(RadioState.frequencyB) / 1000000), "", false);

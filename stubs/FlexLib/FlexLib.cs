@@ -37,6 +37,8 @@ namespace Flex.Smoothlake.FlexLib
         public static float MicDbfs = -20;
         /// <summary>The antenna's SWR, read while transmitting.</summary>
         public static float Swr = 1.3f;
+        /// <summary>How long the radio takes to announce a slice it opened (SliceAdded).</summary>
+        public static int SliceAddedMs = 50;
         /// <summary>Prints each report line on stdout.</summary>
         public static bool Echo = true;
 
@@ -305,7 +307,7 @@ namespace Flex.Smoothlake.FlexLib
             if (activeSlice == null) { activeSlice = slice; slice.SetActive(true); }
             new Thread(() =>
             {
-                Thread.Sleep(50);
+                Thread.Sleep(StandIn.SliceAddedMs);
                 if (newPan) PanadapterAdded?.Invoke(pan, null);
                 SliceAdded?.Invoke(slice);
             }) { IsBackground = true }.Start();

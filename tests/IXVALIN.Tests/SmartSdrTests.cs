@@ -165,6 +165,27 @@ namespace IXVALIN.Tests
         }
 
         [Fact]
+        public void ClosedSliceAIsOpenedAgainWithTheLock()
+        {
+            Radio radio = Connect();
+            FlexLib.Slice closed = Slice(0);
+            try
+            {
+                Assert.True(radio.SetButton("Lock", "1"));
+                Assert.True(Reported("SET slice B Lock True"));
+                // the radio takes its time to announce the new slice A
+                FlexLib.StandIn.SliceAddedMs = 1500;
+                closed.Close();
+                Assert.True(HrdClient.WaitFor(() => FlexLib.StandIn.Radio.SliceList.Any(s => s.Index == 0 && s != closed && s.Lock && s.DAXChannel == 1), 6000));
+            }
+            finally
+            {
+                FlexLib.StandIn.SliceAddedMs = 50;
+                radio.Close();
+            }
+        }
+
+        [Fact]
         public void ModeIsSetAndFollowsTheRadio()
         {
             using (Radio radio = Connect())
