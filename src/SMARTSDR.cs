@@ -3670,18 +3670,20 @@ namespace IXVALIN
             }
 
             
+            // Under the lock the sender thread ends under, so the text is either picked up by the
+            // running thread or starts a new one.
             lock (_kyStringLock)
             {
                 _kyToSend += data;
-            }
 
-            if (_kyThread == null)
-            {
-                _kyRunThread = true;
-                _kyThread = new Thread(ProcessKYCommandThread);
-                _kyThread.IsBackground = true;
-                _kyThread.Priority = ThreadPriority.Normal;
-                _kyThread.Start();
+                if (_kyThread == null)
+                {
+                    _kyRunThread = true;
+                    _kyThread = new Thread(ProcessKYCommandThread);
+                    _kyThread.IsBackground = true;
+                    _kyThread.Priority = ThreadPriority.Normal;
+                    _kyThread.Start();
+                }
             }
         }
 
@@ -3691,50 +3693,56 @@ namespace IXVALIN
         /// </summary>
         public IEnumerable<string> SplitByLength(string str, int maxLength)
         {
-            lock(_kyStringLock)
+            for (int index = 0; index < str.Length; index += maxLength)
             {
-                for (int index = 0; index < str.Length; index += maxLength)
-                {
-                    yield return str.Substring(index, Math.Min(maxLength, str.Length - index));
-                }
+                yield return str.Substring(index, Math.Min(maxLength, str.Length - index));
             }
         }
 
         /// <summary>
-        /// Sends the queued text in chunks of 24 characters. Each chunk's text, with trailing
-        /// spaces reduced to one, and its CWKeying.TranslateCW elements are posted as messages
-        /// before CWX.Send.
+        /// Sends the queued text in chunks of 24 characters, then any text queued meanwhile. Each
+        /// chunk's text, with trailing spaces reduced to one, and its CWKeying.TranslateCW elements
+        /// are posted as messages before CWX.Send.
         /// </summary>
         private void ProcessKYCommandThread()
         {
             string _cw;
+            string sending = _kyToSend;
 
-            foreach(string line in SplitByLength(_kyToSend, 24))
+            do
             {
-                while (!_kyEmpty && _kyRunThread && isRunning)
+                foreach(string line in SplitByLength(sending, 24))
                 {
-                    Thread.Sleep(3);
+                    while (!_kyEmpty && _kyRunThread && isRunning)
+                    {
+                        Thread.Sleep(3);
+                    }
+
+                    if (_kyRunThread && isRunning && _cwx != null)
+                    {
+                        _cw = line;
+                        RadioState.message["CW"] = _cw.TrimEnd(' ') + " ";
+                        RadioState.FlagDirtyMessage("CW");
+                        RadioState.message["Elements"] = CWKeying.TranslateCW(_cw.TrimEnd(' ') + " ");
+                        RadioState.FlagDirtyMessage("Elements");
+                        _cwx.Send(_cw);
+                    }
                 }
 
-                if (_kyRunThread && isRunning && _cwx != null)
+                // Takes only the sent text off the queue. When nothing was added meanwhile,
+                // _kyThread is reset under the same lock SetMsgCW appends under, so the next CW
+                // message starts a new thread.
+                lock (_kyStringLock)
                 {
-                    _cw = line;
-                    RadioState.message["CW"] = _cw.TrimEnd(' ') + " ";
-                    RadioState.FlagDirtyMessage("CW");
-                    RadioState.message["Elements"] = CWKeying.TranslateCW(_cw.TrimEnd(' ') + " ");
-                    RadioState.FlagDirtyMessage("Elements");
-                    _cwx.Send(_cw);
+                    _kyToSend = _kyToSend.Substring(sending.Length);
+                    sending = _kyToSend;
+                    if (sending.Length == 0)
+                    {
+                        _kyRunThread = false;
+                        _kyThread = null;
+                    }
                 }
-            }
-
-            // Empties the queue and resets _kyThread, so the next CW message starts a new thread.
-            lock (_kyStringLock)
-            {
-                _kyToSend = "";
-            }
-
-            _kyRunThread = false;
-            _kyThread = null;
+            } while (sending.Length > 0);
 
             if (SliceB.IsTransmitSlice)
             {

@@ -39,6 +39,8 @@ namespace Flex.Smoothlake.FlexLib
         public static float Swr = 1.3f;
         /// <summary>How long the radio takes to announce a slice it opened (SliceAdded).</summary>
         public static int SliceAddedMs = 50;
+        /// <summary>How long CWX.Send takes to hand a text to the radio.</summary>
+        public static int CwxSendMs = 0;
         /// <summary>Prints each report line on stdout.</summary>
         public static bool Echo = true;
 
@@ -534,6 +536,7 @@ namespace Flex.Smoothlake.FlexLib
         public void Send(string text)
         {
             StandIn.Report("CALL CWX Send " + text);
+            Thread.Sleep(StandIn.CwxSendMs);
         }
 
         public void ClearBuffer()

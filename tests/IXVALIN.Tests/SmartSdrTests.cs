@@ -283,6 +283,19 @@ namespace IXVALIN.Tests
                 Assert.Equal("CW", radio.GetDropdown("Mode"));
                 Assert.True(radio.SetButton("Stop", "1"));
                 Assert.True(Reported("CALL CWX ClearBuffer"));
+                // a message sent while the one before is still being sent is queued at once,
+                // holding up no other request, and follows it
+                try
+                {
+                    FlexLib.StandIn.CwxSendMs = 2000;
+                    Assert.True(radio.SetMessage("CW", "TEST DE K1ABC"));
+                    Assert.True(Reported("CALL CWX Send TEST DE K1ABC"));
+                    Assert.True(radio.SetMessage("CW", "K"));
+                    Assert.True(radio.SetFrequency("7030000"));
+                    Assert.True(Reported("SET slice A Freq 7.03", 1000));
+                    Assert.True(Reported("CALL CWX Send K"));
+                }
+                finally { FlexLib.StandIn.CwxSendMs = 0; }
             }
         }
 
