@@ -3670,8 +3670,8 @@ namespace IXVALIN
             }
 
             
-            // Under the lock the sender thread ends under, so the text is either picked up by the
-            // running thread or starts a new one.
+            // Appends and checks _kyThread under the lock the sender thread ends under, so the
+            // text is either picked up by the running thread or starts a new one.
             lock (_kyStringLock)
             {
                 _kyToSend += data;
